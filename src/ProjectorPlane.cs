@@ -1,0 +1,331 @@
+using UnityEngine;
+using UnityEngine.Events;
+using XMLSystem.Settings;
+
+public class ProjectorPlane : MonoBehaviour
+{
+    public Texture[] calibrate_textures;
+    public GameObject planeGO;
+    public Camera cam1;
+    private int _old_segmentsX, _old_segmentsY;
+    public Transform[,] points_manipulator;
+    public int segmentsX = 3;
+    public int segmentsY = 3;
+    public int Manipulator_columns = 2;
+    public int Manipulator_rows = 2;
+    public bool ResetOnStart = true;
+    public float DistanceFromCamera = 10f;
+    public Material mat_calibrate;
+    Mesh m;
+    int textureselectorcounter = 0;
+    Material def_mat = null;
+
+    public Mesh GetMesh
+    { 
+	    get { return m; }
+    }
+
+    public bool AutoSnapToCameras = true;
+    float timeEvent = 3f;
+
+
+    private bool updateCollider = false;
+
+    public UnityEvent OnMeshComplete;
+    Vector3 old_camPos1;
+    Vector3 old_camPos2;
+    private int n;
+    private float t;
+
+    void Start()
+    {
+        if (planeGO == null)
+            planeGO = gameObject;
+
+        MeshFilter mf = planeGO.GetComponent<MeshFilter>();
+        if (mf == null || mf.sharedMesh == null)
+        {
+            if(mf == null)
+                mf = planeGO.AddComponent<MeshFilter>();
+            m = new Mesh();
+            m.MarkDynamic();
+            mf.sharedMesh = m;
+        }
+        else
+        {
+            m = mf.mesh;
+        }
+
+        MeshCollider mc = planeGO.GetComponent<MeshCollider>();
+        if (mc != null)
+        {
+            mc.sharedMesh = m;
+        }
+
+        while (transform.childCount > 0)
+        {
+            DestroyImmediate(transform.GetChild(0).gameObject);
+        }
+
+        points_manipulator = new Transform[Manipulator_columns, Manipulator_rows];
+        bool autoreset = false;
+        for (int i = 0; i < Manipulator_rows; i++)
+            for (int j = 0; j < Manipulator_columns; j++)
+            {
+                string nm = gameObject.name + "p[" + j.ToString() + "," + i.ToString() + "]";
+                var p = new GameObject(nm, typeof(Manipulator));
+                p.layer = planeGO.layer;
+                p.transform.SetParent(this.transform);
+                Vector3 position;
+                if (XMLSettings.TryGetValue("ProjectorSetting", nm, out position))
+                {
+                    p.transform.position = position;
+                }
+                else
+                {
+                    autoreset = true;
+                }
+                points_manipulator[j, i] = p.transform;
+            }
+
+        if (autoreset || ResetOnStart)
+            Reset(false);
+    }
+
+    void Update()
+    {
+        bool updatemesh = false;
+
+        if (AutoSnapToCameras)
+        {
+            if (cam1.transform.position != old_camPos1 
+                || n < 10
+                )
+            {
+                old_camPos1 = cam1.transform.position;
+                Reset(true);
+                n++;
+            }
+        }
+
+        for (int i = 0; i < Manipulator_rows; i++)
+            for (int j = 0; j < Manipulator_columns; j++)
+            {
+                if (points_manipulator[j,i].hasChanged)
+                {
+                    updatemesh = true;
+                    points_manipulator[j,i].hasChanged = false;
+                }
+            }
+
+        if (updateCollider)
+        {
+            updateCollider = false;
+            MeshCollider mc = planeGO.GetComponent<MeshCollider>();
+            if (mc != null)
+            {
+                mc.inflateMesh = true;
+                mc.sharedMesh = m;
+            }
+            OnMeshComplete.Invoke();
+        }
+
+        if (updatemesh || _old_segmentsX != segmentsX || _old_segmentsY != segmentsY)
+        {
+            _old_segmentsX = segmentsX;
+            _old_segmentsY = segmentsY;
+
+            float dx = 1f / (Manipulator_columns - 1f);
+            float dy = 1f / (Manipulator_rows - 1f);
+
+            float dxx = dx;
+            float dyy = dy;
+
+            float ox = 0;
+            float oy = 0;
+
+            CombineInstance[] combine = new CombineInstance[(Manipulator_columns - 1) * (Manipulator_rows - 1)];
+            int cmbn = 0;
+
+            for (int i = 0; i < Manipulator_rows - 1; i++)
+            {
+                for (int j = 0; j < Manipulator_columns - 1; j++)
+                {
+                    Vector3 lrd = (points_manipulator[j, i + 1].position - points_manipulator[j, i].position);
+                    Vector3 c = points_manipulator[j, i].position + lrd.normalized * lrd.magnitude * 0.5f;
+                    Mesh planeMesh = new Mesh();
+
+                    CreatePlaneEx(planeMesh,
+                        points_manipulator[j, i].position - c, 
+                        points_manipulator[j + 1, i].position - c,
+                        points_manipulator[j, i + 1].position - c, 
+                        points_manipulator[j + 1, i + 1].position - c,
+                        segmentsX, segmentsY,
+                        ox, oy,
+                        dx, dy);
+
+                    ox += dxx;
+                    dx += dxx;
+
+                    lrd = (points_manipulator[j, i + 1].localPosition - points_manipulator[j, i].localPosition);
+                    c = points_manipulator[j, i].localPosition + lrd.normalized * lrd.magnitude * 0.5f;
+
+                    combine[cmbn] = new CombineInstance();
+                    combine[cmbn].mesh = planeMesh;
+                    combine[cmbn].transform = Matrix4x4.TRS(c, Quaternion.identity, Vector3.one);
+                    cmbn++;
+
+                }
+
+                ox = 0;
+                dx = dxx;
+                oy += dyy;
+                dy += dyy;
+            }
+
+            m.Clear();
+            m.CombineMeshes(combine);
+
+            updateCollider = true;
+        }        
+    }
+
+    public void ShowManipulators(bool show)
+    {
+
+        for (int i = 0; i < Manipulator_rows; i++)
+            for (int j = 0; j < Manipulator_columns; j++)
+            {
+                points_manipulator[j, i].gameObject.SetActive(show);
+            }
+    }
+
+
+    #region Pleae
+    public static void CreatePlaneEx(Mesh mesh, Vector3 p_lt, Vector3 p_rt, Vector3 p_lb, Vector3 p_rb, int segmentsX, int segmentsY, float uv_x_start = 0, float uv_y_start = 0, float uv_x_end = 1f, float uv_y_end = 1f)
+    {
+        mesh.Clear();
+
+        Vector3[] vertices = new Vector3[(segmentsX + 1) * (segmentsY + 1)];
+        Vector2[] uv = new Vector2[vertices.Length];
+        Vector3[] normals = new Vector3[vertices.Length];
+        int[] triangles = new int[(segmentsY * segmentsX) * 2 * 3];
+
+        int add = 0, trg = 0;
+
+        float uvxpos = uv_x_start, uvypos = uv_y_start;
+        float uvstepx = (uv_x_end - uv_x_start) / (segmentsX);
+        float uvstepy = (uv_y_end - uv_y_start) / (segmentsY);
+
+        for (int i = 0; i < segmentsY + 1; i++)
+        {
+            Vector3 lb = Vector3.Lerp(p_lt, p_lb, (float)i / (float)segmentsY);
+            Vector3 rb = Vector3.Lerp(p_rt, p_rb, (float)i / (float)segmentsY);
+            uvxpos = uv_x_start;
+            for (int j = 0; j < segmentsX + 1; j++)
+            {
+                Vector3 vtx = Vector3.Lerp(lb, rb, (float)j / (float)segmentsX);
+                vertices[add] = vtx;
+                uv[add] = new Vector2(uvxpos, uvypos);
+                normals[add] = Vector3.up;
+
+                if (i < segmentsY && j < segmentsX)
+                {
+                    triangles[trg++] = (short)(add);
+                    triangles[trg++] = (short)(add + 1);
+                    triangles[trg++] = (short)(add + (segmentsX + 1) + 1);
+                    triangles[trg++] = (short)(add + (segmentsX + 1) + 1);
+                    triangles[trg++] = (short)(add + (segmentsX + 1));
+                    triangles[trg++] = (short)(add);
+                }
+
+                add++;
+                uvxpos += uvstepx;
+            }
+            uvypos += uvstepy;
+        }
+
+        mesh.vertices = vertices;
+        mesh.uv = uv;
+        mesh.normals = normals;
+        mesh.triangles = triangles;
+        mesh.RecalculateTangents();
+        mesh.RecalculateBounds();
+
+    }
+    #endregion
+
+    public void ToggleTexture()
+    {
+        var mr = planeGO.GetComponent<MeshRenderer>();
+        if (def_mat == null)
+        {
+            def_mat = mr.sharedMaterial;
+            mr.material = mat_calibrate;
+        }
+        if (textureselectorcounter < calibrate_textures.Length)
+        {
+            mr.sharedMaterial.mainTexture = calibrate_textures[textureselectorcounter];
+            textureselectorcounter++;
+        }
+        else
+        {
+            textureselectorcounter = 0;
+            mr.sharedMaterial = def_mat;
+            def_mat = null;
+        }
+    }
+
+    public void Reset(bool save)
+    {
+        Vector3 p0 = new Vector3(0f, Screen.height, DistanceFromCamera);
+        Vector3 p1 = new Vector3(Screen.width, Screen.height, DistanceFromCamera);
+        Vector3 p2 = new Vector3(0, 0, DistanceFromCamera);
+        Vector3 p3 = new Vector3(Screen.width, 0, DistanceFromCamera);
+
+        points_manipulator[0, 0].position = cam1.ScreenToWorldPoint(p0);
+        points_manipulator[Manipulator_columns - 1, 0].position = cam1.ScreenToWorldPoint(p1);
+        points_manipulator[0, Manipulator_rows - 1].position = cam1.ScreenToWorldPoint(p2);
+        points_manipulator[Manipulator_columns - 1, Manipulator_rows - 1].position = cam1.ScreenToWorldPoint(p3);
+
+        var st = points_manipulator[0, 0].position;
+        var dr = points_manipulator[Manipulator_columns - 1, 0].position;
+        var left = points_manipulator[0, Manipulator_rows - 1].position;
+         var right = points_manipulator[Manipulator_columns - 1, Manipulator_rows - 1].position;
+
+        var nextPosX = (dr - st);
+        var nextPosY = (left - st);
+
+        float stepX = nextPosX.magnitude / (Manipulator_columns - 1);
+        float stepY = nextPosY.magnitude / (Manipulator_rows - 1);
+        
+        Vector3 start = st;
+
+        for (int i = 0; i < Manipulator_rows; i++)
+        {
+            for (int j = 0; j < Manipulator_columns; j++)
+            {
+                var nextPos =  start + nextPosX.normalized * stepX * j;
+                points_manipulator[j, i].position = nextPos; 
+            }
+
+            start += nextPosY.normalized * stepY;
+        }
+
+        if (save) Save();
+    }
+
+    /// <summary>
+    /// Сохранить настройки положения нодов
+    /// </summary>
+    public void Save()
+    {
+        for (int i = 0; i < Manipulator_rows; i++)
+            for (int j = 0; j < Manipulator_columns; j++)
+            {
+                string nm = gameObject.name + "p[" + j.ToString() + "," + i.ToString() + "]";
+                XMLSettings.SetValue("ProjectorSetting", nm, points_manipulator[j, i].position.ToString("F5"));
+            }
+        XMLSettings.Save();
+    }
+}

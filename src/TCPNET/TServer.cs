@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+
+namespace TCPNET {
+    public class TServerClientParams {
+        public String ClientID;
+        public IPEndPoint ClientEP;
+        public Thread ClientProcessThread;
+        public TcpClient Client;
+    }
+    
+    public class TTCPListener {
+        #region Events
+        public event Action<byte[], TServerClientParams> OnGotMessage {
+            add {EventOnGotMessage = value;}
+            remove {EventOnGotMessage = null;}
+        }
+
+        public event Action<TServerClientParams> OnClientConnectionStop {
+            add {EventOnClientConnectionStop = value;}
+            remove {EventOnClientConnectionStop = null;}
+        }
+
+        public event Action<TServerClientParams> OnClientConnectionAbort {
+            add { EventOnClientConnectionAbort = value; }
+            remove { EventOnClientConnectionAbort = null; }
+        }
+
+        public event Action<string> OnConnectionAbort {
+            add {EventOnConnectionAbort = value;}
+            remove {EventOnConnectionAbort = null;}
+        }
+        #endregion
+
+        #region Filds: EventsFunction
+        protected Action<byte[], TServerClientParams> EventOnGotMessage;
+        protected Action<TServerClientParams> EventOnClientConnectionStop;
+        protected Action<TServerClientParams> EventOnClientConnectionAbort;
+        protected Action<string> EventOnConnectionAbort;
+        #endregion
+        #region Private Fields
+        public List<TServerClientParams> Clients;
+
+        protected Thread ThreadServerProcess;
+        protected TcpListener server;
+        #endregion
+
+        /// <summary>
+        /// Размер принимаемого пакета.
+        /// </summary>
+        public int PacketSize = 512;
+
+        /// <summary>
+        /// Разрешены ли подключения по TCP.
+        /// </summary>
+        protected bool AllowConnections = true;
+
+        /// <summary>
+        /// Разрешена ли работа сервера.
+        /// </summary>
+        protected bool ServerAllowWork = true;
+
+        /// <summary>
+        /// Возвращает RemoteEP интернет точки, которую устройство
+        /// использует для колоборации с другими устройствами.
+        /// </summary>
+        public IPEndPoint ThisEP {get; private set;}
+
+        /// <summary>
+        /// Создаёт новый экземпляр класса TTCPListener
+        /// </summary>
+        public TTCPListener() {Clients = new List<TServerClientParams>();}
+
+        /// <summary>
+        /// Запускает сервер.
+        /// </summary>
+        /// <param name="ThisEP">Адрес для запуска сервера.</param>
+        /// <returns>По завершению инициализации возвращает истину (true).</returns>
+        /// <exception cref="Exception">Возникает при неудачной попытке запуска сервера.</exception>
+        public bool Initialize(IPEndPoint ThisEP){
+            this.ThisEP = ThisEP;
+            server = new TcpListener(ThisEP);
+            
+            #region Старт сервера (server.Start())
+            try {
+                server.Start();
+            } catch (Exception) {
+                throw new Exception("Exception in " + this.GetType().ToString() + ".Initialize():\r\nОшибка запуска сервера по указанному адресу (" + ThisEP.ToString() + ")");
+            }
+            #endregion
+            
+            ThreadServerProcess = new Thread(new ThreadStart(MainServerProcess));
+            ThreadServerProcess.IsBackground = true;
+            ThreadServerProcess.Name = "MainServerProcess";
+            ThreadServerProcess.Start();
+
+            return true;
+        }
+
+        /// <summary>
+        /// Жизненый цикл сервера. Осуществляет обработку подключений клиентов.
+        /// </summary>
+        protected void MainServerProcess() {
+            try {
+                Console.WriteLine("Waiting for a connection... ");
+                
+                while (ServerAllowWork) {
+                    if (AllowConnections && server.Pending()) {
+                        TcpClient client = server.AcceptTcpClient();
+                        IPEndPoint ClientEP = (IPEndPoint)client.Client.RemoteEndPoint;
+
+                        Console.WriteLine(ClientEP.ToString() + " Connected!");
+
+                        // Создание поля данных клиента.
+                        TServerClientParams ClientParams = new TServerClientParams();
+                        ClientParams.Client = client;
+                        ClientParams.ClientEP = ClientEP;
+                        ClientParams.ClientID = null;
+
+                        //Создание потока на клиента для отслеживания входящих сообщений
+                        Thread thr = new Thread(new ThreadStart(() => ServerThread_process(ClientParams)));
+                        thr.IsBackground = true;
+                        thr.Name = "ClientProcessor " + ClientParams.ClientEP.ToString();
+
+                        ClientParams.ClientProcessThread = thr;
+
+                        Clients.Add(ClientParams);
+                        thr.Start();
+                    } else {
+                        Thread.Sleep(50);
+                    }
+                }
+            } catch (SocketException e) {
+                Console.WriteLine("SocketException: {0}", e);
+
+                if (EventOnConnectionAbort != null)
+                    EventOnConnectionAbort(e.Message);
+            } catch (IOException e) {
+                if (EventOnConnectionAbort != null)
+                    EventOnConnectionAbort(e.Message);
+            } catch (Exception ex) {
+                if (EventOnConnectionAbort != null)
+                    EventOnConnectionAbort(ex.Message);
+            } finally {
+                server.Stop();
+                Console.WriteLine("Сервер остановлен!");
+            }
+        }
+
+        protected void ServerThread_process(TServerClientParams ClientData) {
+            try {                
+                Byte[] bytes = new byte[PacketSize];
+                NetworkStream stream = ClientData.Client.GetStream();
+
+                int i;
+                while ((i = stream.Read(bytes, 0, bytes.Length)) != 0) {
+                    Byte[] reply2 = new byte[i];
+                    Array.Copy(bytes, reply2, i);
+
+                    if (EventOnGotMessage != null)
+                        EventOnGotMessage(reply2, ClientData);
+                }
+
+                stream.Close();
+                stream = null;
+                ClientData.Client.Close();
+
+                //Отправляет информацию об отключившимся клиенте в методы, подлючившиеся на событие
+                if (EventOnClientConnectionStop != null)
+                    EventOnClientConnectionStop(ClientData);
+            } catch (Exception) {
+                if (EventOnClientConnectionAbort != null)
+                    EventOnClientConnectionAbort(ClientData);
+            } finally {
+                Clients.Remove(ClientData);
+            }
+        }
+
+        /// <summary>
+        /// Отправляет сообщение клиенту.
+        /// </summary>
+        /// <returns>Если была найдена устройство с указанным EP вернет true, иначе false.</returns>
+        public bool SendMessageTo(byte[] data, IPEndPoint Target) {
+            TServerClientParams Сlient = null;
+            foreach (var Сlient2 in Clients) {
+                if (Сlient2.ClientEP.ToString() == Target.ToString()) {
+                    Сlient = Сlient2;
+                    break;
+                }
+            }
+
+            if (Сlient == null) {
+                // Если не смогли найти соответствующий заданному ClientEP клиента,
+                // То к сожалению завершаем процедуру пересыла данных
+                return false;
+            }
+
+            return SendMessageTo(data, Сlient);
+        }
+
+        /// <summary>
+        /// Отправляет сообщение клиенту.
+        /// </summary>
+        /// <returns>Возвращает true.</returns>
+        public bool SendMessageTo(byte[] data, TServerClientParams Сlient) {
+            Сlient.Client.GetStream().Write(data, 0, data.Length);
+
+            return true;
+        }
+        
+        /// <summary>
+        /// Отправляет сообщение клиенту.
+        /// </summary>
+        /// <returns>Возвращает true.</returns>
+        public bool SendMessageTo(string data, TServerClientParams Сlient) {
+            NetworkStream stream = Сlient.Client.GetStream();
+            Byte[] data2 = Encoding.ASCII.GetBytes(data);
+
+            stream.Write(data2, 0, data2.Length);
+            return true;
+        }
+
+        /// <summary>
+        /// Принудительно закрывает сервер. Желательно не использовать
+        /// во избежание нарушения целостности данных или разрыва
+        /// рукопожатия.
+        /// </summary>
+        public void Dispose() {
+            AllowConnections = false;
+            Thread.Sleep(50);
+
+            // Закрываем все клиентские сокеты:
+            while (Clients.Count > 0) {
+                var Client = Clients[0];
+
+                Client.Client.Close();
+                Thread.Sleep(10);
+                Client.Client = null;
+
+                Client.ClientProcessThread.Abort();
+                Thread.Sleep(10);
+                Client.ClientProcessThread = null;
+            }
+
+            ServerAllowWork = false;
+            Thread.Sleep(100);
+
+            ThreadServerProcess.Abort();
+            Thread.Sleep(10);
+
+            ThreadServerProcess = null;
+            Clients = null;
+            server = null;
+            ThisEP = null;
+        }
+    }
+}

@@ -1,0 +1,77 @@
+using Emgu.CV.Structure;
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Vehicle : MonoBehaviour
+{
+    public bool IsPlayer;
+    public DownloadVehicleGame track;
+    public bool MoveByX;
+    public bool MoveByY = true;
+    private Collider2D car_collider;
+    private bool HasCaptured;
+
+    private Transform parentCapture;
+
+    // Use this for initialization
+    void Start()
+    {
+        car_collider = GetComponent<Collider2D>();
+    }
+
+    // Update is called once per frame
+    void Update()
+    {
+        // Only the player vehicle follows a hand; other vehicles do nothing here.
+        if (IsPlayer)
+        {
+            if (track.hands.Count > 0)
+            {
+                List<HandInfo> copy = new List<HandInfo>(track.hands);
+                // Sorted by collider distance to the car, nearest first; a null entry forces 1
+                // both ways, so its order is undefined.
+                copy.Sort((a, b) =>
+                {
+                    if (a == null)
+                    {
+                        return 1;
+                    }
+                    if (b == null)
+                    {
+                        return 1;
+                    }
+                    var da = b.collider.Distance(car_collider).distance;
+                    var db = a.collider.Distance(car_collider).distance;
+                    return db.CompareTo(da);
+                });
+                // The vehicle follows the nearest hand in this frame only; HasCaptured is cleared
+                // after each move.
+                parentCapture = copy[0].hand;
+                HasCaptured = true;
+            }
+            if (HasCaptured)
+            {
+                var posp = parentCapture.position;
+                var posc = transform.position;
+                if (MoveByX)
+                {
+                    posc.x = posp.x;
+                }
+                if (MoveByY)
+                {
+                    posc.y = posp.y;
+                }
+                var diff = posc - transform.position;
+                // The vehicle closes the full gap in one second at this rate, and more slowly as
+                // the gap shrinks.
+                transform.position += diff * Time.deltaTime;
+                HasCaptured = false;
+            }
+        }
+    }
+    private ColliderDistance2D GetWorldFarPoint(HandInfo hand)
+    {
+        return hand.collider.Distance(transform.GetComponent<BoxCollider2D>());
+    }
+}
