@@ -1,0 +1,1 @@
+namespace Windows.Kinect { class _N { } }
