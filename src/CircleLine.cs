@@ -85,6 +85,7 @@ public class CircleLine : XLinePathSubLine
                 points[i].isSmooth = true;
             }
         }
+        points = GetComponentsInChildren<XLinePathPoint>();
 
 
         _length = 0;

@@ -117,18 +117,3 @@ public class DownloadVehicleGame : MonoBehaviour
     }
 
 }
-public class HandInfo
-{
-    public RectTransform hand;
-    public BoxCollider2D collider;
-    public bool NeedDestroy;
-    public RotatedRect rotRect;
-
-    /// <summary>
-    /// Two positions are the same hand when they lie within deltaFierce units, 20 by default.
-    /// </summary>
-    public bool IsThisHand(Vector2 pos, float deltaFierce = 20)
-    {
-        return Vector2.Distance(hand.anchoredPosition, pos) < deltaFierce;
-    }
-}

@@ -1,3 +1,4 @@
+using System.Drawing;
 using UnityEngine;
 
 public static class Extentions {
@@ -200,4 +201,45 @@ public static class Extentions {
 		return r;
 	}
 #endregion
+
+    extension(Rectangle r)
+    {
+        public Point Center => new Point(r.X + r.Width / 2, r.Y + r.Height / 2);
+        public int Area => r.Width * r.Height;
+        public Rectangle GetInflate(int dx, int dy) => Rectangle.Inflate(r, dx, dy);
+    }
+
+    /// <summary>
+    /// Finds the first descendant called name that has a T, searching depth first.
+    /// </summary>
+    public static T FindX<T>(this Transform t, string name) where T : Component
+    {
+        foreach (Transform child in t)
+        {
+            var found = child.name == name ? child.GetComponent<T>() : null;
+            if (found == null) found = child.FindX<T>(name);
+            if (found != null) return found;
+        }
+        return null;
+    }
+}
+
+public static class StringExtentions
+{
+    /// <summary>
+    /// For "a|b|c" and "|": Before gives "a", After "b|c", AfterLast "c"; without the separator
+    /// Before, AfterLast and After give "", After(sep, true) the whole text.
+    /// </summary>
+    public static string Before(this string text, string separator) => text.Split(separator, 2) is { Length: 2 } p ? p[0] : "";
+    public static string After(this string text, string separator, bool wholeIfAbsent = false) => text.Split(separator, 2) is { Length: 2 } p ? p[1] : wholeIfAbsent ? text : "";
+    public static string AfterLast(this string text, string separator) => text.Split(separator) is { Length: > 1 } p ? p[^1] : "";
+    public static string[] Split(string text, string separator) => text.Split(separator);
+}
+
+namespace ChuviExtensions
+{
+    public static class Extensions
+    {
+        public static float ToFloat(this string text) => float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+    }
 }

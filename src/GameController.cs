@@ -358,6 +358,10 @@ public class GameController : BaseGame
         towerHealth = TowerMaxHealth * health;
     }
 
+    public void SetBallSpeed(float speed) => Ball.SetSpeed(speed);
+    public void SetBallSize(float size) => Ball.SetSize(size);
+    public void SetBorderChangeColorTime(float time) => Ball.SetTimeChangeBorderColor(time);
+
     private void OnDisable()
     {
         IsStarted = false;

@@ -16,9 +16,12 @@ public class HandInfo
         set { if (needDestroy != value) { t = Time.time; } needDestroy = value; }
     }
 
-    public bool IsThisHand(Vector2 pos)
+    /// <summary>
+    /// Two positions are the same hand when they lie within deltaFierce units, 20 by default.
+    /// </summary>
+    public bool IsThisHand(Vector2 pos, float deltaFierce = 20)
     {
-        return Vector2.Distance(hand.anchoredPosition, pos) < 10;
+        return Vector2.Distance(hand.anchoredPosition, pos) < deltaFierce;
     }
 
     /// <summary>

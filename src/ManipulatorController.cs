@@ -608,3 +608,9 @@ public class ProjectorCalibratorInput
         return string.Join(" | ", keysArr);
     }
 }
+
+public enum MKeys
+{
+    selectCorner, resetCorners, changeManipulatorMode, showGrid, showCorners, cameraOffset,
+    offsetUp, offsetDown, fadeAlphaUp, fadeAlphaDown, offsetLeft, offsetRight, toggleFade, toggleTexture
+}

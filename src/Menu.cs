@@ -97,8 +97,9 @@ public class Menu : MonoBehaviour
             gameIndex = (int)Mathf.Repeat(gameIndex - 1, doc["Games"].Count);
             startIndexMenu = gameIndex / 4;
             // The grid is rebuilt only on the next Update, so this child still belongs to the page
-            // shown before the move.
-            Select(menuGrid.GetChild(gameIndex % 4).gameObject);
+            // shown before the move, which may hold fewer children; the rebuild selects the entry.
+            if (gameIndex % 4 < menuGrid.childCount)
+                Select(menuGrid.GetChild(gameIndex % 4).gameObject);
             click_source.PlayOneShot(click);
         }
         else if (Input.GetKeyDown(KeyCode.DownArrow))

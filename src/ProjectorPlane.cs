@@ -190,7 +190,7 @@ public class ProjectorPlane : MonoBehaviour
         }        
     }
 
-    public void ShowManipulators(bool show)
+    public void ShowManipulators(bool show = true)
     {
 
         for (int i = 0; i < Manipulator_rows; i++)
@@ -276,7 +276,7 @@ public class ProjectorPlane : MonoBehaviour
         }
     }
 
-    public void Reset(bool save)
+    public void Reset(bool SaveOnReset = true)
     {
         Vector3 p0 = new Vector3(0f, Screen.height, DistanceFromCamera);
         Vector3 p1 = new Vector3(Screen.width, Screen.height, DistanceFromCamera);
@@ -312,7 +312,7 @@ public class ProjectorPlane : MonoBehaviour
             start += nextPosY.normalized * stepY;
         }
 
-        if (save) Save();
+        if (SaveOnReset) Save();
     }
 
     /// <summary>

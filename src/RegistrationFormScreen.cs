@@ -146,6 +146,7 @@ public class RegistrationFormScreen : MonoBehaviour
 
 							if (!PlayerPrefs.HasKey("Info") || PlayerPrefs.GetString("Info") != id)
 							{
+								Menu.newInfoID = id;
 								var info = answ_url.After(">>");
 								Menu.newInfo = info;
 							}

@@ -229,7 +229,7 @@ public class Setup : MonoBehaviour {
         vo.x = value;
         volcano.offset = vo;
 
-        XMLSettings.SetValue("Volcano", "position", vo);
+        XMLSettings.SetValue("Volcano", "offset", vo);
     }
     public void VolcanoOffsetY(float value) {
         var vo = volcano.offset;
@@ -237,7 +237,7 @@ public class Setup : MonoBehaviour {
         vo.z = value;
         volcano.offset = vo;
 
-        XMLSettings.SetValue("Volcano", "position", vo);
+        XMLSettings.SetValue("Volcano", "offset", vo);
     }
     public void VolcanoThreshold(float value) {
         volcano.threshold = (int)value;

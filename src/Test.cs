@@ -19,6 +19,6 @@ public class Test : MonoBehaviour
     public void CheckDBTDat()
     {
         SecurityEVDEVAN.License.TTimeLog DBTlog = new SecurityEVDEVAN.License.TTimeLog();
-        Debug.Log(DBTlog.IsValid(TFile.GetCurrentPath() + "\\TestFolder\\DBT.dat"));
+        Debug.Log(DBTlog.IsValid(System.IO.Path.Combine(TFile.GetCurrentPath(), "TestFolder", "DBT.dat")));
     }
 }

@@ -139,6 +139,7 @@ public class UDPConnection : MonoBehaviour
     {
         try
         {
+            isRunning = true;
             receivingUdpClient = new UdpClient(localPort);
             receivingUdpClient.Client.ReceiveBufferSize = 1048576; // 1 MByte
             IPEndPoint RemoteIpEndPoint = null;

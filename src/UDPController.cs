@@ -86,7 +86,7 @@ public class UDPController : MonoBehaviour
                     if (dsource.UseUniversalSetup)
                     {
                         dsource.DepthDistance = minDepth + (1f - max) * delta;
-                        dsource.DepthSize = delta - (1f - min) * delta;
+                        dsource.DepthSize = (max - min) * delta;
                     }
                     else
                     {

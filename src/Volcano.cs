@@ -189,7 +189,7 @@ public class Volcano : MonoBehaviour
         {
             if (kinectDataDepth.AutoCalibrate)
             {
-                kinectDataDepth.AutoCalibrateROI(vl, bw);
+                kinectDataDepth.AutoCalibrateROI(vl, bw, false);
                 // AutoCalibrate runs once and clears itself; AutoCalibrateFull runs on every frame
                 // while it is set.
                 kinectDataDepth.AutoCalibrate = false;

@@ -53,7 +53,7 @@ namespace TELNEBEX {
         /// </summary>
         /// <returns>Если соединение прошло успешно вернёт true, если нет - false.</returns>
         public bool Connect() {
-            ConnectionStatus = TCPNET.enum_ConnectionStatus.NULL;
+            ConnectionStatus = TCPNET.enum_ConnectionStatus.Waiting;
 
             IsConnect = TCPConnection.Connect(profile, ref ConnectionStatus);
             IsConnect = TCPConnection.StartReceiveFromServer();

@@ -1,0 +1,11 @@
+namespace TCPNET
+{
+    public enum enum_ConnectionStatus
+    {
+        NULL,
+        Waiting,
+        Connected,
+        Logout,
+        Error
+    }
+}

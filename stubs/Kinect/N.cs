@@ -1,1 +1,0 @@
-namespace Windows.Kinect { class _N { } }

@@ -1,0 +1,35 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+using XMLSystem.Settings;
+
+// Base of the tests: a fresh engine world and settings, in a working directory of its own.
+public abstract class EngineTest : IDisposable
+{
+    readonly string oldDirectory = Directory.GetCurrentDirectory();
+    protected readonly string WorkDir = Path.Combine(Path.GetTempPath(), "sandbox-test-" + Guid.NewGuid().ToString("N"));
+
+    protected EngineTest()
+    {
+        Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+        Directory.CreateDirectory(WorkDir);
+        Directory.SetCurrentDirectory(WorkDir);
+        Engine.Reset();
+        XMLSettings.ReloadXML("Settings.xml");
+    }
+
+    protected static void Frames(int count, float deltaTime = 0.02f)
+    {
+        for (int i = 0; i < count; i++)
+            Engine.Frame(deltaTime);
+    }
+
+    public virtual void Dispose()
+    {
+        Engine.Reset();
+        Directory.SetCurrentDirectory(oldDirectory);
+        try { Directory.Delete(WorkDir, true); } catch (IOException) { }
+    }
+}
