@@ -134,7 +134,7 @@ public class RegistrationFormScreen : MonoBehaviour
 				}));
 			
 			var infoQuery = "http://" + update_server_url + "/getinfo.php?ver=" + version + "&type=" + (IsRaldetecBuild? "g": "u");
-			StartCoroutine(
+			MainController.Instance.StartCoroutine(
 				GetRequest(
 					infoQuery,
 					answ_url =>

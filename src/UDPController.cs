@@ -151,7 +151,7 @@ public class UDPController : MonoBehaviour
                         gc.SetGameTime(time);
                 }
             }
-            else if (request.StartsWith(Messages.TDStartGame))
+            else if (request.StartsWith(Messages.TDStartGame) && !request.StartsWith(Messages.TDSetStartDamage))
             {
                 var gc = GameObject.FindObjectOfType<GameController>();
                 if (gc != null)

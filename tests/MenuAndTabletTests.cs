@@ -138,7 +138,7 @@ public class MenuAndTabletTests : EngineTest
     {
         for (var clock = Stopwatch.StartNew(); !done(); Thread.Sleep(5))
         {
-            Assert.True(clock.ElapsedMilliseconds < 3000, "timed out " + string.Join("\n", Engine.Log));
+            Assert.True(clock.ElapsedMilliseconds < 3000, "timed out");
             Engine.Frame();
         }
     }
@@ -146,10 +146,13 @@ public class MenuAndTabletTests : EngineTest
     [Fact]
     public void TabletDatagramsOnLoopbackGetRepliesAndReachARegisteredHandler()
     {
+        // A receiver closed before lets go of the port only when its thread ends.
+        bool Listening() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == 35353);
+        Until(() => !Listening());
         var go = new GameObject("UDPConnection");
         go.AddComponent<UDPConnection>().OnDataRecieved.AddListener(go.AddComponent<UDPController>().UDPCommand);
         using var tablet = new UdpClient(new IPEndPoint(IPAddress.Loopback, 35354));
-        Until(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == 35353));
+        Until(Listening);
         void Send(string request) => tablet.Send(Encoding.UTF8.GetBytes(request), new IPEndPoint(IPAddress.Loopback, 35353));
         string Ask(string request)
         {
@@ -212,10 +215,19 @@ public class MenuAndTabletTests : EngineTest
         Assert.Equal("Colouring", SceneManager.GetActiveScene().name);
         Assert.Equal(new[] { "2" }, args);
     }
-}
-public class ScratchTwice : MenuAndTabletTests
-{
-}
-public class ScratchThrice : MenuAndTabletTests
-{
+
+    [Fact]
+    public void TabletStartDamageReachesTheTanksRatherThanTheRestart()
+    {
+        float startDamage = TD_Tank.StartDamage;
+        try
+        {
+            new GameObject("UDP").AddComponent<UDPController>().UDPCommand("#game:tdstartdamage|7");
+            Assert.Equal(7f, TD_Tank.StartDamage);
+        }
+        finally
+        {
+            TD_Tank.StartDamage = startDamage;
+        }
+    }
 }

@@ -106,8 +106,8 @@ public class UpdateTests : EngineTest
     {
         File.WriteAllText(Path.Combine(serverDir, "news.txt"), "7>>Title>>Body");
         StartUpdate();
-        WaitFor(() => Menu.newInfo != null);
-        if (Menu.newInfo == null) throw new Exception("DIAG " + Time.time + " " + SceneManager.GetActiveScene().name + " | " + string.Join(" | ", Engine.Log));
+        WaitFor(() => MenuLoaded() && Menu.newInfo != null);
+        Assert.True(MenuLoaded());
         Assert.Equal("Title>>Body", Menu.newInfo);
         Assert.Equal("7", Menu.newInfoID);
     }
@@ -118,7 +118,7 @@ public class UpdateTests : EngineTest
         File.WriteAllText(Path.Combine(serverDir, "news.txt"), "7>>Title>>Body");
         PlayerPrefs.SetString("Info", "7");
         StartUpdate();
-        WaitFor(MenuLoaded);
+        WaitFor(() => MenuLoaded() && Engine.Log.Contains("getinfo 7>>Title>>Body"));
         Assert.Contains("getinfo 7>>Title>>Body", Engine.Log);
         Assert.Null(Menu.newInfo);
     }
