@@ -66,7 +66,7 @@ public class ColouringSetupSystem : MonoBehaviour
 
 
             // Centring offset keeps scaled textures centred: tiling 0.8 gives (1 - 0.8) / 2 = 0.1.
-            var originalOffset = (Vector2.one - _TextureTiling) / 2;
+            var originalOffset = (Vector2.one - TextureTiling) / 2;
             TextureOffset = originalOffset;
 
 

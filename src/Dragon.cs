@@ -75,10 +75,11 @@ public class Dragon : MovableObject
         {
             float delta = Mathf.Abs(YPos - hit.point.y);
             // A jump of more than 0.3 units in ground height between frames counts as a kill;
-            // isStart suppresses this only while it is still false.
+            // the first hit only sets the height.
             killByY = !isStart && delta > 0.3f;
             YPos = hit.point.y;
             normal = hit.normal;
+            isStart = false;
         }
         float depthsize = kinectDataDepth.MaxDepth - kinectDataDepth.MinDepth;
         // Dies when the ground rises within killsensorMax of the top of the depth range, e.g.
@@ -94,6 +95,5 @@ public class Dragon : MovableObject
             // dieClips must hold at least one clip, or the index range is empty.
             audioSource.PlayOneShot(dieClips[Random.Range(0, dieClips.Length)]);
         }
-        isStart = true;
     }
 }

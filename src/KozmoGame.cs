@@ -76,9 +76,8 @@ public class KozmoGame : MonoBehaviour
                     handRect.anchoredPosition = pos;
                 else
                 {
-                    // dir points from the detection toward the hand, so the hand drifts away from
-                    // it at 4 units per second.
-                    var dir = (handRect.anchoredPosition - pos).normalized;
+                    // The hand creeps toward the detection at 4 units per second.
+                    var dir = (pos - handRect.anchoredPosition).normalized;
                     handRect.anchoredPosition +=  dir * Time.deltaTime*4;
                 }
                     

@@ -75,8 +75,7 @@ public class Troll : MovableObject
             YPos = hit.point.y;
 
             normal = hit.normal;
-
-          
+            isStart = false;
         }
 
         float maxDepth = kinectDataDepth.MaxDepth - kinectDataDepth.MinDepth;
@@ -104,10 +103,6 @@ public class Troll : MovableObject
             // dieSounds must not be empty, or the index lookup throws.
             audioSource.PlayOneShot(dieSounds[Random.Range(0, dieSounds.Length)]);
         }
-
-        // isStart is set back to true every frame, so the height-jump check never fires on a later
-        // frame and only the depth limit kills.
-        isStart = true;
     }
 
 

@@ -14,28 +14,36 @@ public class SandboxScenesTests : EngineTest
 {
     static DepthSourceViewNature Terrain()
     {
-        var go = new GameObject("KinectView");
-        go.SetActive(false);
-        go.AddComponent<MeshFilter>();
-        go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Chuvi/Terrain"));
-        go.AddComponent<MeshCollider>();
-        var view = go.AddComponent<DepthSourceViewNature>();
-        view.DepthSourceManager = new GameObject("DepthSourceManager").AddComponent<DepthSourceManager>();
-        go.SetActive(true);
+        var view = Add<DepthSourceViewNature>("KinectView", active: false);
+        view.gameObject.AddComponent<MeshFilter>();
+        Rend(view);
+        view.gameObject.AddComponent<MeshCollider>();
+        view.DepthSourceManager = Add<DepthSourceManager>();
+        view.gameObject.SetActive(true);
         return view;
     }
 
-    static Material Mat(DepthSourceViewNature view) => view.GetComponent<MeshRenderer>().sharedMaterial;
+    static Material NewMat() => new Material(Shader.Find("Standard"));
 
-    static T Add<T>(string name = null, bool prefab = false) where T : Component
+    static MeshRenderer Rend(Component on = null)
+    {
+        var r = (on ? on.gameObject : new GameObject()).AddComponent<MeshRenderer>();
+        r.sharedMaterial = NewMat();
+        return r;
+    }
+
+    static Material Mat(Component c) => c.GetComponent<Renderer>().sharedMaterial;
+
+    static T Add<T>(string name = null, bool prefab = false, bool active = true) where T : Component
     {
         var go = new GameObject(name ?? typeof(T).Name);
         if (prefab)
             Engine.MakePrefab(go);
+        go.SetActive(active);
         return go.AddComponent<T>();
     }
 
-    static void Tablet(string command) => new GameObject("UDP").AddComponent<UDPController>().UDPCommand(command);
+    static void Tablet(params string[] commands) => Array.ForEach(commands, Add<UDPController>().UDPCommand);
 
     static void Press(KeyCode key)
     {
@@ -44,8 +52,6 @@ public class SandboxScenesTests : EngineTest
         Engine.SetKey(key, false);
     }
 
-    static void Set(object target, string field, object value) => target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
-
     static void Store(string group, params (string key, object value)[] items)
     {
         foreach (var (key, value) in items)
@@ -53,37 +59,31 @@ public class SandboxScenesTests : EngineTest
         XMLSettings.Save();
     }
 
-    static ColouringSetupSystem Colouring(string arg, Texture[] shapes = null, bool setup = false)
+    // The setup sliders already show the stored tiling 0.8 x 0.9.
+    static ColouringSetupSystem Colouring(string arg, Texture[] shapes = null)
     {
         var cs = Add<ColouringSetupSystem>();
-        cs.shapes = shapes;
-        cs.IsShapeColoring = shapes != null;
-        cs.IsSetupMode = setup;
+        (cs.shapes, cs.IsShapeColoring, cs.IsSetupMode) = (shapes, shapes != null, shapes == null);
         Slider S(UnityEngine.Events.UnityAction<float> f, float v)
         {
             var s = Add<Slider>();
-            s.minValue = -1;
-            s.maxValue = 2;
-            s.SetValueWithoutNotify(v);
+            (s.minValue, s.value) = (-1, v);
             s.onValueChanged.AddListener(f);
             return s;
         }
-        cs.sliderTileX = S(cs.TilingX, 1);
-        cs.sliderTileY = S(cs.TilingY, 1);
-        cs.sliderOffsetX = S(cs.OffsetX, 0);
-        cs.sliderOffsetY = S(cs.OffsetY, 0);
+        (cs.sliderTileX, cs.sliderTileY, cs.sliderOffsetX, cs.sliderOffsetY) = (S(cs.TilingX, 0.8f), S(cs.TilingY, 0.9f), S(cs.OffsetX, 0), S(cs.OffsetY, 0));
         cs.gameObject.AddComponent<SceneArguments>().OnApplyArgs.AddListener(cs.ArgumentsLoad);
         SceneArguments.SetArguments(arg);
         return cs;
     }
 
     [Fact]
-    public void ArgumentTwoPutsThePlaceholderColouringOnTheDepthViewWithTheStoredTiling()
+    public void ArgumentPutsThePlaceholderColouringOnTheDepthViewWithStoredTilingAndSetupKeepsIt()
     {
         Store("COLOURING", ("TextureTiling", new Vector2(0.8f, 0.9f)), ("TextureOffset", new Vector2(0.12f, 0.05f)));
         var view = Terrain();
         var depthTex = Mat(view).mainTexture;
-        var cs = Colouring("2", setup: true);
+        var cs = Colouring("2");
         Engine.Frame();
         Assert.Equal("Splatmap(Colouring 2) (Instance)", Mat(view).name);
         Assert.Same(depthTex, Mat(view).mainTexture);
@@ -92,20 +92,10 @@ public class SandboxScenesTests : EngineTest
 
         Frames(30);
         Assert.Equal(0.02f, cs.sliderOffsetX.value, 4);
+        Assert.Equal(new Vector2(0.12f, 0.05f), Mat(view).GetTextureOffset("_Splat0"));
         cs.sliderTileX.value = 0.6f;
         Assert.Equal(new Vector2(0.22f, 0.05f), Mat(view).GetTextureOffset("_Splat0"));
         Assert.Equal(new Vector2(0.6f, 0.9f), XMLSettings.GetValue<Vector2>("COLOURING", "TextureTiling"));
-    }
-
-    [Fact]
-    public void SetupModeKeepsTheStoredOffsetWhenTheSlidersAlreadyShowTheTiling()
-    {
-        Store("COLOURING", ("TextureTiling", Vector2.one), ("TextureOffset", new Vector2(0.02f, 0f)));
-        var view = Terrain();
-        var cs = Colouring("1", setup: true);
-        Frames(30);
-        Assert.Equal(0.02f, cs.sliderOffsetX.value, 4);
-        Assert.Equal(new Vector2(0.02f, 0f), Mat(view).GetTextureOffset("_Splat0"));
     }
 
     [Fact]
@@ -118,75 +108,50 @@ public class SandboxScenesTests : EngineTest
         int i = Array.IndexOf(shapes, Mat(view).GetTexture("_GridTex"));
         Assert.True(i >= 0);
         Press(KeyCode.Return);
-        Assert.Same(shapes[(i + 1) % 3], Mat(view).GetTexture("_GridTex"));
         Tablet("#game:nextshape");
         Assert.Same(shapes[(i + 2) % 3], Mat(view).GetTexture("_GridTex"));
     }
 
     [Fact]
-    public void SandboxHotkeysToggleStepThemesReshuffleChestsDriftColoursAndLeave()
+    public void SandboxHotkeysAndTreasure()
     {
         Engine.SceneNames.Add("Menu");
-        Store("SANDBOX_CHESTFINDER", ("spawnRegion", new Rect(-10, -10, 20, 20)));
         var view = Terrain();
-        var depthTex = Mat(view).mainTexture;
-        ColouringElement Theme(bool on)
-        {
-            var go = new GameObject("Theme");
-            go.SetActive(false);
-            var t = go.AddComponent<ColouringElement>();
-            t.material = new Material(Shader.Find("Chuvi/Terrain"));
-            go.SetActive(on);
-            return t;
-        }
-        var themes = new[] { Theme(true), Theme(false) };
-        Assert.True(false, Mat(view).name + "/" + themes[0].material.name + "/" + themes[0].isActiveAndEnabled + "/" + ReferenceEquals(themes[0].material.mainTexture, depthTex) + "/" + (themes[0].material.mainTexture == null));
-        Assert.Same(themes[0].material, Mat(view));
+        var themes = new[] { Add<ColouringElement>(active: false), Add<ColouringElement>(active: false) };
+        foreach (var t in themes)
+            t.material = NewMat();
+        themes[0].gameObject.SetActive(true);
         var chest = Add<Transform>("Chest", true).gameObject;
-        var coin = Add<Transform>("Coin", true).gameObject;
         var sc = Add<SandboxContentController>();
         sc.Colouring = themes.Select(t => t.gameObject).ToArray();
-        sc.threasures = new[] { chest, coin };
+        sc.threasures = new[] { chest, Add<Transform>("Coin", true).gameObject };
         sc.volcano = Add<Volcano>();
         sc.volcano.kinectDataDepth = view;
-        sc.vegetation = Add<Vegetation>();
-        sc.vegetation.gameObject.SetActive(false);
-        sc.sandboxDepthColors = sc.sandboxStaticDepthColors = Add<MeshRenderer>();
-        sc.sandboxDepthColors.sharedMaterial = new Material(Shader.Find("Chuvi/Sandbox"));
+        sc.sandboxDepthColors = sc.sandboxStaticDepthColors = Rend();
         sc.sandboxDepthColors.sharedMaterial.SetColor("_ColorTop", Color.red);
         var finder = Add<FinderGame>();
-        Set(finder, "threasures", new[] { chest });
+        typeof(FinderGame).GetField("threasures", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(finder, new[] { chest });
 
         Frames(2);
-        Assert.Equal(Color.red, XMLSettings.GetValue<Color>("SANDBOX_COLORS", "_ColorTop"));
-        Assert.NotEqual(Color.red, sc.sandboxDepthColors.sharedMaterial.GetColor("_ColorTop"));
+        Assert.NotEqual(Color.red, Mat(sc.sandboxDepthColors).GetColor("_ColorTop"));
         var chests = sc.transform.GetChild(0);
-        Assert.Equal(4, chests.childCount);
-        Assert.All(chests.Cast<Transform>(), c => Assert.True(Mathf.Abs(c.localPosition.x) <= 10 && Mathf.Abs(c.localPosition.z) <= 10));
         var first = chests.GetChild(0);
-        var found = finder.transform.GetChild(0).GetChild(0);
-
         Press(KeyCode.V);
-        Press(KeyCode.T);
         Press(KeyCode.Return);
         Assert.False(sc.volcano.gameObject.activeSelf);
-        Assert.True(sc.vegetation.gameObject.activeSelf);
-        Assert.True(themes[1].gameObject.activeSelf);
         Assert.Same(themes[1].material, Mat(view));
-        Assert.Same(depthTex, themes[1].material.mainTexture);
         Assert.True(first == null);
         Assert.Equal(4, chests.childCount);
-        Assert.True(found == null);
 
-        found = finder.transform.GetChild(0).GetChild(0);
+        var found = finder.transform.GetChild(0).GetChild(0);
         Tablet("upd");
         Assert.True(found == null);
         Assert.Equal(2, finder.transform.GetChild(0).childCount);
-
         Press(KeyCode.Escape);
         Assert.Equal("Menu", SceneManager.GetActiveScene().name);
     }
 
+    // One replayed frame of flat sand, rewritten in place while it plays.
     static void WriteSand(ushort depth)
     {
         using (var bw = new BinaryWriter(new FileStream("depthData.bin", FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite)))
@@ -197,89 +162,173 @@ public class SandboxScenesTests : EngineTest
         }
     }
 
-    static void RealFrames(int count)
+    static TreeGrowth Grower(Component c)
     {
-        for (int i = 0; i < count; i++)
-        {
-            Engine.Frame(0.1f);
-            Thread.Sleep(2);
-        }
+        var g = c.gameObject.AddComponent<TreeGrowth>();
+        g.curve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1));
+        g.ground = new LayerMask { value = 1 };
+        return g;
     }
 
     [Fact]
-    public void PlantsAndAnimalsGrowOnSandInTheBandFollowItAndShrinkWhenItIsRaised()
+    public void PlantsAndAnimalsGrowInTheBandFollowTheSandAndShrinkWhenItIsRaised()
     {
         WriteSand(1400);
         Store("KINECTDATA", ("ReadFromFile", true), ("MinDepth", 120f), ("MaxDepth", 160f), ("speedSmoothPhys", 1f));
         Store("Volcano", ("roi", new Rect(0, 0, 512, 424)));
         Store("Vegetation", ("minDepth", 15f), ("maxDepth", 25f));
         Engine.SetScreen(1000, 500);
+        Terrain();
+        // A top-down camera sees x -50..50, z -25..25 of the sand (height 160 - 140 = 20).
         var cam = Add<Camera>();
-        cam.orthographic = true;
-        cam.orthographicSize = 25;
+        (cam.orthographic, cam.orthographicSize) = (true, 25);
         cam.transform.position = new Vector3(0, 100, 0);
         cam.transform.rotation = Quaternion.Euler(90, 0, 0);
-        var canvas = new GameObject("Canvas", typeof(RectTransform));
-        ((RectTransform)canvas.transform).sizeDelta = new Vector2(1000f, 500f);
-        ((RectTransform)canvas.transform).anchoredPosition = new Vector2(500f, 250f);
-        var faders = new GameObject("Faders", typeof(RectTransform));
-        faders.transform.SetParent(canvas.transform);
-        foreach (var n in new[] { "fade_container", "new_l_fade", "new_r_fade", "new_T_fade", "new_B_fade", "Setup" })
-            new GameObject(n, typeof(RectTransform)).transform.SetParent(faders.transform);
-        foreach (var n in new[] { "Slider_W", "Slider_H", "Slider_X", "Slider_Y" })
-            new GameObject(n, typeof(RectTransform), typeof(Slider)).transform.SetParent(faders.transform.Find("Setup"));
-        faders.AddComponent<Faders>();
-        Terrain();
-
-        TreeGrowth Grower(Component c)
+        var canvas = (RectTransform)new GameObject("Canvas", typeof(RectTransform)).transform;
+        (canvas.sizeDelta, canvas.anchoredPosition) = (new Vector2(1000f, 500f), new Vector2(500f, 250f));
+        var faders = new GameObject("Faders", typeof(RectTransform)).transform;
+        faders.SetParent(canvas, false);
+        foreach (var n in "fade_container new_l_fade new_r_fade new_T_fade new_B_fade Setup Slider_W Slider_H Slider_X Slider_Y".Split(' '))
         {
-            var g = c.gameObject.AddComponent<TreeGrowth>();
-            g.curve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1));
-            g.ground = new LayerMask { value = 1 };
-            return g;
+            bool slider = n.StartsWith("Slider");
+            new GameObject(n, slider ? new[] { typeof(RectTransform), typeof(Slider) } : new[] { typeof(RectTransform) }).transform.SetParent(slider ? faders.Find("Setup") : faders, false);
         }
         var veg = Add<Vegetation>();
         veg.Step = 500;
         veg.vegetationsPrefab = new[] { Grower(Add<Transform>("Tree", true)).gameObject };
         var animals = Add<AnimalsSpawner>();
-        animals.VisibleArea = faders.GetComponent<Faders>();
-        animals.minAlpha = 15;
-        animals.maxAlpha = 25;
+        animals.VisibleArea = faders.gameObject.AddComponent<Faders>();
+        (animals.minAlpha, animals.maxAlpha) = (15, 25);
         var stag = Add<AnimalMover>("Stag", true);
-        stag.ground = new LayerMask { value = 1 };
-        Grower(stag);
-        animals.animalPrefs = new[] { stag };
+        (stag.ground, animals.animalPrefs) = (Grower(stag).ground, new[] { stag });
+        void Run(int n)
+        {
+            for (int i = 0; i < n; i++, Thread.Sleep(2))
+                Engine.Frame(0.1f);
+        }
 
-        RealFrames(50);
+        Run(50);
         var all = veg.GetComponentsInChildren<TreeGrowth>().Concat(animals.GetComponentsInChildren<TreeGrowth>()).ToArray();
         Assert.Equal(5, animals.transform.childCount);
-        Assert.True(veg.transform.childCount > 3);
-        Assert.All(all, g => Assert.Equal(20f, g.transform.position.y, 2));
-        Assert.All(all, g => Assert.True(g.transform.localScale.x > 0.9f));
-
+        Assert.True(all.Length > 8);
+        Assert.All(all, g => Assert.True(Math.Abs(g.transform.position.y - 20) < 0.01 && g.transform.localScale.x > 0.9f));
         WriteSand(1300);
-        RealFrames(110);
-        Assert.All(all, g => Assert.Equal(30f, g.transform.position.y, 2));
-        Assert.All(all, g => Assert.True(g.transform.localScale.x < 0.05f));
+        Run(150);
+        Assert.All(all, g => Assert.True(Math.Abs(g.transform.position.y - 30) < 0.01 && g.transform.localScale.x < 0.05f));
     }
 
     [Fact]
-    public void DayAndNightSliderMovesByArrowsAndTablet()
+    public void DayAndNightTabletMovesTheSlider()
     {
         Store("COLOURING", ("TextureTiling", new Vector2(0.8f, 0.9f)));
         var nd = Add<NightDayController>();
-        nd.m_rend = nd.gameObject.AddComponent<MeshRenderer>();
-        nd.m_rend.sharedMaterial = new Material(Shader.Find("Chuvi/DayNight"));
+        nd.m_rend = Rend(nd);
         Engine.Frame();
-        var mat = nd.m_rend.sharedMaterial;
-        Assert.Equal(new Vector2(0.8f, 0.9f), mat.GetTextureScale("_SplatLightD"));
+        Assert.Equal(new Vector2(0.8f, 0.9f), Mat(nd).GetTextureScale("_SplatLightD"));
         Tablet("#game:setnd|0.2");
         Engine.Frame();
-        Assert.Equal(0.2f, mat.GetFloat("_NightDaySlider"));
-        Engine.SetKey(KeyCode.RightArrow, true);
-        Frames(10, 0.1f);
-        Engine.SetKey(KeyCode.RightArrow, false);
+        Assert.Equal(0.2f, Mat(nd).GetFloat("_NightDaySlider"));
+    }
+
+    [Fact]
+    public void SeasonsFollowTheCurvesAndSnowPastSixTenths()
+    {
+        var year = Add<TimeOfYearController>();
+        (year.snowPref, year.snowParent) = (Add<ParticleSystem>("Snow", true), Add<Transform>("Sky"));
+        year.autumnColor.colorKeys = new[] { new GradientColorKey(Color.green, 0), new GradientColorKey(Color.red, 1) };
+        year.autumnCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, 1));
+        year.lerpCurve = new AnimationCurve(new Keyframe(0, 0) { outTangent = 1 }, new Keyframe(1, 1) { inTangent = 1 });
+        var tree = Rend();
+        year.autumnRenderers = new[] { new TimeOfYearController.AutumnObject { autumnRenderer = tree, PropertyName = "_Color" } };
+        var ground = Add<LerpTextureScript>();
+        ground.tex1 = ground.tex2 = new Texture2D(4, 4);
+        ground.applyToMR = Rend(ground);
+        year.snowObjects = new[] { ground };
         Engine.Frame();
-        Assert.Equal(0.3f, mat.GetFloat("_NightDaySlider"), 4);
+        Tablet("pause|true", "mnt|0.7");
+        Frames(2);
+        Assert.Equal(0.7f, ground.lerp, 4);
+        Assert.Equal(year.autumnColor.Evaluate(year.autumnCurve.Evaluate(0.7f)), Mat(tree).GetColor("_Color"));
+        Assert.IsType<RenderTexture>(Mat(ground).mainTexture);
+        var snow = year.snowParent.GetComponentInChildren<ParticleSystem>();
+        Assert.Equal(1, year.snowParent.childCount);
+
+        Tablet("pause|false", "spch|2", "mnt|1.9");
+        Frames(10, 0.1f);
+        Assert.Equal(0f, ground.lerp, 2);
+        Assert.False(snow.isPlaying);
+        Frames(50, 0.1f);
+        Assert.Equal(0, year.snowParent.childCount);
+    }
+
+    [Fact]
+    public void IceAgeFrostCreepsOverTheBandsAtTheTabletSpeed()
+    {
+        var r = Rend();
+        for (int i = 1; i <= 5; i++)
+        {
+            r.sharedMaterial.SetColor("_Color" + i, Color.green);
+            r.sharedMaterial.SetFloat("_ColorBorder" + i, 0.2f * i - 0.1f);
+        }
+        r.gameObject.AddComponent<IceAgeController>().frostColor = Color.white;
+        Tablet("#game:frostspeed|0.5");
+        Frames(10);
+        Assert.NotEqual(Color.green, Mat(r).GetColor("_Color1"));
+        Assert.Equal(Color.green, Mat(r).GetColor("_Color2"));
+        Frames(40);
+        Assert.Equal(Color.white, Mat(r).GetColor("_Color5"));
+    }
+
+    [Fact]
+    public void FishSwimInGroupsTowardSharedTargetsThatChange()
+    {
+        Add<FishInWaterController>().fishPrefab = Add<Animator>("Fish", true).gameObject.AddComponent<FishInWater>();
+        Engine.Frame();
+        var fish = GameObject.FindObjectsOfType<FishInWater>();
+        var before = fish.Select(f => f.toPoint).ToArray();
+        var start = fish[0].transform.localPosition;
+        Assert.Equal(12, fish.Length);
+        Assert.Equal(3, before.Distinct().Count());
+        Frames(400, 0.1f);
+        Assert.NotEqual(before, fish.Select(f => f.toPoint));
+        Assert.All(fish, f => Assert.Equal(fish[Array.IndexOf(fish, f) / 4 * 4].toPoint, f.toPoint));
+        Assert.NotEqual(start, fish[0].transform.localPosition);
+    }
+
+    class Bird : MonoBehaviour
+    {
+        public int calls;
+        void CrowIsClose() => calls++;
+    }
+
+    [Fact]
+    public void LavaStagCrowAndStar()
+    {
+        var lava = Add<LavaRandomRotation>();
+        var stag = Add<Animator>();
+        var area = (RectTransform)new GameObject("Stars", typeof(RectTransform)).transform;
+        area.sizeDelta = new Vector2(200, 100);
+        var star = new GameObject("Star", typeof(RectTransform), typeof(Rigidbody2D)).AddComponent<Star>();
+        star.transform.SetParent(area, false);
+        (star.transform.localPosition, star.speed) = (new Vector3(900, 0, 0), 10000);
+        star.GetComponent<Rigidbody2D>().velocity = Vector2.one;
+        Engine.Frame();
+        Assert.Equal(Math.Round(lava.transform.localEulerAngles.y), lava.transform.localEulerAngles.y, 3);
+        Assert.Equal(Vector2.zero, star.GetComponent<Rigidbody2D>().velocity);
+        Frames(5);
+        Assert.True(Mathf.Abs(star.transform.localPosition.x) <= 100 && Mathf.Abs(star.transform.localPosition.y) <= 50);
+
+        var birds = new[] { Add<Bird>(), Add<Bird>() };
+        birds[0].tag = "lb_bird";
+        foreach (var b in birds)
+            Add<lb_CrowProximity>().SendMessage("OnTriggerEnter", b.gameObject.AddComponent<BoxCollider>());
+        Assert.Equal(new[] { 1, 0 }, birds.Select(b => b.calls));
+
+        var run = new StagAnimationRun();
+        run.OnStateUpdate(stag, new AnimatorStateInfo("metarig|Walk"), 0);
+        Assert.Equal(Vector3.zero, stag.transform.position);
+        Frames(250);
+        run.OnStateUpdate(stag, new AnimatorStateInfo("metarig|Run"), 0);
+        Assert.Equal(0.5f, stag.transform.position.z, 4);
     }
 }

@@ -98,6 +98,7 @@ public class UpdateTests : EngineTest
         Assert.False(File.Exists("Data/setup.exe.download"));
         Assert.Equal("start \"\" /wait \"Data/setup.exe\"\ndel \"Data/setup.exe\" /q\ndel %0", File.ReadAllText("startUpdate.bat"));
         Assert.Equal(new[] { "Загрузка обновления: 100%" }, watch.Hidden);
+        Assert.False(watch.gameObject.activeSelf);
         Assert.False(MenuLoaded());
     }
 

@@ -1,6 +1,5 @@
 // Replacement for Emgu CV: its Unity glue between Texture2D and Image (texture row 0 is the bottom row).
 using Emgu.CV.CvEnum;
-using Emgu.CV.Structure;
 using UnityEngine;
 
 namespace Emgu.CV
@@ -8,16 +7,23 @@ namespace Emgu.CV
     // FlipType.None keeps texture row r as image row r; Vertical turns the texture upside down.
     public static class TextureConvert
     {
-        // Channels B, G, R, A of each pixel; an Alpha8 texture reads as (0, 0, 0, byte).
+        // A Bgra image: channels B, G, R, A of each pixel; an Alpha8 texture reads as (0, 0, 0, byte).
         public static Image<TColor, TDepth> Texture2dToImage<TColor, TDepth>(this Texture2D texture, FlipType flipType = FlipType.Vertical) where TColor : struct, IColor
         {
-            var img = new Image<TColor, TDepth>(texture.width, texture.height);
-            for (int y = 0; y < texture.height; y++)
+            int w = texture.width, h = texture.height;
+            var img = new Image<TColor, TDepth>(w, h);
+            byte[] raw = texture.GetRawTextureData();
+            int n = raw.Length / (w * h);
+            for (int y = 0; y < h; y++)
             {
-                for (int x = 0; x < texture.width; x++)
+                for (int x = 0; x < w; x++)
                 {
-                    Color c = texture.GetPixel(x, flipType == FlipType.Vertical ? texture.height - 1 - y : y);
-                    img.Set(x, y, new MCvScalar(c.b * 255, c.g * 255, c.r * 255, c.a * 255));
+                    int s = ((flipType == FlipType.Vertical ? h - 1 - y : y) * w + x) * n, o = (y * w + x) * 4;
+                    img.data[o + 3] = raw[s + n - 1];
+                    if (n == 1) continue;
+                    img.data[o] = raw[s + 2];
+                    img.data[o + 1] = raw[s + 1];
+                    img.data[o + 2] = raw[s];
                 }
             }
             return img;
