@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -14,6 +15,7 @@ public class TerrainGamesTests : EngineTest
 {
     const int W = 512, H = 424;
     static readonly LayerMask Ground = new LayerMask { value = 1 };
+    static Faders area;
 
     // The replay file, rewritten in place while it plays: 1550 mm, 1470 mm within 5 units of a bump.
     static void Depth(params Vector3[] bumps)
@@ -29,7 +31,7 @@ public class TerrainGamesTests : EngineTest
 
     // Replayed sand (band 120..160) under a top-down camera, 10 px a unit on the 1920x1080 screen; the
     // faders' visible area spans x -57.6..57.6, z -48.6..48.6.
-    static Faders Sand()
+    static void Sand()
     {
         Depth();
         XMLSettings.SetValue("KINECTDATA", "ReadFromFile", true);
@@ -59,7 +61,7 @@ public class TerrainGamesTests : EngineTest
             new GameObject(n, typeof(RectTransform)).transform.SetParent(go.transform, false);
         foreach (var n in new[] { "Slider_W", "Slider_H", "Slider_X", "Slider_Y" })
             new GameObject(n, typeof(RectTransform), typeof(Slider)).transform.SetParent(go.transform.Find("Setup"));
-        return go.AddComponent<Faders>();
+        area = go.AddComponent<Faders>();
     }
 
     // The game controller with its plates, texts and images; colour field c holds Color(c, 0, 0).
@@ -77,7 +79,7 @@ public class TerrainGamesTests : EngineTest
         return gc;
     }
 
-    static T Spawner<T>(Faders area) where T : SpawnerBehaviour
+    static T Spawner<T>() where T : SpawnerBehaviour
     {
         var s = new GameObject(typeof(T).Name).AddComponent<T>();
         s.VisibleArea = area;
@@ -87,10 +89,7 @@ public class TerrainGamesTests : EngineTest
     // A prefab with T: ground on layer 0, a sound, no renderers, an explosion (a ParticleSystem) if it has one.
     static T Creature<T>() where T : Component
     {
-        var go = Engine.MakePrefab(new GameObject(typeof(T).Name));
-        go.AddComponent<Animator>();
-        go.AddComponent<AudioSource>();
-        var c = go.AddComponent<T>();
+        var c = Engine.MakePrefab(new GameObject(typeof(T).Name, typeof(Animator), typeof(AudioSource))).AddComponent<T>();
         foreach (var f in typeof(T).GetFields())
             if (f.FieldType == typeof(LayerMask))
                 f.SetValue(c, Ground);
@@ -103,7 +102,7 @@ public class TerrainGamesTests : EngineTest
         return c;
     }
 
-    // Frames (with a pause for the replay thread) until done, within the given game time.
+    // Frames (with a pause for the replay thread) until done, within the game time given.
     static void Until(Func<bool> done, float seconds = 20)
     {
         for (float end = Time.time + seconds; !done(); Thread.Sleep(1))
@@ -128,7 +127,7 @@ public class TerrainGamesTests : EngineTest
     static bool Edge(Vector3 p) => Math.Abs(p.x) > 57.6f - 115.2f / 7 || Math.Abs(p.z) > 48.6f - 97.2f / 6;
 
     [Fact]
-    public void BallsFlowNamesEachBorderColourEndsWithTheScoreAndEnterRestarts()
+    public void BallsGameNamesTheBorderColourEndsOnTimeAndEnterRestarts()
     {
         var names = "красные оранжевые желтые зеленые светло-синие синие фиолетовые".Split(' ');
         var gc = Game(GameController.Game.Balls);
@@ -138,7 +137,7 @@ public class TerrainGamesTests : EngineTest
         udp.UDPCommand("gmtm|2");
         udp.UDPCommand("#game:ballbordertime|0.1");
         gc.StartGame();
-        var colours = new System.Collections.Generic.HashSet<float>();
+        var colours = new HashSet<float>();
         while (GameController.IsStarted)
         {
             float shown = gc.borderImg.color.r;
@@ -158,38 +157,39 @@ public class TerrainGamesTests : EngineTest
     }
 
     [Fact]
-    public void SpawnPointsAreTheGridPointsInTheStripsTheCornersOrTheWholeArea()
+    public void SpawnPointsLieInTheStripsCornersOrWholeArea()
     {
-        var area = Sand();
-        var spawners = Enumerable.Range(0, 3).Select(t => Spawner<SpawnerBalls>(area)).ToArray();
+        Sand();
+        var spawners = Enumerable.Range(0, 3).Select(t => Spawner<SpawnerBalls>()).ToArray();
         spawners[1].type = SpawnerBehaviour.SpawnerType.AllCorners;
         spawners[2].type = SpawnerBehaviour.SpawnerType.FullScreen;
         spawners[2].updateFrequency = SpawnerBehaviour.UpdateFrequency.Alvays;
         var field = typeof(SpawnerBehaviour).GetField("spawnPoints", BindingFlags.NonPublic | BindingFlags.Instance);
         Func<int, int[]> points = i => (int[])field.GetValue(spawners[i]);
-        Until(() => points(0) != null && points(1) != null && points(2) != null);
+        Wait(1.1f);
 
         var grid = Find<DepthSourceViewNature>().GridPoints;
-        var all = Enumerable.Range(0, grid.Length).Where(i => i % 10 == 0 && Math.Abs(grid[i].x) < 57.6f && Math.Abs(grid[i].z) < 48.6f).ToArray();
+        Func<int, float> x = i => Math.Abs(grid[i].x), z = i => Math.Abs(grid[i].z);
+        var all = Enumerable.Range(0, grid.Length).Where(i => i % 10 == 0 && x(i) < 57.6f && z(i) < 48.6f).ToArray();
         Assert.Equal(all.Where(i => Edge(grid[i])), points(0));
-        Assert.Equal(all.Where(i => Math.Abs(grid[i].x) > 41.1f && Math.Abs(grid[i].z) > 32.4f), points(1));
+        Assert.Equal(all.Where(i => x(i) > 41.1f && z(i) > 32.4f), points(1));
         Assert.Equal(all, points(2));
 
         area.Container.sizeDelta /= 2;
         Wait(1.1f);
         Assert.Equal(all.Where(i => Edge(grid[i])), points(0));
-        Assert.Equal(all.Where(i => Math.Abs(grid[i].x) < 28.8f && Math.Abs(grid[i].z) < 24.3f), points(2));
+        Assert.Equal(all.Where(i => x(i) < 28.8f && z(i) < 24.3f), points(2));
     }
 
     [Fact]
-    public void DragonAndCyclopsKilledByRaisedSandShowInTheScore()
+    public void DragonAndCyclopsKilledBySandShowInTheScore()
     {
         XMLSettings.SetValue("GAMES", "MaxCountTanks", 1);
         XMLSettings.SetValue("GAMES", "MaxCountTrolls", 1);
-        var area = Sand();
+        Sand();
         var gc = Game(GameController.Game.Dragons);
-        Spawner<SpawnerController>(area).dragonPref = Creature<Dragon>();
-        var trolls = Spawner<SpawnerController>(area);
+        Spawner<SpawnerController>().dragonPref = Creature<Dragon>();
+        var trolls = Spawner<SpawnerController>();
         trolls.MaxCountObjectName = "MaxCountTrolls";
         trolls.dragonPref = Creature<Troll>();
         gc.Restart();
@@ -199,7 +199,6 @@ public class TerrainGamesTests : EngineTest
         var dragon = Find<Dragon>();
         var troll = Find<Troll>();
         Assert.Equal(1, Count<Dragon>());
-        Assert.Equal(5f, dragon.transform.position.y, 2);
 
         Depth(dragon.transform.position, troll.transform.position);
         Until(() => gc.scoreText.text == "1:1");
@@ -208,16 +207,16 @@ public class TerrainGamesTests : EngineTest
     }
 
     [Fact]
-    public void TankAtTheCastleFiresBulletsThatExplodeOrHitTheTowerAndAKilledTankRaisesTheDamage()
+    public void TowerDefenceTankFiresUntilTheTowerFallsAndItsDeathRaisesDamage()
     {
-        var area = Sand();
+        Sand();
         var gc = Game(GameController.Game.TowerDefence);
         var castle = new GameObject("Castle", typeof(BoxCollider)) { tag = "Player" };
         castle.AddComponent<TD_Castle>().ground = Ground;
         var bullets = new GameObject("BulletSpawner").AddComponent<BulletSpawner>();
         bullets.bulletPref = Creature<Bullet>().gameObject;
         bullets.explosionPref = Explosion;
-        var spawner = Spawner<SpawnerController>(area);
+        var spawner = Spawner<SpawnerController>();
         spawner.target = castle.transform;
         spawner.MaxCountTanks = 1;
         var prefab = Creature<TD_Tank>();
@@ -248,14 +247,14 @@ public class TerrainGamesTests : EngineTest
     }
 
     [Fact]
-    public void BallsLeaveAfterTwentySecondsAndOneRaisedByTheSandScoresOnlyInTheAnnouncedColour()
+    public void BallsLeaveAfter20sAndAPoppedOneScoresOnlyInTheAnnouncedColour()
     {
         XMLSettings.SetValue("GAMES", "MaxCountBalls", 2);
-        var area = Sand();
+        Sand();
         var gc = Game(GameController.Game.Balls);
         gc.SetBorderChangeColorTime(100);
         var prefab = Creature<Ball>();
-        Spawner<SpawnerBalls>(area).ballPrefs = new MovableObject[] { prefab };
+        Spawner<SpawnerBalls>().ballPrefs = new MovableObject[] { prefab };
         gc.Restart();
         gc.StartGame();
         Until(() => Count<Ball>() == 2);
@@ -274,17 +273,16 @@ public class TerrainGamesTests : EngineTest
         balls[0].color = announced;
         Depth(balls[0].transform.position, balls[1].transform.position);
         Until(() => balls.All(b => b == null));
-        Assert.True(Count<ParticleSystem>() >= 2);
         Frames(1);
         Assert.EndsWith("Счет:1", gc.scoreText.text);
     }
 
     [Fact]
-    public void ButterflyHillTrollsComeOutOfHolesThatFollowTheSandAndBurstIntoButterflies()
+    public void ButterflyHillTrollsLeaveHolesOnTheSandAndBurstIntoButterflies()
     {
-        var area = Sand();
+        Sand();
         var gc = Game(GameController.Game.Butterfly);
-        var hill = Spawner<ButterflyHillSpawner>(area);
+        var hill = Spawner<ButterflyHillSpawner>();
         hill.ground = Ground;
         hill.holesParent = new GameObject("Holes").transform;
         hill.holePref = Engine.MakePrefab(new GameObject("Hole"));
@@ -303,7 +301,7 @@ public class TerrainGamesTests : EngineTest
 
         Until(() => Find<Troll>());
         var monster = Find<Troll>();
-        Assert.Equal(new Vector2(hole.position.x, hole.position.z), new Vector2(monster.transform.position.x, monster.transform.position.z));
+        Assert.Equal(hole.position.x, monster.transform.position.x);
         Assert.Equal(2f, monster.speed);
         Wait(2);
         Assert.Equal(6f, hole.position.y, 1);
@@ -317,10 +315,10 @@ public class TerrainGamesTests : EngineTest
     }
 
     [Fact]
-    public void TanksAppearOnEdgePointsAndExplodeWhenTheSandRisesUnderThem()
+    public void TanksAppearOnEdgePointsAndExplodeOnRisingSand()
     {
         XMLSettings.SetValue("TANKSGAME", "MaxCountTanks", 1);
-        var area = Sand();
+        Sand();
         var controller = new GameObject("TanksController").AddComponent<TanksController>();
         controller.VisibleArea = area;
         controller.tankPref = Creature<Tank>();

@@ -28,6 +28,7 @@ public class UpdateTests : EngineTest
     public override void Dispose()
     {
         server.Dispose();
+        typeof(RegistrationFormScreen).GetProperty("RegistrationIsOK").SetValue(null, false);
         base.Dispose();
     }
 

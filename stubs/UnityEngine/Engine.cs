@@ -117,7 +117,7 @@ namespace UnityEngine
             }
         }
 
-        // Clears the scene (with OnDisable/OnDestroy), time, input, pending work and the log; PlayerPrefs are
+        // Clears the scene (with OnDisable/OnDestroy), scene names, time, input, pending work and the log; PlayerPrefs are
         // read from their file again.
         public static void Reset()
         {
@@ -134,6 +134,7 @@ namespace UnityEngine
             PlayerPrefs.prefs = null;
             pendingScene = null;
             SceneManager.active = default;
+            SceneNames.Clear();
             quitRequested = HasQuit = false;
             lock (Log)
                 Log.Clear();
