@@ -155,8 +155,8 @@ public class HandGamesTests : EngineTest
     [Fact]
     public void ShuttleFollowsTheNearestHandAndMeteorsFlyLeftToTheirEnd()
     {
-        // Blob A moves 4 px right in the second frame.
-        var canvas = Canvas(View([A, B], [new(104, 100, 40, 60), B]), out KozmoGame game);
+        // Blob A moves 4 px right in the third frame (the game may first see the second).
+        var canvas = Canvas(View([A, B], [A, B], [new(104, 100, 40, 60), B]), out KozmoGame game);
         game.meteoritPref = Prefab<Meteorit>();
         game.respawners = Child<Respawner>(canvas, new(600, 0));
         var shuttle = Child<KozmoShuttle>(canvas, new(200, -100));

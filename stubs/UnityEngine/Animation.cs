@@ -1,28 +1,14 @@
-// Stand-in for the Unity engine: Animator keeping the values set on it, state machine behaviours, particles.
+// Stand-in for the Unity engine: Animator, state machine behaviours, particles.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public class Animator : Behaviour
     {
-        Dictionary<string, bool> bools = new Dictionary<string, bool>();
-
         public float speed { get; set; } = 1f;
 
         public void SetBool(string name, bool value)
         {
-            bools[name] = value;
-        }
-
-        public bool GetBool(string name)
-        {
-            return bools.TryGetValue(name, out bool v) && v;
-        }
-
-        protected internal override void OnCloned(Component source)
-        {
-            bools = new Dictionary<string, bool>(bools);
         }
     }
 

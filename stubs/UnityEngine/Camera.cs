@@ -11,9 +11,9 @@ namespace UnityEngine
 
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
-        public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
-        public int cullingMask { get; set; } = -1;
+        public float fieldOfView { get; } = 60f;
+        public Rect rect { get; } = new Rect(0, 0, 1, 1);
+        public int cullingMask { get; } = -1;
 
         float? _aspect;
         public float aspect { get => _aspect ?? (float)pixelWidth / pixelHeight; set => _aspect = value; }

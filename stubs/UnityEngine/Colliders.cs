@@ -114,7 +114,7 @@ namespace UnityEngine
 
     public struct ContactPoint
     {
-        public Vector3 point { get; set; }
+        public Vector3 point { get; }
         public Vector3 normal { get; set; }
     }
 

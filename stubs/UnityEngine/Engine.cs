@@ -28,7 +28,6 @@ namespace UnityEngine
         public static readonly List<string> Log = new List<string>();
         // The texts OnGUI showed this frame (GUILayout.Label, window titles).
         public static readonly List<string> GuiTexts = new List<string>();
-        public static Vector3 mousePosition;
         public static bool HasQuit { get; private set; }
 
         public static void SetKey(KeyCode key, bool down)
@@ -117,7 +116,7 @@ namespace UnityEngine
             }
         }
 
-        // Clears the scene (with OnDisable/OnDestroy), scene names, time, input, pending work and the log; PlayerPrefs are
+        // Clears the scene (with OnDisable/OnDestroy), scene names, time, input, screen size, pending work and the log; PlayerPrefs are
         // read from their file again.
         public static void Reset()
         {
@@ -129,7 +128,7 @@ namespace UnityEngine
             coroutines.Clear();
             keys.Clear();
             keysDown.Clear();
-            mousePosition = default;
+            SetScreen(1920, 1080);
             Time.now = Time.deltaTime = fixedLag = 0;
             PlayerPrefs.prefs = null;
             pendingScene = null;

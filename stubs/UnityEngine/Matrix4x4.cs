@@ -24,7 +24,5 @@ namespace UnityEngine
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4(b.n * a.n);
         public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.n == b.n;
         public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => a.n != b.n;
-        public override bool Equals(object o) => o is Matrix4x4 m && n.Equals(m.n);
-        public override int GetHashCode() => n.GetHashCode();
     }
 }

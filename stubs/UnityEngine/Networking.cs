@@ -23,7 +23,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { Success, ConnectionError, ProtocolError }
 
         static readonly HttpClient client = new HttpClient();
         readonly CancellationTokenSource cancel = new CancellationTokenSource();

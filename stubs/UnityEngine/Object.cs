@@ -8,16 +8,10 @@ namespace UnityEngine
 {
     public class Object
     {
-        static int lastId;
-        int id = ++lastId;
         string m_Name = "";
         internal bool destroyed;
 
         public virtual string name { get => m_Name; set => m_Name = value; }
-
-        public int GetInstanceID() => id;
-
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
 
@@ -27,11 +21,9 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static Object Instantiate(Object original) => Clone(original, null, false, null, default);
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace = false) => Clone(original, parent, instantiateInWorldSpace, null, default);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, true, position, rotation);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, true, position, rotation);
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays = false) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
@@ -83,7 +75,6 @@ namespace UnityEngine
             if (srcGo == null)
             {
                 var copy = (Object)original.MemberwiseClone();
-                copy.id = ++lastId;
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
@@ -120,14 +111,12 @@ namespace UnityEngine
         static GameObject CloneGameObject(GameObject src, Dictionary<object, object> map)
         {
             var go = (GameObject)src.MemberwiseClone();
-            go.id = ++lastId;
             go.isPrefab = go.keep = false;
             go.components = new List<Component>();
             map[src] = go;
             foreach (var c in src.components)
             {
                 var k = (Component)c.MemberwiseClone();
-                k.id = ++lastId;
                 k.gameObject = go;
                 k.awoken = k.started = k.isOn = false;
                 go.components.Add(k);

@@ -35,7 +35,7 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
+        public bool enabled { get; } = true;
     }
 
     public class BoxCollider : Collider

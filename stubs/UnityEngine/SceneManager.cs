@@ -5,14 +5,12 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode
     {
-        Single,
-        Additive
+        Single
     }
 
     public struct Scene
     {
         public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
     }
 
     public static class SceneManager
@@ -42,7 +40,7 @@ namespace UnityEngine.SceneManagement
             foreach (var go in Engine.objects.ToArray())
                 if (go.transform.parent == null && !go.keep && !go.isPrefab)
                     Engine.DestroyNow(go);
-            active = new Scene { name = name, buildIndex = Engine.SceneNames.IndexOf(name) };
+            active = new Scene { name = name };
             sceneLoaded?.Invoke(active, LoadSceneMode.Single);
         }
     }

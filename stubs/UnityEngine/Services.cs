@@ -16,9 +16,9 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None, Return, Escape, Plus, Minus, Alpha1, Alpha2, C, F, G, L, M, R, T, V, KeypadPlus, KeypadMinus,
+        Return, Escape, Plus, Minus, Alpha1, Alpha2, C, F, G, L, M, R, T, V, KeypadPlus, KeypadMinus,
         UpArrow, DownArrow, RightArrow, LeftArrow, F1, RightShift, LeftShift, RightControl, LeftControl,
-        Mouse0, Mouse1, Mouse2
+        Mouse0
     }
 
     // Reads the state the host sets with Engine.SetKey / SetMouseButton; "down" lasts the frame of the press.
@@ -27,7 +27,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => Engine.keys.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Engine.keysDown.Contains(key);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static Vector3 mousePosition => Engine.mousePosition;
     }
 
     public static class Screen
