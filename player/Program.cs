@@ -10,13 +10,10 @@ using UnityEngine.UI;
 
 public static class FirstScene
 {
-    public static readonly string[] Scenes = { "Registration", "Menu", "SetupWizard" };
-
     // Builds the first scene's content: the main controller, the tablet connection and the registration form.
     public static RegistrationFormScreen Build()
     {
-        Engine.SceneNames.Clear();
-        Engine.SceneNames.AddRange(Scenes);
+        Engine.SceneNames.AddRange(new[] { "Registration", "Menu", "SetupWizard" });
         new GameObject("MainController").AddComponent<MainController>();
 
         var udp = new GameObject("UDPConnection");

@@ -53,18 +53,6 @@ public class DepthTests : EngineTest
         return go.AddComponent<T>();
     }
 
-    static void WriteDepthFile(params Func<int, int, ushort>[] frames)
-    {
-        using (var bw = new BinaryWriter(File.Create("depthData.bin")))
-        {
-            bw.Write(W * H);
-            foreach (var f in frames)
-                for (int y = 0; y < H; y++)
-                    for (int x = 0; x < W; x++)
-                        bw.Write(f(x, y));
-        }
-    }
-
     // A plane at 1400 mm with a mound at 1300 mm over sensor columns 100..199, rows 150..249.
     static ushort Mound(int x, int y) => (ushort)(x >= 100 && x < 200 && y >= 150 && y < 250 ? 1300 : 1400);
 
@@ -97,7 +85,7 @@ public class DepthTests : EngineTest
     [Fact]
     public void ReplayedFrameBecomesMeshHeightsTextureAndCollider()
     {
-        WriteDepthFile(Mound);
+        WriteDepth(1, (f, x, y) => Mound(x, y));
         ReplaySettings();
         var view = Terrain();
         var collider = view.GetComponent<MeshCollider>();
@@ -126,7 +114,7 @@ public class DepthTests : EngineTest
     [Fact]
     public void ReplayLoopsOverTheFileAndPauseHoldsOneFrame()
     {
-        WriteDepthFile((x, y) => 1400, (x, y) => 1300);
+        WriteDepth(2, (f, x, y) => (ushort)(f == 0 ? 1400 : 1300));
         ReplaySettings();
         var view = Terrain();
         var seen = new System.Collections.Generic.HashSet<byte>();

@@ -26,6 +26,19 @@ public abstract class EngineTest : IDisposable
             Engine.Frame(deltaTime);
     }
 
+    // The replay file depthData.bin: frames of 512 x 424 samples in mm, row by row; it may be rewritten while it plays.
+    protected static void WriteDepth(int frames, Func<int, int, int, ushort> depth)
+    {
+        using (var bw = new BinaryWriter(new FileStream("depthData.bin", FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite)))
+        {
+            bw.Write(512 * 424);
+            for (int f = 0; f < frames; f++)
+                for (int y = 0; y < 424; y++)
+                    for (int x = 0; x < 512; x++)
+                        bw.Write(depth(f, x, y));
+        }
+    }
+
     public virtual void Dispose()
     {
         Engine.Reset();

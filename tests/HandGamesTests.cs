@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -11,7 +10,6 @@ using Xunit;
 // Issue 11: hand games on replayed depth (hands from DepthSourceViewNature.GetHand2).
 public class HandGamesTests : EngineTest
 {
-    const int W = 512, H = 424;
     // Blobs in texture pixels; GetHand2 gives blob A this rect (turned -90 degrees) on the 1024x848 canvas.
     static readonly Rectangle A = new(100, 100, 40, 60), B = new(300, 250, 40, 60);
     static readonly Vector2 PosA = new(-323.6f, -203.4f), SizeA = new(158.8f, 115.9f);
@@ -24,12 +22,7 @@ public class HandGamesTests : EngineTest
         XMLSettings.SetValue("KINECTDATA", "MaxDepth", 160f);
         XMLSettings.SetValue("KINECTDATA", "speedSmoothTexture", 1f);
         XMLSettings.Save();
-        using (var bw = new BinaryWriter(File.Create("depthData.bin")))
-        {
-            bw.Write(W * H);
-            for (int i = 0; i < (frames.Length + 5) * W * H; i++)
-                bw.Write((ushort)(i < frames.Length * W * H && frames[i / (W * H)].Any(b => b.Contains(i % W, i / W % H)) ? 1300 : 1600));
-        }
+        WriteDepth(frames.Length + 5, (f, x, y) => (ushort)(f < frames.Length && frames[f].Any(b => b.Contains(x, y)) ? 1300 : 1600));
         var go = new GameObject("KinectView");
         go.SetActive(false);
         go.AddComponent<MeshFilter>();

@@ -35,14 +35,7 @@ public class ProjectorTests : EngineTest
         return p;
     }
 
-    static void Press(params KeyCode[] keys)
-    {
-        foreach (var k in keys)
-            Engine.SetKey(k, true);
-        Frames(1);
-        foreach (var k in keys)
-            Engine.SetKey(k, false);
-    }
+    static void Press(params KeyCode[] keys) => Hold(1, keys);
 
     static void Hold(int frames, params KeyCode[] keys)
     {

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -151,17 +150,6 @@ public class SandboxScenesTests : EngineTest
         Assert.Equal("Menu", SceneManager.GetActiveScene().name);
     }
 
-    // One replayed frame of flat sand, rewritten in place while it plays.
-    static void WriteSand(ushort depth)
-    {
-        using (var bw = new BinaryWriter(new FileStream("depthData.bin", FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite)))
-        {
-            bw.Write(512 * 424);
-            for (int i = 0; i < 512 * 424; i++)
-                bw.Write(depth);
-        }
-    }
-
     static TreeGrowth Grower(Component c)
     {
         var g = c.gameObject.AddComponent<TreeGrowth>();
@@ -173,7 +161,7 @@ public class SandboxScenesTests : EngineTest
     [Fact]
     public void PlantsAndAnimalsGrowInTheBandFollowTheSandAndShrinkWhenItIsRaised()
     {
-        WriteSand(1400);
+        WriteDepth(1, (f, x, y) => 1400);
         Store("KINECTDATA", ("ReadFromFile", true), ("MinDepth", 120f), ("MaxDepth", 160f), ("speedSmoothPhys", 1f));
         Store("Volcano", ("roi", new Rect(0, 0, 512, 424)));
         Store("Vegetation", ("minDepth", 15f), ("maxDepth", 25f));
@@ -212,7 +200,7 @@ public class SandboxScenesTests : EngineTest
         Assert.Equal(5, animals.transform.childCount);
         Assert.True(all.Length > 8);
         Assert.All(all, g => Assert.True(Math.Abs(g.transform.position.y - 20) < 0.01 && g.transform.localScale.x > 0.9f));
-        WriteSand(1300);
+        WriteDepth(1, (f, x, y) => 1300);
         Run(150);
         Assert.All(all, g => Assert.True(Math.Abs(g.transform.position.y - 30) < 0.01 && g.transform.localScale.x < 0.05f));
     }

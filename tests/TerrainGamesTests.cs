@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -18,16 +17,8 @@ public class TerrainGamesTests : EngineTest
     static Faders area;
 
     // The replay file, rewritten in place while it plays: 1550 mm, 1470 mm within 5 units of a bump.
-    static void Depth(params Vector3[] bumps)
-    {
-        using (var bw = new BinaryWriter(new FileStream("depthData.bin", FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite)))
-        {
-            bw.Write(W * H);
-            for (int y = 0; y < H; y++)
-                for (int x = 0; x < W; x++)
-                    bw.Write((ushort)(bumps.Any(b => new Vector2(b.x - (W - 1 - x) / 4f + 64, b.z - 53 + y / 4f).magnitude < 5) ? 1470 : 1550));
-        }
-    }
+    static void Depth(params Vector3[] bumps) =>
+        WriteDepth(1, (f, x, y) => (ushort)(bumps.Any(b => new Vector2(b.x - (W - 1 - x) / 4f + 64, b.z - 53 + y / 4f).magnitude < 5) ? 1470 : 1550));
 
     // Replayed sand (band 120..160) under a top-down camera, 10 px a unit on the 1920x1080 screen; the
     // faders' visible area spans x -57.6..57.6, z -48.6..48.6.

@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine: Animator, state machine behaviours, particles.
-using System;
-
 namespace UnityEngine
 {
     public class Animator : Behaviour

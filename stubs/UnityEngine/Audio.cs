@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine: audio sources, clips and the listener (no sound is made).
-using System;
-
 namespace UnityEngine
 {
     public class AudioClip : Object

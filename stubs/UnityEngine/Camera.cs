@@ -12,14 +12,10 @@ namespace UnityEngine
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float fieldOfView { get; } = 60f;
-        public Rect rect { get; } = new Rect(0, 0, 1, 1);
         public int cullingMask { get; } = -1;
 
         float? _aspect;
-        public float aspect { get => _aspect ?? (float)pixelWidth / pixelHeight; set => _aspect = value; }
-
-        int pixelWidth => (int)(Screen.width * rect.width);
-        int pixelHeight => (int)(Screen.height * rect.height);
+        public float aspect { get => _aspect ?? (float)Screen.width / Screen.height; set => _aspect = value; }
 
         // First enabled camera tagged MainCamera, else the first enabled camera.
         public static Camera main
@@ -76,14 +72,13 @@ namespace UnityEngine
             Vector2 e = HalfExtents;
             float d = orthographic ? 1f : p.z;
             float nx = p.x / (e.x * d), ny = p.y / (e.y * d);
-            return new Vector3(Screen.width * rect.x + (nx + 1f) * 0.5f * pixelWidth,
-                Screen.height * rect.y + (ny + 1f) * 0.5f * pixelHeight, p.z);
+            return new Vector3((nx + 1f) * 0.5f * Screen.width, (ny + 1f) * 0.5f * Screen.height, p.z);
         }
 
         public Vector3 ScreenToWorldPoint(Vector3 position)
         {
-            float nx = (position.x - Screen.width * rect.x) / pixelWidth * 2f - 1f;
-            float ny = (position.y - Screen.height * rect.y) / pixelHeight * 2f - 1f;
+            float nx = position.x / Screen.width * 2f - 1f;
+            float ny = position.y / Screen.height * 2f - 1f;
             Vector2 e = HalfExtents;
             float d = orthographic ? 1f : position.z;
             var p = new Vector3(nx * e.x * d, ny * e.y * d, position.z);

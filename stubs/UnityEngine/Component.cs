@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: Component, Behaviour, MonoBehaviour.
 using System.Collections;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {

@@ -37,10 +37,6 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         volatile bool done;
@@ -48,18 +44,8 @@ namespace UnityEngine
         public bool isDone { get => done; internal set => done = value; }
     }
 
-    // Runs as a nested coroutine that ends once keepWaiting is false.
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset()
-        {
-        }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
+    // Runs as a nested coroutine that ends once the predicate is false.
+    public sealed class WaitWhile : IEnumerator
     {
         readonly Func<bool> predicate;
 
@@ -68,6 +54,10 @@ namespace UnityEngine
             this.predicate = predicate;
         }
 
-        public override bool keepWaiting => predicate();
+        public object Current => null;
+        public bool MoveNext() => predicate();
+        public void Reset()
+        {
+        }
     }
 }

@@ -41,20 +41,13 @@ namespace UnityEngine
         public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
     }
 
-    public struct GradientAlphaKey
-    {
-        public float alpha, time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
-    }
-
     [Serializable]
     public class Gradient
     {
         public GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) };
-        public GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) };
 
         // Blend mode: each key from the second on takes over once time passes its predecessor, lerping
-        // from it up to its own time; before the first key the first key's value holds.
+        // from it up to its own time; before the first key the first key's value holds. Alpha stays 1.
         public Color Evaluate(float time)
         {
             Color c = Color.white;
@@ -65,12 +58,6 @@ namespace UnityEngine
                         : Color.Lerp(colorKeys[i - 1].color, colorKeys[i].color, (time - colorKeys[i - 1].time) / (colorKeys[i].time - colorKeys[i - 1].time));
             }
             c.a = 1;
-            for (int i = 0; i < alphaKeys.Length; i++)
-            {
-                if (i == 0 || alphaKeys[i - 1].time < time)
-                    c.a = i == 0 || time >= alphaKeys[i].time ? alphaKeys[i].alpha
-                        : Mathf.Lerp(alphaKeys[i - 1].alpha, alphaKeys[i].alpha, (time - alphaKeys[i - 1].time) / (alphaKeys[i].time - alphaKeys[i - 1].time));
-            }
             return c;
         }
     }

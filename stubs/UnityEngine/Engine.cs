@@ -95,7 +95,6 @@ namespace UnityEngine
             Camera.RaisePostRender();
             GuiTexts.Clear();
             Broadcast("OnGUI");
-            Resume(c => c.wait is WaitForEndOfFrame);
             var due = pendingDestroys.FindAll(d => d.time <= Time.now + 1e-6);
             pendingDestroys.RemoveAll(d => d.time <= Time.now + 1e-6);
             foreach (var d in due)
@@ -108,10 +107,7 @@ namespace UnityEngine
             {
                 foreach (var b in Behaviours(null))
                     Send(b, "OnApplicationQuit");
-                foreach (var go in objects.ToArray())
-                    if (go.transform.parent == null)
-                        DestroyNow(go);
-                objects.Clear();
+                DestroyAll();
                 HasQuit = true;
             }
         }
@@ -120,10 +116,7 @@ namespace UnityEngine
         // read from their file again.
         public static void Reset()
         {
-            foreach (var go in objects.ToArray())
-                if (go.transform.parent == null)
-                    DestroyNow(go);
-            objects.Clear();
+            DestroyAll();
             pendingDestroys.Clear();
             coroutines.Clear();
             keys.Clear();
@@ -138,6 +131,14 @@ namespace UnityEngine
             lock (Log)
                 Log.Clear();
             GuiTexts.Clear();
+        }
+
+        static void DestroyAll()
+        {
+            foreach (var go in objects.ToArray())
+                if (go.transform.parent == null)
+                    DestroyNow(go);
+            objects.Clear();
         }
 
         // Enabled Behaviours of active objects: started ones, ones waiting for Start, or (null) all.

@@ -49,15 +49,11 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    public interface IEventSystemHandler
+    public interface IPointerDownHandler
     {
     }
 
-    public interface IPointerDownHandler : IEventSystemHandler
-    {
-    }
-
-    public interface IPointerUpHandler : IEventSystemHandler
+    public interface IPointerUpHandler
     {
     }
 }

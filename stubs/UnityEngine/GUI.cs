@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine: immediate-mode GUI (nothing is drawn; texts go to Engine.GuiTexts).
-using System;
-
 namespace UnityEngine
 {
     public static class GUI

@@ -54,7 +54,7 @@ namespace UnityEngine
             // As Unity's serializer does: serialized fields of [Serializable] classes are never null.
             for (var type = componentType; type != typeof(Component); type = type.BaseType)
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (f.GetValue(c) == null && f.FieldType.IsClass && f.FieldType.IsSerializable && !f.FieldType.IsArray
+                    if (f.GetValue(c) == null && f.FieldType.IsClass && f.FieldType.IsDefined(typeof(SerializableAttribute), false) && !f.FieldType.IsArray
                         && !typeof(Object).IsAssignableFrom(f.FieldType) && !typeof(Delegate).IsAssignableFrom(f.FieldType)
                         && (f.FieldType.Namespace?.StartsWith("System") != true || f.FieldType.Name == "List`1")
                         && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && f.FieldType.GetConstructor(Type.EmptyTypes) != null)

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: materials as property bags, shaders by name.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine

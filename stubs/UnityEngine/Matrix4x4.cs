@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine: Matrix4x4.
-using System;
 using N = System.Numerics;
 
 namespace UnityEngine

@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine: immediate-mode drawing, gizmos and blits, all no-ops here.
-using System;
-
 namespace UnityEngine
 {
     public static class GL

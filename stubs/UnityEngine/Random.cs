@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine: Random.
-using System;
-
 namespace UnityEngine
 {
     public static class Random

@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine: renderers holding their materials (nothing is drawn).
-using System;
-
 namespace UnityEngine
 {
     public class Renderer : Component
