@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 public class BaseGame : MonoBehaviour
 {
     // Use this for initialization
-    void Start()
+    protected virtual void Start()
     {
         // "CLOSEAPP"
         UDPController.Register("closeapp", (string cmd) =>

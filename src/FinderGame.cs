@@ -9,8 +9,10 @@ public class FinderGame : BaseGame
 
     private Transform sandboxParent; // здесь под основным контейнером находиться директория для сундуков и монеток
 
-    void Start()
+    protected override void Start()
     {
+        base.Start();
+
         sandboxParent = new GameObject("ThreasuresParent").transform;
         sandboxParent.SetParent(transform);
         sandboxParent.localPosition = Vector3.zero;

@@ -65,8 +65,10 @@ public class GameController : BaseGame
     public Color Purple;
 
     // Use this for initialization
-    private void Start()
+    protected override void Start()
     {
+        base.Start();
+
         // "START"
         UDPController.Register("start", (string cmd) =>
         {

@@ -2,7 +2,8 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// The scene's message box: Show puts a heading and a body into its texts and shows it.
+/// The scene's message box, left visible in the scene: it hides itself at load; Show puts a heading and a body into
+/// its texts and shows it.
 /// </summary>
 public class InfoBox : MonoBehaviour
 {
@@ -13,6 +14,7 @@ public class InfoBox : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        gameObject.SetActive(false);
     }
 
     public static void Show(string heading, string body, System.Action onClose)

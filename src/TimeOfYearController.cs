@@ -20,8 +20,10 @@ public class TimeOfYearController : BaseGame {
     [SerializeField, Range(0f, 1f)]
     private float _t;
     // Start is called before the first frame update
-    void Start()
+    protected override void Start()
     {
+        base.Start();
+
         UDPController.Register("pause", (cmd) => {
             SetAvtoUpdate(cmd.ToLower() != "true");
         });

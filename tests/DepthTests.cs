@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using Windows.Kinect;
 using XMLSystem.Settings;
 using Xunit;
 
@@ -142,6 +143,8 @@ public class DepthTests : EngineTest
     [Fact]
     public void WriteToFileRecordsSensorFramesUntilTheSizeThenLoadsSceneZero()
     {
+        var frame = Enumerable.Range(0, W * H).Select(i => (ushort)(i % 5000)).ToArray();
+        KinectSensor.SetDepth(frame);
         Engine.SceneNames.Add("Start");
         XMLSettings.SetValue("KINECTDATA", "WriteToFile", true);
         // A size of 1 stops past 1,024,000 bytes: after the third frame.
@@ -155,8 +158,8 @@ public class DepthTests : EngineTest
         var bytes = File.ReadAllBytes("depthData.bin");
         Assert.Equal(4 + 3 * W * H * 2, bytes.Length);
         Assert.Equal(W * H, BitConverter.ToInt32(bytes, 0));
-        // The stand-in sensor has no camera: its frames are zeros.
-        Assert.All(bytes.Skip(4).Take(W * H * 2), b => Assert.Equal(0, b));
+        // The last frame recorded is the sensor's frame, row by row.
+        Assert.Equal(frame, Enumerable.Range(0, W * H).Select(i => BitConverter.ToUInt16(bytes, 4 + 2 * W * H * 2 + 2 * i)));
     }
 
     [Fact]
@@ -264,8 +267,10 @@ public class DepthTests : EngineTest
     }
 
     [Fact]
-    public void ColoringPaintsTheHueOfTheDepthAndSwitchesStencilOnClick()
+    public void ColoringPaintsEachDepthWithItsHueAndSwitchesStencilOnClick()
     {
+        // Bands of 85 rows at 50 mm, 300, 400, 500 and 800 mm.
+        KinectSensor.SetDepth(Enumerable.Range(0, W * H).Select(i => (ushort)new[] { 50, 300, 400, 500, 800 }[i / W / 85]).ToArray());
         var manager = new GameObject("DepthSourceManager").AddComponent<DepthSourceManager>();
         var go = new GameObject("Coloring");
         go.SetActive(false);
@@ -274,16 +279,17 @@ public class DepthTests : EngineTest
         var coloring = go.AddComponent<Coloring>();
         coloring.DepthSourceManager = manager.gameObject;
         coloring.screenImage = new GameObject("Screen").AddComponent<RawImage>();
-        // The sensor's depth 0 lies halfway between -200 and 200: hue 0.5, cyan.
-        coloring.minDepth = -200;
-        coloring.maxDepth = 200;
+        coloring.minDepth = 100;
+        coloring.maxDepth = 700;
         go.SetActive(true);
         Func<int> shown = () => Enumerable.Range(0, 3).Count(i => go.transform.GetChild(i).gameObject.activeSelf);
         Assert.Equal(1, shown());
 
         Engine.Frame();
-        var pixel = ((Texture2D)coloring.screenImage.texture).GetPixel(100, 200);
-        Assert.Equal(new Color(0, 1, 1, 1), pixel);
+        // Under the range hue 0.9, then hues 1/3 (green), 1/2 (cyan), 2/3 (blue), and over the range hue 0 (red).
+        var texture = (Texture2D)coloring.screenImage.texture;
+        Assert.Equal(new[] { new Color(1, 0, 0.6f, 1), Color.green, new Color(0, 1, 1, 1), Color.blue, Color.red },
+            new[] { 40, 120, 200, 300, 400 }.Select(y => texture.GetPixel(100, y)));
 
         foreach (Transform t in go.transform)
             t.gameObject.SetActive(true);

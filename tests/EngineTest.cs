@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using UnityEngine;
+using Windows.Kinect;
 using XMLSystem.Settings;
 
 // Base of the tests: a fresh engine world and settings, in a working directory of its own.
@@ -17,6 +18,7 @@ public abstract class EngineTest : IDisposable
         Directory.CreateDirectory(WorkDir);
         Directory.SetCurrentDirectory(WorkDir);
         Engine.Reset();
+        KinectSensor.SetDepth(null);
         XMLSettings.ReloadXML("Settings.xml");
     }
 

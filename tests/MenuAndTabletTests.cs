@@ -104,18 +104,25 @@ public class MenuAndTabletTests : EngineTest
         }
     }
 
+    // The menu scene's info box, visible as the scene holds it.
+    static InfoBox Box()
+    {
+        var box = new GameObject("InfoBox").AddComponent<InfoBox>();
+        box.headingText = new GameObject("Heading").AddComponent<Text>();
+        box.bodyText = new GameObject("Body").AddComponent<Text>();
+        return box;
+    }
+
     [Fact]
-    public void InfoButtonShowsAfterASecondAndShowInfoOpensTheBox()
+    public void InfoButtonShowsAfterASecondAndShowInfoOpensTheBoxOfEachMenuScene()
     {
         Menu.newInfo = "News>>Body text";
         Menu.newInfoID = "7";
         try
         {
             var menu = BuildMenu();
-            var box = new GameObject("InfoBox").AddComponent<InfoBox>();
-            box.headingText = new GameObject("Heading").AddComponent<Text>();
-            box.bodyText = new GameObject("Body").AddComponent<Text>();
-            box.gameObject.SetActive(false);
+            var box = Box();
+            Assert.False(box.gameObject.activeSelf);
             menu.newInfoBtn.gameObject.SetActive(false);
             Frames(45);
             Assert.False(menu.newInfoBtn.gameObject.activeSelf);
@@ -127,6 +134,14 @@ public class MenuAndTabletTests : EngineTest
             Assert.True(box.gameObject.activeSelf);
             Assert.False(menu.newInfoBtn.gameObject.activeSelf);
             Assert.Equal("7", PlayerPrefs.GetString("Info"));
+
+            SceneManager.LoadScene("Menu");
+            Frames(1);
+            menu = BuildMenu();
+            box = Box();
+            menu.ShowInfo();
+            Assert.Equal(("News", "Body text"), (box.headingText.text, box.bodyText.text));
+            Assert.True(box.gameObject.activeSelf);
         }
         finally
         {
@@ -183,14 +198,22 @@ public class MenuAndTabletTests : EngineTest
         }
     }
 
+    // A chest finder scene (a BaseGame with a Start of its own) with no treasures.
+    static FinderGame Finder()
+    {
+        var game = new GameObject("Game").AddComponent<FinderGame>();
+        typeof(FinderGame).GetField("threasures", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(game, new GameObject[0]);
+        return game;
+    }
+
     [Fact]
-    public void BaseGameHandsMenuAndEscapeToSceneZeroAndFreesItsCommands()
+    public void GameHandsMenuAndEscapeToSceneZeroCloseappQuitsAndItFreesItsCommands()
     {
         Engine.SceneNames.Add("Menu");
         var remote = new GameObject("UDP");
         var controller = remote.AddComponent<UDPController>();
         UnityEngine.Object.DontDestroyOnLoad(remote);
-        var game = new GameObject("Game").AddComponent<BaseGame>();
+        var game = Finder();
         Frames(1);
         controller.UDPCommand("menu");
         Frames(1);
@@ -200,10 +223,17 @@ public class MenuAndTabletTests : EngineTest
         Frames(1);
         Assert.False(Engine.HasQuit);
 
-        game = new GameObject("Game").AddComponent<BaseGame>();
+        game = Finder();
         Engine.SetKey(KeyCode.Escape, true);
         Frames(1);
         Assert.True(game == null);
+
+        Engine.SetKey(KeyCode.Escape, false);
+        Finder();
+        Frames(1);
+        controller.UDPCommand("closeapp");
+        Frames(1);
+        Assert.True(Engine.HasQuit);
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -94,8 +96,10 @@ public class ProjectorTests : EngineTest
     }
 
     [Fact]
-    public void CameraOffsetAndBlendChangesAreStoredAndComeBack()
+    public void CameraOffsetAndBlendChangesAreStoredAndComeBackOnARussianLanguageMachine()
     {
+        // ManipulatorController stores the blend values in the machine's number format: "514,00000".
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("ru-RU");
         var mc = Calibrator();
         Frames(1);
         for (int i = 0; i < 3; i++)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -32,11 +33,20 @@ public class UpdateTests : EngineTest
         base.Dispose();
     }
 
-    // Records what the progress bar showed when it was hidden.
+    // Records what the progress bar showed in each frame and when it was hidden, and the threads that showed and hid it.
     class BarWatch : MonoBehaviour
     {
-        public readonly List<string> Hidden = new List<string>();
-        void OnDisable() => Hidden.Add(GetComponentInChildren<TextMeshProUGUI>(true).text);
+        public readonly List<string> Shown = new List<string>(), Hidden = new List<string>();
+        public readonly HashSet<int> Threads = new HashSet<int>();
+        string Label => GetComponentInChildren<TextMeshProUGUI>(true).text;
+        void OnEnable() => Threads.Add(Environment.CurrentManagedThreadId);
+        void LateUpdate() => Shown.Add(Label);
+
+        void OnDisable()
+        {
+            Hidden.Add(Label);
+            Threads.Add(Environment.CurrentManagedThreadId);
+        }
     }
 
     // The first scene after its Start, with the licence taken as valid, as a valid licence's Start goes on.
@@ -49,13 +59,11 @@ public class UpdateTests : EngineTest
         return screen;
     }
 
-    static void WaitFor(Func<bool> done)
+    // Runs frames, sleep ms apart, until done or for 5 s.
+    static void WaitFor(Func<bool> done, int sleep = 10)
     {
-        for (int i = 0; i < 500 && !done(); i++)
-        {
+        for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 5000 && !done(); Thread.Sleep(sleep))
             Engine.Frame();
-            Thread.Sleep(10);
-        }
     }
 
     static bool MenuLoaded() => SceneManager.GetActiveScene().name == "Menu";
@@ -85,20 +93,22 @@ public class UpdateTests : EngineTest
     }
 
     [Fact]
-    public void NewerSetupIsDownloadedAndOffered()
+    public void NewerSetupIsDownloadedWithItsProgressOnTheFrameThreadAndOffered()
     {
-        var setup = new byte[300000];
+        var setup = new byte[8000000];
         new System.Random(1).NextBytes(setup);
         File.WriteAllBytes(Path.Combine(serverDir, "g", "1.2.exe"), setup);
         var screen = StartUpdate();
         var watch = screen.transform.parent.Find("ProgressBar").gameObject.AddComponent<BarWatch>();
         var offer = screen.transform.parent.Find("MessageBoxInstalUpdate").gameObject;
-        WaitFor(() => offer.activeSelf);
+        WaitFor(() => offer.activeSelf, 0);
         Assert.True(offer.activeSelf);
         Assert.Equal(setup, File.ReadAllBytes("Data/setup.exe"));
         Assert.False(File.Exists("Data/setup.exe.download"));
         Assert.Equal("start \"\" /wait \"Data/setup.exe\"\ndel \"Data/setup.exe\" /q\ndel %0", File.ReadAllText("startUpdate.bat"));
         Assert.Equal(new[] { "Загрузка обновления: 100%" }, watch.Hidden);
+        Assert.Contains(watch.Shown, label => !label.EndsWith(" 0%") && !label.EndsWith("100%"));
+        Assert.Equal(new[] { Environment.CurrentManagedThreadId }, watch.Threads);
         Assert.False(watch.gameObject.activeSelf);
         Assert.False(MenuLoaded());
     }

@@ -6,7 +6,8 @@ namespace XMLSystem.Helpers
 {
     /// <summary>
     /// Value text of the settings file: invariant numbers, vectors, rects and colours as "(a, b, ...)".
-    /// Unity's Vector3.ToString("F5") text, "(1.00000, 2.00000, 3.00000)", reads back the same way.
+    /// Unity's Vector3.ToString("F5") text, "(1.00000, 2.00000, 3.00000)", reads back the same way, and so does a float
+    /// written in a culture with a decimal comma ("0,12500").
     /// </summary>
     internal static class XMLValue
     {
@@ -36,6 +37,8 @@ namespace XMLSystem.Helpers
                 if (type == typeof(Rect)) return new Rect(n[0], n[1], n[2], n[3]);
                 return new Color(n[0], n[1], n[2], n[3]);
             }
+            if (type == typeof(float) || type == typeof(double))
+                text = text.Replace(',', '.');
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 

@@ -1,4 +1,5 @@
-// Stand-in for the Kinect v2 SDK: one sensor with no camera, whose 512x424 depth frames carry zeros.
+// Stand-in for the Kinect v2 SDK: one sensor with no camera, whose 512x424 depth frames carry zeros, or the depth
+// the host set (stand-in-only API).
 using System;
 
 namespace Windows.Kinect
@@ -6,6 +7,13 @@ namespace Windows.Kinect
     public class KinectSensor
     {
         static KinectSensor _default;
+        internal static ushort[] depth;
+
+        // Stand-in only: the depth in millimetres, row by row, that the frames hand out from now on; null gives zeros.
+        public static void SetDepth(ushort[] frame)
+        {
+            depth = frame;
+        }
 
         public static KinectSensor GetDefault()
         {
@@ -61,7 +69,10 @@ namespace Windows.Kinect
     {
         public void CopyFrameDataToArray(ushort[] frameData)
         {
-            Array.Clear(frameData);
+            if (KinectSensor.depth == null)
+                Array.Clear(frameData);
+            else
+                KinectSensor.depth.CopyTo(frameData, 0);
         }
 
         public void Dispose()

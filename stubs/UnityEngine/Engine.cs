@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: the player's side (stand-in-only API) - frame loop, messages, destroys, host input.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
@@ -17,6 +18,7 @@ namespace UnityEngine
         internal static readonly Dictionary<string, Object> resources = new Dictionary<string, Object>();
         internal static readonly HashSet<KeyCode> keys = new HashSet<KeyCode>(), keysDown = new HashSet<KeyCode>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
+        static readonly FrameContext context = new FrameContext();
         internal static string pendingScene;
         internal static bool quitRequested;
         static int frame;
@@ -72,6 +74,7 @@ namespace UnityEngine
 
         public static void Frame(float deltaTime = 0.02f)
         {
+            SynchronizationContext.SetSynchronizationContext(context);
             frame++;
             Time.now += deltaTime;
             foreach (var b in Behaviours(false))
@@ -91,6 +94,7 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Broadcast("Update");
             Resume(c => c.frame != frame && (!(c.wait is YieldInstruction) || c.wait is WaitForSeconds && Time.now >= c.until - 1e-6 || c.wait is AsyncOperation a && a.isDone));
+            context.RunPosted();
             Broadcast("LateUpdate");
             Camera.RaisePostRender();
             GuiTexts.Clear();
@@ -112,13 +116,14 @@ namespace UnityEngine
             }
         }
 
-        // Clears the scene (with OnDisable/OnDestroy), scene names, time, input, screen size, pending work and the log; PlayerPrefs are
+        // Clears the scene (with OnDisable/OnDestroy), scene names, time, input, screen size, pending and posted work and the log; PlayerPrefs are
         // read from their file again.
         public static void Reset()
         {
             DestroyAll();
             pendingDestroys.Clear();
             coroutines.Clear();
+            context.posted.Clear();
             keys.Clear();
             keysDown.Clear();
             SetScreen(1920, 1080);
@@ -326,6 +331,30 @@ namespace UnityEngine
             foreach (var c in coroutines.ToArray())
                 if (!c.done && ready(c))
                     Step(c);
+        }
+    }
+
+    // The frame thread's synchronization context: what other threads post (WebClient's events) runs inside a frame, after
+    // the coroutines, as Unity's does; a callback's exception is logged.
+    class FrameContext : SynchronizationContext
+    {
+        internal readonly ConcurrentQueue<(SendOrPostCallback callback, object state)> posted = new ConcurrentQueue<(SendOrPostCallback, object)>();
+
+        public override void Post(SendOrPostCallback d, object state) => posted.Enqueue((d, state));
+
+        internal void RunPosted()
+        {
+            for (int n = posted.Count; n > 0 && posted.TryDequeue(out var p); n--)
+            {
+                try
+                {
+                    p.callback(p.state);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
         }
     }
 }

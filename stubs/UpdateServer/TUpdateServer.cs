@@ -61,7 +61,10 @@ namespace UpdateServer
                 if (body == null)
                     context.Response.StatusCode = 404;
                 else
+                {
+                    context.Response.ContentLength64 = body.Length;
                     context.Response.OutputStream.Write(body, 0, body.Length);
+                }
                 context.Response.Close();
             }
         }
