@@ -108,6 +108,8 @@ public class DepthSourceViewNature : MonoBehaviour
     BinaryWriter bw;
     BinaryReader br;
     ushort[] depthData = null;
+    ushort[] fileDepthData;
+    bool isFileCreated;
     Thread thread;
     Action OnEndWriteFile;
     Action<long> OnWriteFile;
@@ -237,7 +239,9 @@ public class DepthSourceViewNature : MonoBehaviour
         // Here they are derived from the loaded Min/Max so the two stay consistent.
         DepthDistance = MinDepth;
         DepthSize = MaxDepth - MinDepth;
-        ShowCalibrateQuad = XMLSettings.GetValueWithAdd("KINECTDATA", "ShowCalibrateQuad", ShowCalibrateQuad);
+        var showQuad = XMLSettings.GetValueWithAdd("KINECTDATA", "ShowCalibrateQuad", ShowCalibrateQuad);
+        ShowCalibrateQuad = false;
+        ShowCalibrationQuad(showQuad);
         // This is assigned through the property, so a saved true also resets DepthDistance to 50,
         // DepthSize to 20 and clears calibration history.
         AutoCalibrateFull = XMLSettings.GetValueWithAdd("KINECTDATA", "AutoCalibrate", AutoCalibrateFull);
@@ -354,6 +358,8 @@ public class DepthSourceViewNature : MonoBehaviour
 
     void Update()
     {
+        if (isFileCreated) SceneManager.LoadScene(0);
+
         if (UseUniversalSetup)
         {
             // In universal mode, Min/Max are recomputed from DepthDistance/DepthSize every frame.
@@ -391,7 +397,7 @@ public class DepthSourceViewNature : MonoBehaviour
         {
             lock (locked)
             {
-                depthData = DepthSourceManager.GetData();
+                depthData = ReadFromFile ? fileDepthData : DepthSourceManager.GetData();
             }
         }
 
@@ -592,6 +598,7 @@ public class DepthSourceViewNature : MonoBehaviour
 
     private void OnDestroy()
     {
+        Camera.onPostRender -= DrawCalibration;
         // The worker loop checks IsRunning, so it is cleared before aborting the thread and
         // waiting. Textures are destroyed only after that, so the worker is not writing into them.
         isRunningCheck = false;
@@ -710,7 +717,7 @@ public class DepthSourceViewNature : MonoBehaviour
                         stream = File.OpenRead("depthData.bin");
                         br = new BinaryReader(stream);
                         int lenght = br.ReadInt32();
-                        depthData = new ushort[lenght];
+                        depthData = fileDepthData = new ushort[lenght];
                     }
 
                     if (depthData != null)
@@ -744,7 +751,7 @@ public class DepthSourceViewNature : MonoBehaviour
 
                         // The size limit is SavedFileSize times 1,024,000 bytes. For example,
                         // Size_100MB stops after about 102.4 million bytes. After that the file is
-                        // closed and OnEndWriteFile reloads scene 0.
+                        // closed and OnEndWriteFile has Update reload scene 0.
                         if (stream.Length > 1024000 * (int)SavedFileSize)
                         {
                             bw.Close();
@@ -770,14 +777,15 @@ public class DepthSourceViewNature : MonoBehaviour
                     }
 
                     // Clearing depthData signals Update to fetch the next frame from
-                    // DepthSourceManager. This null/non-null handoff is how the two threads take
-                    // turns on the buffer.
+                    // DepthSourceManager, or to hand back the file buffer when replaying. This
+                    // null/non-null handoff is how the two threads take turns on the buffer.
                     depthData = null;
                 }
             }
         }
 
         if (br != null) br.Close();
+        if (bw != null) bw.Close();
     }
 
     private void FileWriteEvent(long bytes)
@@ -793,7 +801,8 @@ public class DepthSourceViewNature : MonoBehaviour
     private void EndWriteFileEvent()
     {
         Debug.Log("File has created!");
-        SceneManager.LoadScene(0);
+        // Called on the worker thread: Update loads the scene on the main thread.
+        isFileCreated = true;
     }
 
     private void WriteShorts(ushort[] values)
@@ -1075,6 +1084,7 @@ public class DepthSourceViewNature : MonoBehaviour
                 {
                     DepthDistance = minCalibrateVal - 1;
                     DepthSize--; //Уменьшаем канал
+                    calibrationData.Clear();
                 }
                 else
                 {
@@ -1189,7 +1199,8 @@ public class DepthSourceViewNature : MonoBehaviour
         }
         if (ccRects.Count > 0)
         {
-            ccRects.RemoveAll(b => b.Count < 8 && b.Count > DepthSize);
+            ccRects.RemoveAll(b => b.Count < 8 && b.Count < DepthSize);
+            if (ccRects.Count == 0) return false;
             // After sorting by Count ascending, the last element is the run seen at the most
             // distances.
             ccRects.Sort((a, b) => a.Count.CompareTo(b.Count));

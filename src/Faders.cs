@@ -74,8 +74,12 @@ public class Faders : MonoBehaviour
             slider_X.value = XMLSettings.GetValueWithAdd<Vector2>("FADER", "Center", Vector2.zero).x/ (parent_rtr.rect.width / 2);
             slider_Y.value = XMLSettings.GetValueWithAdd<Vector2>("FADER", "Center", Vector2.zero).y/ (parent_rtr.rect.height / 2);
 
-            // Listeners are added only when the panel is active, and on every enable, so
-            // re-enabling with the panel visible adds them again.
+            // Listeners are added only when the panel is active, and on every enable; the ones
+            // an earlier enable added are removed first, so each handler runs once.
+            this.slider_W.onValueChanged.RemoveListener(OnChangeW);
+            this.slider_H.onValueChanged.RemoveListener(OnChangeH);
+            this.slider_X.onValueChanged.RemoveListener(OnChangeX);
+            this.slider_Y.onValueChanged.RemoveListener(OnChangeY);
             this.slider_W.onValueChanged.AddListener(OnChangeW);
             this.slider_H.onValueChanged.AddListener(OnChangeH);
             this.slider_X.onValueChanged.AddListener(OnChangeX);

@@ -42,4 +42,10 @@ public class LerpTextureScript : MonoBehaviour
             old_lerp = lerp;
         }
     }
+
+    void OnDestroy()
+    {
+        Destroy(rt);
+        Destroy(mat);
+    }
 }

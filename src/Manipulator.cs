@@ -93,5 +93,6 @@ public class Manipulator : MonoBehaviour
     void OnDestroy()
     {
         Camera.onPostRender -= OnCameraRender;
+        Destroy(LineMat);
     }
 }

@@ -68,6 +68,7 @@ public class ManipulatorController : MonoBehaviour
         // The saved value can only hide the manipulators. If IsEnableManipulator is false they
         // stay hidden whatever the file holds.
         Manipulator.IsShowManip = IsEnableManipulator && XMLSettings.GetValueWithAdd("ProjectorSetting", "Manipulator.IsShowManip", Manipulator.IsShowManip);
+        IsShowGrid = XMLSettings.GetValueWithAdd("ProjectorSetting", "Manipulator.IsShowGrid", IsShowGrid);
         this.offset_fade_left = XMLSettings.GetValueWithAdd<float>("ProjectorSetting", "camera.offset_fade_left", this.offset_fade_left);
         this.fade_size_left = XMLSettings.GetValueWithAdd<float>("ProjectorSetting", "camera.fade_size_left", this.fade_size_left);
         this.fade_alpha_left = XMLSettings.GetValueWithAdd<float>("ProjectorSetting", "camera.fade_alpha_left", this.fade_alpha_left);
@@ -198,9 +199,9 @@ public class ManipulatorController : MonoBehaviour
                 else if (ProjectorCalibratorInput.IsHoldDown(MKeys.offsetUp)) pos.y += Time.deltaTime * Mul(0.1f, 2);
                 else if (ProjectorCalibratorInput.IsHoldDown(MKeys.offsetDown)) pos.y -= Time.deltaTime * Mul(0.1f, 2);
                 selected_manip.transform.position = pos;
-                // The plane is saved every frame while in this branch, even when no key moved the
-                // point.
-                selectedPlaneController.Save();
+                // The plane the point belongs to is saved every frame while in this branch, even
+                // when no key moved the point.
+                selected_manip.transform.parent.GetComponent<ProjectorPlane>().Save();
             }
         }
         else if (curentMode == ManipulatorMode.CameraOffset)

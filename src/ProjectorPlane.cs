@@ -185,6 +185,8 @@ public class ProjectorPlane : MonoBehaviour
 
             m.Clear();
             m.CombineMeshes(combine);
+            foreach (var ci in combine)
+                Destroy(ci.mesh);
 
             updateCollider = true;
         }        

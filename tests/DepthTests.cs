@@ -124,6 +124,8 @@ public class DepthTests : EngineTest
             Engine.Frame();
             Thread.Sleep(2);
             seen.Add(TextureOf(view)[1000]);
+            // The file is read into a buffer of its own; the sensor's frames (zeros) stay as they are.
+            Assert.Equal(0, view.DepthSourceManager.GetData()[1000]);
         }
         Assert.Equal(new byte[] { 63, 127 }, seen.OrderBy(b => b));
 
@@ -160,6 +162,20 @@ public class DepthTests : EngineTest
         Assert.Equal(W * H, BitConverter.ToInt32(bytes, 0));
         // The last frame recorded is the sensor's frame, row by row.
         Assert.Equal(frame, Enumerable.Range(0, W * H).Select(i => BitConverter.ToUInt16(bytes, 4 + 2 * W * H * 2 + 2 * i)));
+    }
+
+    [Fact]
+    public void StoredCalibrationQuadIsDrawnUntilTheViewIsDestroyed()
+    {
+        XMLSettings.SetValue("KINECTDATA", "ShowCalibrateQuad", true);
+        XMLSettings.Save();
+        var view = Terrain();
+        Func<bool> drawn = () => Camera.onPostRender != null && Camera.onPostRender.GetInvocationList().Any(d => ReferenceEquals(d.Target, view));
+        view.ShowCalibrationQuad(true);
+        Assert.True(drawn());
+        UnityEngine.Object.Destroy(view.gameObject);
+        Engine.Frame();
+        Assert.False(drawn());
     }
 
     [Fact]

@@ -140,4 +140,22 @@ public class HandsAndVolcanoTests : EngineTest
         Assert.Equal(159f, view.DepthDistance);
         Assert.Equal(new Rect(100, 80, 300, 250), view.ROI);
     }
+
+    [Fact]
+    public void CalibrateSweepWithOnlyAShortRunNarrowsTheBandAndSweepsAgain()
+    {
+        var view = View();
+        MakeVolcano(view);
+        Frames(35, 0.1f);
+        view.CalibrateMinDepth();
+        for (int i = 0; i < 360; i++)
+        {
+            float d = view.DepthDistance;
+            Draw(view, (x, y) => (byte)(d >= 60 && d < 66 && In(x, y, 100, 80, 300, 250) ? 200 : 0));
+            Engine.Frame(0.1f);
+        }
+        // Six distances are no stable run: the band narrows from 20 to 19 and the next sweep passes them.
+        Assert.Equal(19f, view.DepthSize);
+        Assert.True(view.DepthDistance > 70, view.DepthDistance.ToString());
+    }
 }

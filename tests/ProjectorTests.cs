@@ -149,6 +149,26 @@ public class ProjectorTests : EngineTest
     }
 
     [Fact]
+    public void PointOfTheLeftPlaneMovedAfterSelectingTheRightPlaneIsStoredWithTheLeftPlane()
+    {
+        var mc = Calibrator();
+        Frames(1);
+        var point = mc.planeControllerLeft.points_manipulator[1, 0];
+        Press(KeyCode.M);
+        Press(KeyCode.M);
+        Press(KeyCode.LeftShift, KeyCode.RightArrow);
+        // Round the modes to the plane choice, take the right plane, back to points.
+        for (int i = 0; i < 6; i++)
+            Press(KeyCode.M);
+        Press(KeyCode.RightArrow);
+        Press(KeyCode.M);
+        Vector3 moved = point.position + new Vector3(-0.1f, 0f, 0f);
+        Hold(5, KeyCode.LeftArrow);
+        Near(moved, point.position);
+        Near(moved, XMLSettings.GetValue<Vector3>("ProjectorSetting", "PlaneLeftp[1,0]"));
+    }
+
+    [Fact]
     public void DisabledManipulatorOnlyLoadsSceneOne()
     {
         Engine.SceneNames.Clear();

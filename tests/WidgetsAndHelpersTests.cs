@@ -71,6 +71,8 @@ public class WidgetsAndHelpersTests : EngineTest
         circle.Radius = 2;
         float small = circle.length;
         var first = circle.points;
+        // A fifth point is dropped and the loop still closes on the first.
+        new GameObject("Extra", typeof(XLinePathPoint)).transform.SetParent(circle.transform);
         circle.Radius = 3;
         Assert.Equal(small * 1.5f, circle.length, 3);
         Assert.Equal(first, circle.points);

@@ -21,6 +21,8 @@ namespace UnityEngine
         static readonly FrameContext context = new FrameContext();
         internal static string pendingScene;
         internal static bool quitRequested;
+        // The thread that runs the frames: Unity's main thread.
+        internal static Thread mainThread;
         static int frame;
         static float fixedLag;
 
@@ -75,6 +77,7 @@ namespace UnityEngine
         public static void Frame(float deltaTime = 0.02f)
         {
             SynchronizationContext.SetSynchronizationContext(context);
+            mainThread = Thread.CurrentThread;
             frame++;
             Time.now += deltaTime;
             foreach (var b in Behaviours(false))
@@ -120,6 +123,7 @@ namespace UnityEngine
         // read from their file again.
         public static void Reset()
         {
+            mainThread = Thread.CurrentThread;
             DestroyAll();
             pendingDestroys.Clear();
             coroutines.Clear();

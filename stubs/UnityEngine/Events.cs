@@ -32,6 +32,8 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
 
+        public void RemoveListener(UnityAction<T0> call) => calls.RemoveAll(c => c.Equals(call));
+
         public void Invoke(T0 arg0)
         {
             foreach (UnityAction<T0> call in calls.ToArray())

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: UnityEngine.SceneManagement (scenes are named by the host; loading clears the scene).
 using System;
+using System.Threading;
 
 namespace UnityEngine.SceneManagement
 {
@@ -22,7 +23,13 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetActiveScene() => active;
 
-        public static void LoadScene(string sceneName) => Engine.pendingScene = sceneName;
+        // Main thread only, as in Unity: another thread's call throws.
+        public static void LoadScene(string sceneName)
+        {
+            if (Engine.mainThread != null && Thread.CurrentThread != Engine.mainThread)
+                throw new InvalidOperationException("LoadScene can only be called from the main thread.");
+            Engine.pendingScene = sceneName;
+        }
 
         public static void LoadScene(int sceneBuildIndex)
         {
