@@ -189,7 +189,7 @@ public class RegistrationFormScreen : MonoBehaviour
 			string[] pages = uri.Split('/');
 			int page = pages.Length - 1;
 
-			if (webRequest.result == UnityWebRequest.Result.ConnectionError)
+			if (webRequest.result == UnityWebRequest.Result.ConnectionError || webRequest.result == UnityWebRequest.Result.ProtocolError)
 			{
 				Debug.Log(pages[page] + ": Error: " + webRequest.error);
 				isUpdateProcess = false;
@@ -252,7 +252,8 @@ public class RegistrationFormScreen : MonoBehaviour
 
 	private void DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
 	{
-		if (e.Error == null)
+		(sender as WebClient).Dispose();
+		if (e.Error == null && !e.Cancelled)
 		{
 			progressBar.Clear();
 			var source = Path.Combine(Directory.GetCurrentDirectory(), "Data/setup.exe.download");

@@ -4,6 +4,7 @@ using System;
 using System.Net.Sockets;
 using System.Text;
 using System.Net;
+using System.Collections.Concurrent;
 using UnityEngine.Events;
 
 public class UDPConnection : MonoBehaviour
@@ -17,7 +18,7 @@ public class UDPConnection : MonoBehaviour
     private static bool isRunning = true;
     private static UdpClient receivingUdpClient = null;
     private static Thread tRec;
-    private static string dataReciever = "";
+    private static readonly ConcurrentQueue<string> dataReciever = new ConcurrentQueue<string>();
     static string tabletIP = "";
 
     public bool IsDontDestroyOnLoad = false;
@@ -54,12 +55,12 @@ public class UDPConnection : MonoBehaviour
 
     private void Update()
     {
-        if (!string.IsNullOrEmpty(dataReciever))
+        string data;
+        while (dataReciever.TryDequeue(out data))
         {
             Debug.Log("message from: " + tabletIP);
             // safe thread
-            OnDataRecieved.Invoke(dataReciever);
-            dataReciever = "";
+            OnDataRecieved.Invoke(data);
         }
     }
 
@@ -70,7 +71,8 @@ public class UDPConnection : MonoBehaviour
 
     private void OnDestroy()
     {
-        DestroyUDPConnection();
+        if (Instance == this)
+            DestroyUDPConnection();
     }
 
     public static void DestroyUDPConnection()
@@ -146,7 +148,7 @@ public class UDPConnection : MonoBehaviour
             while (isRunning)
             {
                 byte[] receiveBytes = receivingUdpClient.Receive(ref RemoteIpEndPoint);
-                dataReciever = Encoding.UTF8.GetString(receiveBytes);
+                dataReciever.Enqueue(Encoding.UTF8.GetString(receiveBytes));
                 tabletIP = RemoteIpEndPoint.Address.ToString();
 
                 var matIP = tabletIP.Before(":");
@@ -154,9 +156,11 @@ public class UDPConnection : MonoBehaviour
                     tabletIP = matIP;
             }
         }
-        catch
+        catch (Exception e)
         {
             // если произошло исключение (interrupt) останавливаем поток.
+            if (isRunning)
+                Debug.LogError(e.Message);
         }
         finally
         {

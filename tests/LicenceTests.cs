@@ -16,6 +16,7 @@ using StandartHelperLibrary.FileHelper;
 using TCPNET;
 using TELNEBEX;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using XMLSystem.Settings;
 using Xunit;
@@ -100,6 +101,11 @@ public class LicenceTests : EngineTest
             return Encoding.UTF8.GetString(tablet.Receive(ref from));
         }
         Assert.Equal("#activation|Activation error. code(-200)", Ask("#registration|XYZ"));
+        // The first scene loaded again: its second tablet connection goes, the kept one goes on.
+        SceneManager.LoadScene("Registration");
+        Frames(1);
+        FirstScene.Build();
+        Frames(1);
         Assert.Equal("#activation|needactivation", Ask("#getactivation"));
     }
 
@@ -140,21 +146,27 @@ public class LicenceTests : EngineTest
     public void KmsClientAndListenerExchangeLinesAndTheClientSeesTheDrop()
     {
         var listener = new Listener();
-        string heard = null, answer = null;
+        string heard = null, answer = null, seen = null, answered = null;
         listener.OnGotMessage += (data, client) =>
         {
             heard = Encoding.ASCII.GetString(data);
             listener.SendMessageTo("pong\r\n", client);
         };
+        listener.OnGotMessage += (data, client) => seen = Encoding.ASCII.GetString(data);
         listener.Initialize(new IPEndPoint(IPAddress.Loopback, 0));
         var kms = new TKMSClient("127.0.0.1", listener.Port);
         kms.OnMessage += message => answer = message;
+        kms.OnMessage += message => answered = message;
         try
         {
             Assert.True(kms.Connect());
+            // A second client, connected and gone before the first one talks.
+            var other = new TKMSClient("127.0.0.1", listener.Port);
+            Assert.True(other.Connect());
+            other.Disconnect();
             kms.SendMessage("ping");
-            Until(() => answer != null);
-            Assert.Equal(("ping\r\n", "pong"), (heard, answer));
+            Until(() => answer != null && answered != null);
+            Assert.Equal(("ping\r\n", "pong", "ping\r\n", "pong"), (heard, answer, seen, answered));
             listener.Clients[0].Client.Close();
             Until(() => !kms.IsConnect);
         }
@@ -163,5 +175,17 @@ public class LicenceTests : EngineTest
             kms.Disconnect();
             listener.Stop();
         }
+    }
+
+    [Fact]
+    public void KmsClientToAPortNobodyListensOnFailsAtOnce()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var clock = Stopwatch.StartNew();
+        Assert.False(new TKMSClient("127.0.0.1", port).Connect());
+        Assert.InRange(clock.ElapsedMilliseconds, 0, 1000);
     }
 }

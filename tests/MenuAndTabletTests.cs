@@ -164,6 +164,12 @@ public class MenuAndTabletTests : EngineTest
         // A receiver closed before lets go of the port only when its thread ends.
         bool Listening() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == 35353);
         Until(() => !Listening());
+        // A connection of the scene before, gone with its scene.
+        new GameObject("UDPConnection").AddComponent<UDPConnection>();
+        Until(Listening);
+        SceneManager.LoadScene("Menu");
+        Frames(1);
+        Until(() => !Listening());
         var go = new GameObject("UDPConnection");
         go.AddComponent<UDPConnection>().OnDataRecieved.AddListener(go.AddComponent<UDPController>().UDPCommand);
         using var tablet = new UdpClient(new IPEndPoint(IPAddress.Loopback, 35354));
@@ -183,11 +189,12 @@ public class MenuAndTabletTests : EngineTest
             RegistrationFormScreen.statustext = "License error. code(3)";
             Assert.Equal("#activation|needactivation", Ask("#getactivation"));
             Assert.Equal("#games|" + File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "GamesU.xml")), Ask("#getgames"));
+            // Two datagrams within one frame.
             Send("#sound_mute|0");
-            Until(() => AudioListener.volume == 0f);
-            Assert.Equal("#sound_mute|true", Ask("#getsound"));
             Send("upd|5|x");
-            Until(() => handled != null);
+            Thread.Sleep(100);
+            Until(() => AudioListener.volume == 0f && handled != null);
+            Assert.Equal("#sound_mute|true", Ask("#getsound"));
             Assert.Equal("5|x", handled);
         }
         finally

@@ -114,6 +114,17 @@ public class UpdateTests : EngineTest
     }
 
     [Fact]
+    public void DownloadCancelledAsTheProgressBarIsGoneIsNotInstalled()
+    {
+        File.WriteAllBytes(Path.Combine(serverDir, "g", "1.2.exe"), new byte[8000000]);
+        var screen = StartUpdate();
+        UnityEngine.Object.Destroy(screen.transform.parent.Find("ProgressBar").gameObject);
+        WaitFor(MenuLoaded, 0);
+        Assert.True(MenuLoaded());
+        Assert.False(File.Exists("Data/setup.exe"));
+    }
+
+    [Fact]
     public void NewsReachesMenu()
     {
         File.WriteAllText(Path.Combine(serverDir, "news.txt"), "7>>Title>>Body");

@@ -105,6 +105,7 @@ public class WidgetsAndHelpersTests : EngineTest
         Assert.Equal("a", TFile.GetNameWithoutExtFromPath("dir\\a.b.c"));
         Assert.Equal("a.b", TFile.DeleteExtInFileName("a.b.c"));
         Assert.Equal("dir", TFile.DeleteExtInFileName("dir.v1/file"));
+        Assert.Equal("file", TFile.DeleteExtInFileName("file"));
     }
 
     [Fact]

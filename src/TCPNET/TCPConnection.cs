@@ -11,18 +11,18 @@ namespace TCPNET {
     public class TConnection {
         protected const int sleepTick = 10;
         public event Action<byte[]> OnGotMessage {
-            add { EventOnGotMessage = value; }
-            remove { EventOnGotMessage = null; }
+            add { EventOnGotMessage += value; }
+            remove { EventOnGotMessage -= value; }
         }
 
         public event Action<string> OnConnectionStop {
-            add { EventOnConnectionStop = value; }
-            remove { EventOnConnectionStop = null; }
+            add { EventOnConnectionStop += value; }
+            remove { EventOnConnectionStop -= value; }
         }
 
         public event Action<string> OnConnectionAbort {
-            add { EventOnConnectionAbort = value; }
-            remove { EventOnConnectionAbort = null; }
+            add { EventOnConnectionAbort += value; }
+            remove { EventOnConnectionAbort -= value; }
         }
 
         protected Action<byte[]> EventOnGotMessage;
@@ -37,7 +37,7 @@ namespace TCPNET {
         protected String host = "";
 
         protected Thread ConnectionWizard;
-        protected static TcpClient TCPClient;
+        protected TcpClient TCPClient;
         protected enum_ConnectionStatus ConnectionStatus;
         protected int port;
 
@@ -57,7 +57,7 @@ namespace TCPNET {
             if (host == null)
                 return null;
 
-            Ping pingSender = new Ping();
+            using Ping pingSender = new Ping();
             PingReply reply = pingSender.Send(host);
 
             if (reply.Status != IPStatus.Success)
@@ -169,6 +169,9 @@ namespace TCPNET {
                         Debug.LogWarning("Exception in TELNEBEX.TConnection.ConnectTCP(): TCP Error while Connecting");
                         Debug.LogException(e);
                     }
+
+                    TCPClient.Close();
+                    ConnectionStatus = enum_ConnectionStatus.Error;
                 }
             } else {
                 Console.WriteLine("Exception in TELNEBEX.TConnection.ConnectTCP()");
@@ -194,6 +197,7 @@ namespace TCPNET {
                         Debug.LogError("Exception in TELNEBEX.TConnection.SendToServer()");
 
                         Debug.LogException(e);
+                        return false;
                     }
                 } else {
                     //Чтобы не слать эту сообщеньку при дисконнекте, если, например, приходит предложение обновиться
@@ -201,6 +205,7 @@ namespace TCPNET {
                         Console.WriteLine("Exception in TELNEBEX.TConnection.SendToServer():\r\nНевозможно отправить команду без подключения");
                         Debug.LogError("Exception in TELNEBEX.TConnection.SendToServer(): Невозможно отправить команду без подключения");
                     }
+                    return false;
                 }
 
                 return true;
@@ -247,6 +252,7 @@ namespace TCPNET {
                     } else {
                         if (ConnectionStatus != enum_ConnectionStatus.Logout)
                             break;
+                        return;
                     }
                 }
 
@@ -267,11 +273,9 @@ namespace TCPNET {
                         break;
 
                     case "Не удается прочитать данные из транспортного соединения: Удаленный хост принудительно разорвал существующее подключение.":
-                    EventOnConnectionAbort(e.Message);
                     break;
 
                     case "Не удается прочитать данные из транспортного соединения: Программа на вашем хост-компьютере разорвала установленное подключение.":
-                    EventOnConnectionAbort(e.Message);
                     break;
                 }
 
@@ -299,7 +303,7 @@ namespace TCPNET {
 
                 good = !TCPClient.Connected;
             } catch (Exception e) {
-                if (e.Message == "Ссылка на объект не указывает на экземпляр объекта.")
+                if (e is NullReferenceException)
                     good = true;
             } finally {
                 TCPClient = null;

@@ -18,23 +18,23 @@ namespace TCPNET {
     public class TTCPListener {
         #region Events
         public event Action<byte[], TServerClientParams> OnGotMessage {
-            add {EventOnGotMessage = value;}
-            remove {EventOnGotMessage = null;}
+            add {EventOnGotMessage += value;}
+            remove {EventOnGotMessage -= value;}
         }
 
         public event Action<TServerClientParams> OnClientConnectionStop {
-            add {EventOnClientConnectionStop = value;}
-            remove {EventOnClientConnectionStop = null;}
+            add {EventOnClientConnectionStop += value;}
+            remove {EventOnClientConnectionStop -= value;}
         }
 
         public event Action<TServerClientParams> OnClientConnectionAbort {
-            add { EventOnClientConnectionAbort = value; }
-            remove { EventOnClientConnectionAbort = null; }
+            add { EventOnClientConnectionAbort += value; }
+            remove { EventOnClientConnectionAbort -= value; }
         }
 
         public event Action<string> OnConnectionAbort {
-            add {EventOnConnectionAbort = value;}
-            remove {EventOnConnectionAbort = null;}
+            add {EventOnConnectionAbort += value;}
+            remove {EventOnConnectionAbort -= value;}
         }
         #endregion
 
@@ -130,7 +130,7 @@ namespace TCPNET {
 
                         ClientParams.ClientProcessThread = thr;
 
-                        Clients.Add(ClientParams);
+                        lock (Clients) Clients.Add(ClientParams);
                         thr.Start();
                     } else {
                         Thread.Sleep(50);
@@ -175,10 +175,11 @@ namespace TCPNET {
                 if (EventOnClientConnectionStop != null)
                     EventOnClientConnectionStop(ClientData);
             } catch (Exception) {
+                ClientData.Client?.Close();
                 if (EventOnClientConnectionAbort != null)
                     EventOnClientConnectionAbort(ClientData);
             } finally {
-                Clients.Remove(ClientData);
+                lock (Clients) Clients.Remove(ClientData);
             }
         }
 
@@ -188,6 +189,7 @@ namespace TCPNET {
         /// <returns>Если была найдена устройство с указанным EP вернет true, иначе false.</returns>
         public bool SendMessageTo(byte[] data, IPEndPoint Target) {
             TServerClientParams Сlient = null;
+            lock (Clients)
             foreach (var Сlient2 in Clients) {
                 if (Сlient2.ClientEP.ToString() == Target.ToString()) {
                     Сlient = Сlient2;
@@ -237,7 +239,13 @@ namespace TCPNET {
 
             // Закрываем все клиентские сокеты:
             while (Clients.Count > 0) {
-                var Client = Clients[0];
+                TServerClientParams Client;
+                lock (Clients) {
+                    if (Clients.Count == 0)
+                        break;
+                    Client = Clients[0];
+                    Clients.Remove(Client);
+                }
 
                 Client.Client.Close();
                 Thread.Sleep(10);

@@ -7,10 +7,10 @@ namespace TELNEBEX {
     public class TKMSClient {
         public event LogicClient OnMessage {
             add {
-                LogicMessage = value;
+                LogicMessage += value;
             }
             remove {
-                LogicMessage = null;
+                LogicMessage -= value;
             }
         }
 
@@ -56,7 +56,8 @@ namespace TELNEBEX {
             ConnectionStatus = TCPNET.enum_ConnectionStatus.Waiting;
 
             IsConnect = TCPConnection.Connect(profile, ref ConnectionStatus);
-            IsConnect = TCPConnection.StartReceiveFromServer();
+            if (IsConnect)
+                IsConnect = TCPConnection.StartReceiveFromServer();
 
             return IsConnect;
         }

@@ -66,11 +66,13 @@ namespace StandartHelperLibrary.FileHelper
 
         /// <summary>
         /// Drops the last dot-separated piece of the whole path: "a.b.c" gives "a.b", but
-        /// "dir.v1/file" gives "dir". With no dot, fileName stays empty and Remove(-1) throws.
+        /// "dir.v1/file" gives "dir". A path of one piece (no dot) comes back as it is.
         /// </summary>
         public static string DeleteExtInFileName(string Path)
         {
             TWordInStr tword = new TWordInStr(Path, '.', '\t');
+            if (tword.CountWords < 2)
+                return Path;
             string  fileName = "";
             for (int i = 0; i < tword.CountWords - 1; i++)
             {

@@ -26,7 +26,7 @@ namespace StandartHelperLibrary.NetProtocols.UDPSocket
                 var ipEndPoint = new IPEndPoint(addresses[0], 123);
 
 
-                var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
                 socket.Connect(ipEndPoint);
 
