@@ -39,7 +39,7 @@ public class Car : MonoBehaviour
                     }
                     else if (b == null)
                     {
-                        return 1;
+                        return -1;
                     }
                     // Compares the distances from each hand collider to this car's collider.
                     ColliderDistance2D dista = a.collider.Distance(car_collider);

@@ -63,17 +63,16 @@ public class DownloadVehicleGame : MonoBehaviour
                     hands.Add(hinfo);
                 }
                 RectTransform rt = hinfo.hand;
-                // A new hand is placed at once; a known hand creeps toward the detection at 4
-                // units per second, which smooths jitter but lags on fast motion.
+                // A new hand is placed at once; a known hand eases toward the detection by the gap
+                // times 4 per second, which smooths jitter.
                 if (IsNew)
                 {
                     rt.anchoredPosition = nextPos;
                 }
                 else
                 {
-                    // When delta is zero, normalized gives zero, so the hand stays put.
                     Vector2 delta = nextPos - rt.anchoredPosition;
-                    Vector2 dir = delta.normalized;
+                    Vector2 dir = delta;
                     rt.anchoredPosition += dir * Time.deltaTime * 4f;
                 }
                 rt.sizeDelta = nextSize;

@@ -54,9 +54,8 @@ public class FishInWaterController : MonoBehaviour
             t = 0;
             timeUpdate = Random.Range(1f, 4f);
 
-            // Draws a group index from 0 to groupCount-1, although there are maxCount / groupCount
-            // groups; indexes without fish change nothing, and higher groups are never picked.
-            int index = Random.Range(0, groupCount);
+            // Draws a group index over all groups, maxCount / groupCount rounded up.
+            int index = Random.Range(0, (maxCount + groupCount - 1) / groupCount);
             Vector3 toPoint = new Vector3(Random.Range(aquariumBound.xMin, aquariumBound.xMax), Random.Range(YMin, YMax), Random.Range(aquariumBound.yMin, aquariumBound.yMax));
             for (int i = 0; i < maxCount; i++)
             {

@@ -72,12 +72,11 @@ public class FlowersGarden3 : MonoBehaviour
     {
         Array.Sort(flowers, delegate (FlowersInfo a, FlowersInfo b)
         {
-            // Null entries compare as equal to anything, so their order among real flowers is not
-            // defined.
-            if (a == null || b == null)
-                return 0;
-            if (a.flower == null || b.flower == null)
-                return 0;
+            // Empty entries go last.
+            if (a == null || a.flower == null)
+                return b == null || b.flower == null ? 0 : 1;
+            if (b == null || b.flower == null)
+                return -1;
             // Never returns 0 for flowers at the same height, so their order can change from one
             // sort to the next.
             return a.flower.GetComponent<RectTransform>().anchoredPosition.y > b.flower.GetComponent<RectTransform>().anchoredPosition.y ? -1 : 1;

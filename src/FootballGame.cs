@@ -95,7 +95,7 @@ public class FootballGame : MonoBehaviour
 
         hands.RemoveAll(val => { if (val.NeedDestroy) { Destroy(val.hand.gameObject); return true; } return false; });
 
-        if (Input.GetKeyDown(KeyCode.R))
+        if (Input.GetKey(KeyCode.R))
         {
             var bRb = ball.GetComponent<Rigidbody>();
             // The body is made kinematic while it is moved so the teleport does not leave it with

@@ -339,8 +339,8 @@ public class GameController : BaseGame
 
         if (game == Game.Balls)
         {
-            // Restarting without stopping the previous coroutine can leave two colour changers
-            // running if the old one has not finished.
+            // A colour changer left from the previous round is stopped first.
+            StopAllCoroutines();
             StartCoroutine(ColorChanger());
         }
     }

@@ -47,8 +47,7 @@ public class IceAgeController : MonoBehaviour
     {
         while (isStarted)
         {
-            // Every 0.1 s a new ten-frame FillFrost starts, so several can overlap and each one
-            // moves t forward.
+            // Every 0.1 s a new FillFrost starts and moves t forward for the next 0.1 s.
             StartCoroutine(FillFrost());
             yield return new WaitForSeconds(0.1f);
         }
@@ -56,7 +55,7 @@ public class IceAgeController : MonoBehaviour
 
     private IEnumerator FillFrost()
     {
-        for (int i = 0; i < 10; i++)
+        for (float i = 0; i < 0.1f; i += Time.deltaTime)
         {
             // t keeps rising while pingpong goes back and forth over 0..1, so the band checks use
             // t but the blend uses pingpong.

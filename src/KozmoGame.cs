@@ -76,8 +76,8 @@ public class KozmoGame : MonoBehaviour
                     handRect.anchoredPosition = pos;
                 else
                 {
-                    // The hand creeps toward the detection at 4 units per second.
-                    var dir = (pos - handRect.anchoredPosition).normalized;
+                    // The hand eases toward the detection by the gap times 4 per second.
+                    var dir = pos - handRect.anchoredPosition;
                     handRect.anchoredPosition +=  dir * Time.deltaTime*4;
                 }
                     

@@ -35,7 +35,7 @@ public class KozmoShuttle : MonoBehaviour
                     if(a == null)
                         return 1;
                     if (b == null)
-                        return 1;
+                        return -1;
                     var at = a.collider.Distance(car_collider).distance;
                     return at.CompareTo(b.collider.Distance(car_collider).distance);
                 });

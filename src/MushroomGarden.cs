@@ -49,16 +49,16 @@ public class MushroomGarden : MonoBehaviour
     private void SortZ()
     {
         // The comparer never returns 0 for two flowers, so equal y values order arbitrarily; null
-        // slots compare equal to anything.
+        // slots go last.
         Array.Sort(flowers, (a, b) =>
         {
             if (a == null)
             {
-                return 0;
+                return b == null ? 0 : 1;
             }
             if (b == null)
             {
-                return 0;
+                return -1;
             }
             return a.GetComponent<RectTransform>().anchoredPosition.y > b.GetComponent<RectTransform>().anchoredPosition.y ? -1 : 1;
         });
@@ -82,6 +82,7 @@ public class MushroomGarden : MonoBehaviour
         RotatedRect[] rects;
         if (kinectData.GetHand2(threshold, out rects))
         {
+            var matched = new List<HandInfo>();
             for (int i = 0; i < rects.Length; i++)
             {
                 var anc = (Vector2)rects[i].Center;
@@ -90,9 +91,9 @@ public class MushroomGarden : MonoBehaviour
                 // 0) and a size of 0.1 maps to about 102x85.
                 var pos = new Vector2(Mathf.Lerp(-512, 512, anc.x), Mathf.Lerp(-424, 424, anc.y));
                 var sz = new Vector2(Mathf.Lerp(0, 1024, size.x), Mathf.Lerp(0, 848, size.y));
-                // A blob reuses the first existing hand that IsThisHand accepts for its position,
-                // otherwise a new hand object is built.
-                var hand = hands.Find(val => val.IsThisHand(pos));
+                // A blob reuses the first existing hand, not taken by another blob this frame, that
+                // IsThisHand accepts for its position, otherwise a new hand object is built.
+                var hand = hands.Find(val => !matched.Contains(val) && val.IsThisHand(pos));
                 if (hand == null)
                 {
                     var handGo = new GameObject("hand_" + i, typeof(BoxCollider2D), typeof(RectTransform), typeof(Image), typeof(Rigidbody2D));
@@ -111,6 +112,7 @@ public class MushroomGarden : MonoBehaviour
                     hand = new HandInfo() { hand = handGo.transform as RectTransform, collider = handGo.GetComponent<BoxCollider2D>() };
                     hands.Add(hand);
                 }
+                matched.Add(hand);
                 var handTrans = hand.hand;
                 handTrans.anchoredPosition = pos;
                 handTrans.sizeDelta = sz;

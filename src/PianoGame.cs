@@ -74,10 +74,9 @@ public class PianoGame : MonoBehaviour
                 }
                 else
                 {
-                    // The step is 4 units per second whatever the distance, so a hand stays behind
-                    // a fast blob; with no gap, normalized gives zero and the hand stays put.
+                    // The step is the gap times 4 per second, so the hand eases onto the blob.
                     var deltaPosition = pos - handTrans.anchoredPosition;
-                    var dir = deltaPosition.normalized;
+                    var dir = deltaPosition;
                     handTrans.anchoredPosition += dir * Time.deltaTime * 4;
                 }
                 handTrans.sizeDelta = sz;

@@ -64,10 +64,10 @@ public class RoadTrack : MonoBehaviour
                 }
                 else
                 {
-                    // Existing hands move 4 units per second toward the blob rather than snapping
-                    // to it.
+                    // Existing hands move toward the blob by the gap times 4 per second rather than
+                    // snapping to it.
                     var deltaPosition = pos - handTrans.anchoredPosition;
-                    var dir = deltaPosition.normalized;
+                    var dir = deltaPosition;
                     handTrans.anchoredPosition += dir * Time.deltaTime * 4;
                 }
                 handTrans.sizeDelta = sz;

@@ -37,6 +37,6 @@ public class Star : MonoBehaviour
     {
         direction = new Vector3(Random.Range(-starBase.GetComponent<RectTransform>().rect.width / 2, starBase.GetComponent<RectTransform>().rect.width / 2),
             Random.Range(-starBase.GetComponent<RectTransform>().rect.height / 2, starBase.GetComponent<RectTransform>().rect.height / 2),
-            starBase.transform.position.z);
+            transform.localPosition.z);
     }
 }

@@ -74,6 +74,7 @@ public class TimeOfYearController : BaseGame {
             {
                 snow.Stop();
                 Destroy(snow.gameObject, 5f);
+                snow = null;
             }
         }
     }

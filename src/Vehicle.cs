@@ -29,8 +29,7 @@ public class Vehicle : MonoBehaviour
             if (track.hands.Count > 0)
             {
                 List<HandInfo> copy = new List<HandInfo>(track.hands);
-                // Sorted by collider distance to the car, nearest first; a null entry forces 1
-                // both ways, so its order is undefined.
+                // Sorted by collider distance to the car, nearest first; null entries go last.
                 copy.Sort((a, b) =>
                 {
                     if (a == null)
@@ -39,7 +38,7 @@ public class Vehicle : MonoBehaviour
                     }
                     if (b == null)
                     {
-                        return 1;
+                        return -1;
                     }
                     var da = b.collider.Distance(car_collider).distance;
                     var db = a.collider.Distance(car_collider).distance;

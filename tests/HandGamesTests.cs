@@ -194,9 +194,16 @@ public class HandGamesTests : EngineTest
 
         var hand = HandA(canvas);
         HandA(vehicles);
+        // A null entry in the hand lists sorts after the hands.
+        track.hands.Add(null);
+        download.hands.Add(null);
+        float carY = car.transform.position.y, vehicleY = vehicle.transform.position.y;
         Frames(3);
         foreach (var c in new Component[] { car, vehicle })
             Assert.True(c.transform.position.x == 300 && c.transform.position.y < 299.9f && c.transform.position.y > PosA.y);
+        Assert.True(car.transform.position.y < carY && vehicle.transform.position.y < vehicleY);
+        track.hands.Remove(null);
+        download.hands.Remove(null);
         other.transform.position = car.transform.position;
         Touch(car.GetComponent<Collider2D>(), other);
         Engine.Frame();
@@ -210,6 +217,11 @@ public class HandGamesTests : EngineTest
         Assert.Equal(Mathf.Repeat(offset + 0.5f, 1f), road.roadMat.mainTextureOffset.x, 4);
         Assert.Equal(-100 * road.roadMat.mainTextureOffset.x, road.lineRoad.anchoredPosition.x, 3);
         Gone(hand);
+
+        // The blob moves 6 px (14 units): the hand follows it, not at 4 units per second.
+        hand = HandA(canvas);
+        WriteDepth(6, (f, x, y) => (ushort)(f < 5 && new Rectangle(106, 100, 40, 60).Contains(x, y) ? 1300 : 1600));
+        Until(() => hand.transform.position.x > PosA.x + 10, 0.005f);
     }
 
     [Fact]

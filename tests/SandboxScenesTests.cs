@@ -260,10 +260,10 @@ public class SandboxScenesTests : EngineTest
         }
         r.gameObject.AddComponent<IceAgeController>().frostColor = Color.white;
         Tablet("#game:frostspeed|0.5");
-        Frames(10);
+        Frames(20);
         Assert.NotEqual(Color.green, Mat(r).GetColor("_Color1"));
         Assert.Equal(Color.green, Mat(r).GetColor("_Color2"));
-        Frames(40);
+        Frames(60);
         Assert.Equal(Color.white, Mat(r).GetColor("_Color5"));
     }
 
