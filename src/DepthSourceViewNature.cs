@@ -925,8 +925,8 @@ public class DepthSourceViewNature : MonoBehaviour
                         // at least 1.
                         r.x = Mathf.Clamp(ROI.x, 0, grayTextureData.Width - ROI.width);
                         r.y = Mathf.Clamp(ROI.y, 0, grayTextureData.Height - ROI.height);
-                        r.width = Mathf.Clamp(ROI.width, 1, grayTextureData.Width - ROI.x);
-                        r.height = Mathf.Clamp(ROI.height, 1, grayTextureData.Height - ROI.y);
+                        r.width = Mathf.Clamp(ROI.width, 1, grayTextureData.Width - r.x);
+                        r.height = Mathf.Clamp(ROI.height, 1, grayTextureData.Height - r.y);
                         ROI = r;
                     }
                     else if (AutoCalibrateFull)

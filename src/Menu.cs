@@ -51,8 +51,8 @@ public class Menu : MonoBehaviour
             titleText.text = doc["Title"].GetInnerTextValue(MainController.Instance.lang.ToString());
         }
         // One entry per started block of four, so a partial last page still gets a key; with no
-        // entries the map stays empty.
-        for (int i = 0, j = 0; j < doc["Games"].Count; i++, j += 4)
+        // entries page 0 is kept, empty.
+        for (int i = 0, j = 0; j < doc["Games"].Count || i == 0; i++, j += 4)
         {
             menuList.Add(i, j);
         }

@@ -31,9 +31,7 @@ public class SandboxContentController : MonoBehaviour
         threasureParent.localPosition = Vector3.zero;
         threasureParent.localScale = Vector3.one;
 
-        // Gated on the static renderer but reads and writes sandboxDepthColors, so both must be
-        // assigned or this block throws.
-        if (sandboxStaticDepthColors)
+        if (sandboxDepthColors)
         {
             var mat = sandboxDepthColors.material;
             // GetValueWithAdd falls back to the material's current colour, so the first run writes
@@ -69,7 +67,7 @@ public class SandboxContentController : MonoBehaviour
                 var pos = new Vector3(UnityEngine.Random.Range(spawnRegionMinX, spawnRegionMaxX), 0f, UnityEngine.Random.Range(spawnRegionMinY, spawnRegionMaxY));
                 // Chests sit at local-space height 0 under the parent with a random yaw in whole
                 // degrees.
-                var _threasure = Instantiate(threasures[(int)Mathf.Repeat(i, threasures.Length)], pos, Quaternion.Euler(0f, Random.Range(0, 360), 0f), threasureParent);
+                var _threasure = Instantiate(threasures[(int)Mathf.Repeat(i, threasures.Length)], threasureParent.TransformPoint(pos), Quaternion.Euler(0f, Random.Range(0, 360), 0f), threasureParent);
             }
         }
     }
@@ -142,7 +140,7 @@ public class SandboxContentController : MonoBehaviour
                 float spawnRegionMaxY = spawnRegion.yMax;
 
                 var pos = new Vector3(UnityEngine.Random.Range(spawnRegionMinX, spawnRegionMaxX), 0f, UnityEngine.Random.Range(spawnRegionMinY, spawnRegionMaxY));
-                var _threasure = Instantiate(threasures[(int)Mathf.Repeat(i, threasures.Length)], pos, Quaternion.Euler(0f, Random.Range(0, 360), 0f), threasureParent);
+                var _threasure = Instantiate(threasures[(int)Mathf.Repeat(i, threasures.Length)], threasureParent.TransformPoint(pos), Quaternion.Euler(0f, Random.Range(0, 360), 0f), threasureParent);
             }
         }
 
@@ -155,9 +153,7 @@ public class SandboxContentController : MonoBehaviour
     {
         Color previousGizmos = Gizmos.color;
         Gizmos.color = Color.yellow;
-        // The centre is subtracted, so the gizmo is mirrored against where chests spawn unless the
-        // region is centred on the origin.
-        Gizmos.DrawWireCube(transform.position - new Vector3(spawnRegion.center.x, 0, spawnRegion.center.y),
+        Gizmos.DrawWireCube(transform.position + new Vector3(spawnRegion.center.x, 0, spawnRegion.center.y),
             new Vector3(spawnRegion.width, 1, spawnRegion.height));
         Gizmos.color = previousGizmos;
     }

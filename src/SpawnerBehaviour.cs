@@ -13,7 +13,7 @@ public abstract class SpawnerBehaviour : MonoBehaviour {
     public UpdateFrequency updateFrequency = UpdateFrequency.OnStart;
 
     /// <summary>
-    /// Screen rect with a top-left origin, as built by RectTransformToScreenSpace.
+    /// Screen rect with a bottom-left origin, as built by RectTransformToScreenSpace.
     /// </summary>
     public Rect VisibleAreaScreenRect { get => RectTransformToScreenSpace(VisibleArea.Container); }
     public Faders VisibleArea;
@@ -95,9 +95,6 @@ public abstract class SpawnerBehaviour : MonoBehaviour {
                 {
                     if(type != SpawnerType.FullScreen)
                     {
-                        // Border and AllCorners points are tested in top-left screen coordinates,
-                        // while WorldToScreenPoint gives bottom-left ones, so the vertical strips
-                        // are mirrored.
                         if(r1.Contains(screenSpace) || r2.Contains(screenSpace) || r3.Contains(screenSpace) || r4.Contains(screenSpace))
                         {
                             points.Add(i);
@@ -121,14 +118,14 @@ public abstract class SpawnerBehaviour : MonoBehaviour {
     }
 
     /// <summary>
-    /// Converts to a top-left-origin screen rect by flipping Y against Screen.height and shifting
-    /// by the pivot.
+    /// Converts to a bottom-left-origin screen rect, as WorldToScreenPoint gives, shifting by the
+    /// pivot.
     /// </summary>
     public static Rect RectTransformToScreenSpace(RectTransform transform) {
         Vector2 size = Vector2.Scale(transform.rect.size, transform.lossyScale);
-        Rect rect = new Rect(transform.position.x, Screen.height - transform.position.y, size.x, size.y);
+        Rect rect = new Rect(transform.position.x, transform.position.y, size.x, size.y);
         rect.x -= transform.pivot.x * size.x;
-        rect.y -= (1.0f - transform.pivot.y) * size.y;
+        rect.y -= transform.pivot.y * size.y;
         return rect;
     }
 

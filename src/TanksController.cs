@@ -99,15 +99,15 @@ public class TanksController : MonoBehaviour
 
 
     /// <summary>
-    /// Converts a RectTransform into a screen rect with a top-left origin, with y flipped against
-    /// Screen.height and the pivot taken into account.
+    /// Converts a RectTransform into a screen rect with a bottom-left origin, as WorldToScreenPoint
+    /// gives, with the pivot taken into account.
     /// </summary>
     public static Rect RectTransformToScreenSpace(RectTransform transform)
     {
         Vector2 size = Vector2.Scale(transform.rect.size, transform.lossyScale);
-        Rect rect = new Rect(transform.position.x, Screen.height - transform.position.y, size.x, size.y);
+        Rect rect = new Rect(transform.position.x, transform.position.y, size.x, size.y);
         rect.x -= (transform.pivot.x * size.x);
-        rect.y -= ((1.0f - transform.pivot.y) * size.y);
+        rect.y -= (transform.pivot.y * size.y);
         return rect;
     }
 

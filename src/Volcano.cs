@@ -84,8 +84,10 @@ public class Volcano : MonoBehaviour
                         }
                     });
                     volcanoObj = Array.FindAll(volcanoObj, val => val != null && val.volcanoObj != null);
-                    if (volcanoObj.Length != volcanoPos.Length) return;
+                    if (volcanoObj.Length < volcanoPos.Length) return;
                 }
+                // All objects are flagged first and each matched one is cleared below.
+                Array.ForEach(volcanoObj, val => { if (val != null) val.NeedDestroy = true; });
                 for (int i = 0; i < volcanoPos.Length; i++)
                 {
                     Vector2 meshSize = new Vector2(termrainBounds.size.x, termrainBounds.size.z);
@@ -103,7 +105,7 @@ public class Volcano : MonoBehaviour
                     // from the depth view's position.
                     Vector3 calPos = new Vector3(
                         normalizedPos.x * meshSize.x * vect.x,
-                        transform.position.y,
+                        transform.position.y - plpos.y,
                         normalizedPos.y * meshSize.y * vect.z);
                     if (swapX) calPos.x = -calPos.x;
                     if (swapYZ) calPos.z = -calPos.z;
@@ -117,10 +119,8 @@ public class Volcano : MonoBehaviour
                     }
                     else
                     {
-                        // All objects are flagged first and only the matched one is cleared. An
-                        // object within 5 units of the target counts as the same volcano;
+                        // An object within 5 units of the target counts as the same volcano;
                         // otherwise slot i is used.
-                        Array.ForEach(volcanoObj, val => { if (val != null) val.NeedDestroy = true; });
                         var fin = Array.Find(volcanoObj, val => Vector3.Distance(val.volcanoObj.transform.position, challPos) < 5);
                         // Moves 10% of the remaining distance per frame, so the effect eases
                         // toward a new detection instead of jumping.
@@ -205,8 +205,8 @@ public class Volcano : MonoBehaviour
                 var d = kinectDataDepth.ROI;
                 d.x = Mathf.Clamp(kinectDataDepth.ROI.x, 0, bw.Width - kinectDataDepth.ROI.width);
                 d.y = Mathf.Clamp(kinectDataDepth.ROI.y, 0, bw.Height - kinectDataDepth.ROI.height);
-                d.width = Mathf.Clamp(kinectDataDepth.ROI.width, 1, bw.Width - kinectDataDepth.ROI.x);
-                d.height = Mathf.Clamp(kinectDataDepth.ROI.height, 1, bw.Height - kinectDataDepth.ROI.y);
+                d.width = Mathf.Clamp(kinectDataDepth.ROI.width, 1, bw.Width - d.x);
+                d.height = Mathf.Clamp(kinectDataDepth.ROI.height, 1, bw.Height - d.y);
                 kinectDataDepth.ROI = d;
             }
             bw.ROI = kinectDataDepth.ROI;
@@ -270,15 +270,15 @@ public class Volcano : MonoBehaviour
                                 if (kinectDataDepth.ShowGray)
                                 {
                                     bw.Draw(approxContour.ToArray(), new Gray(150), 2);
-                                    bw.Draw(rec.Area.ToString(), rec.Location, FontFace.HersheyComplex, 1, new Gray(255), 1);
-                                    CvInvoke.Rectangle(bw, rec, new MCvScalar(255, 255, 255, 255), 1);
+                                    bw.Draw(rec.Area.ToString(), CvInvoke.BoundingRectangle(contours[i]).Location, FontFace.HersheyComplex, 1, new Gray(255), 1);
+                                    CvInvoke.Rectangle(bw, CvInvoke.BoundingRectangle(contours[i]), new MCvScalar(255, 255, 255, 255), 1);
                                 }
                                 else
                                 {
                                     vl.ROI = kinectDataDepth.ROI;
                                     vl.Draw(approxContour.ToArray(), new Bgra(25, 255, 255, 255), 2);
-                                    vl.Draw(rec.Area.ToString(), rec.Location, FontFace.HersheyComplex, 1, new Bgra(25, 255, 255, 255), 1);
-                                    CvInvoke.Rectangle(vl, rec, new MCvScalar(255, 255, 255, 255), 1);
+                                    vl.Draw(rec.Area.ToString(), CvInvoke.BoundingRectangle(contours[i]).Location, FontFace.HersheyComplex, 1, new Bgra(25, 255, 255, 255), 1);
+                                    CvInvoke.Rectangle(vl, CvInvoke.BoundingRectangle(contours[i]), new MCvScalar(255, 255, 255, 255), 1);
                                     vl.ROI = Rectangle.Empty;
                                 }
                             }
@@ -323,14 +323,14 @@ public class Volcano : MonoBehaviour
                                                 {
                                                     if (kinectDataDepth.ShowGray)
                                                     {
-                                                        vl.ROI = kinectDataDepth.ROI;
+                                                        bw.ROI = Rectangle.Empty;
                                                         CvInvoke.Rectangle(bw, rects[i], new MCvScalar(255, 255, 255, 255), 3);
                                                         CvInvoke.Rectangle(bw, rects[j], new MCvScalar(255, 255, 255, 255), 3);
-                                                        vl.ROI = Rectangle.Empty;
+                                                        bw.ROI = kinectDataDepth.ROI;
                                                     }
                                                     else
                                                     {
-                                                        vl.ROI = kinectDataDepth.ROI;
+                                                        vl.ROI = Rectangle.Empty;
                                                         CvInvoke.Rectangle(vl, rects[i], new MCvScalar(10, 205, 255, 255), 3);
                                                         CvInvoke.Rectangle(vl, rects[j], new MCvScalar(10, 205, 255, 255), 3);
                                                         vl.ROI = Rectangle.Empty;

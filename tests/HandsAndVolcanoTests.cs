@@ -111,6 +111,24 @@ public class HandsAndVolcanoTests : EngineTest
     }
 
     [Fact]
+    public void OfTwoVolcanoesOnlyTheFlattenedOneGoes()
+    {
+        var view = View();
+        var volcano = MakeVolcano(view);
+        Func<int, int, byte> other = (x, y) => Mound(x + 200, y - 100);
+        Draw(view, (x, y) => Math.Min(Mound(x, y), other(x, y)));
+        Frames(35, 0.1f);
+        Assert.Equal(2, volcano.transform.childCount);
+        // The last matched stays unflagged; flatten its mound and keep the other one.
+        Transform kept = volcano.transform.GetChild(0), flattened = volcano.transform.GetChild(1);
+        var keptAt = kept.position;
+        Draw(view, flattened.position.x < 0 ? other : Mound);
+        Frames(30, 0.3f);
+        Assert.True(flattened == null);
+        Assert.True(kept != null && kept.position == keptAt);
+    }
+
+    [Fact]
     public void AutoCalibrateTurnsTheDrawnRectangleIntoTheRoi()
     {
         var view = View();

@@ -104,6 +104,27 @@ public class MenuAndTabletTests : EngineTest
         }
     }
 
+    [Fact]
+    public void MenuWithNoEntriesBuildsAnEmptyPageWithoutAnError()
+    {
+        const string baseDirectory = "APP_CONTEXT_BASE_DIRECTORY";
+        object programDirectory = AppContext.GetData(baseDirectory);
+        Directory.CreateDirectory(Path.Combine(WorkDir, "StreamingAssets"));
+        File.WriteAllText(Path.Combine(WorkDir, "StreamingAssets", "Games.xml"), "<Menu><Title><En>No games</En></Title><Games></Games></Menu>");
+        AppContext.SetData(baseDirectory, WorkDir + Path.DirectorySeparatorChar);
+        try
+        {
+            var menu = BuildMenu();
+            Frames(3);
+            Assert.Equal(0, menu.menuGrid.childCount);
+            Assert.DoesNotContain(Engine.Log, line => line.Contains("Exception"));
+        }
+        finally
+        {
+            AppContext.SetData(baseDirectory, programDirectory);
+        }
+    }
+
     // The menu scene's info box, visible as the scene holds it.
     static InfoBox Box()
     {

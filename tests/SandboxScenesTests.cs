@@ -122,18 +122,24 @@ public class SandboxScenesTests : EngineTest
         themes[0].gameObject.SetActive(true);
         var chest = Add<Transform>("Chest", true).gameObject;
         var sc = Add<SandboxContentController>();
+        sc.transform.position = new Vector3(100, 0, 0);
         sc.Colouring = themes.Select(t => t.gameObject).ToArray();
         sc.threasures = new[] { chest, Add<Transform>("Coin", true).gameObject };
         sc.volcano = Add<Volcano>();
         sc.volcano.kinectDataDepth = view;
-        sc.sandboxDepthColors = sc.sandboxStaticDepthColors = Rend();
+        sc.sandboxDepthColors = Rend();
         sc.sandboxDepthColors.sharedMaterial.SetColor("_ColorTop", Color.red);
+        Store("SANDBOX_COLORS", ("_ColorTop", Color.blue));
         var finder = Add<FinderGame>();
         typeof(FinderGame).GetField("threasures", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(finder, new[] { chest });
 
         Frames(2);
-        Assert.NotEqual(Color.red, Mat(sc.sandboxDepthColors).GetColor("_ColorTop"));
+        // The stored colour, drifting 2.5% a frame.
+        Assert.True(Mat(sc.sandboxDepthColors).GetColor("_ColorTop").b > 0.9f);
+        Assert.NotEqual(Color.blue, Mat(sc.sandboxDepthColors).GetColor("_ColorTop"));
         var chests = sc.transform.GetChild(0);
+        void InRegion() => Assert.All(chests.Cast<Transform>(), c => Assert.True(Math.Abs(c.localPosition.x) <= 40 && Math.Abs(c.localPosition.z) <= 40));
+        InRegion();
         var first = chests.GetChild(0);
         Press(KeyCode.V);
         Press(KeyCode.Return);
@@ -141,6 +147,7 @@ public class SandboxScenesTests : EngineTest
         Assert.Same(themes[1].material, Mat(view));
         Assert.True(first == null);
         Assert.Equal(4, chests.childCount);
+        InRegion();
 
         var found = finder.transform.GetChild(0).GetChild(0);
         Tablet("upd");

@@ -115,7 +115,8 @@ public class TerrainGamesTests : EngineTest
 
     static int Count<T>() where T : Object => Object.FindObjectsOfType<T>().Length;
 
-    static bool Edge(Vector3 p) => Math.Abs(p.x) > 57.6f - 115.2f / 7 || Math.Abs(p.z) > 48.6f - 97.2f / 6;
+    // dz: the area moved that far up the screen (+z), e.g. by a stored FADER Center of (0, 10 * dz).
+    static bool Edge(Vector3 p, float dz = 0) => Math.Abs(p.x) > 57.6f - 115.2f / 7 || Math.Abs(p.z - dz) > 48.6f - 97.2f / 6;
 
     [Fact]
     public void BallsGameNamesTheBorderColourEndsOnTimeAndEnterRestarts()
@@ -150,6 +151,7 @@ public class TerrainGamesTests : EngineTest
     [Fact]
     public void SpawnPointsLieInTheStripsCornersOrWholeArea()
     {
+        XMLSettings.SetValue("FADER", "Center", new Vector2(0, 100));
         Sand();
         var spawners = Enumerable.Range(0, 3).Select(t => Spawner<SpawnerBalls>()).ToArray();
         spawners[1].type = SpawnerBehaviour.SpawnerType.AllCorners;
@@ -160,15 +162,16 @@ public class TerrainGamesTests : EngineTest
         Wait(1.1f);
 
         var grid = Find<DepthSourceViewNature>().GridPoints;
-        Func<int, float> x = i => Math.Abs(grid[i].x), z = i => Math.Abs(grid[i].z);
+        Func<int, float> x = i => Math.Abs(grid[i].x), z = i => Math.Abs(grid[i].z - 10);
         var all = Enumerable.Range(0, grid.Length).Where(i => i % 10 == 0 && x(i) < 57.6f && z(i) < 48.6f).ToArray();
-        Assert.Equal(all.Where(i => Edge(grid[i])), points(0));
+        Assert.Equal(all.Where(i => Edge(grid[i], 10)), points(0));
         Assert.Equal(all.Where(i => x(i) > 41.1f && z(i) > 32.4f), points(1));
         Assert.Equal(all, points(2));
+        Assert.All(Enumerable.Range(0, 100).Select(i => spawners[0].RandomPointInVisibleAreaScreenRect()), p => Assert.True(Math.Abs(p.x) < 57.6f && Math.Abs(p.y - 10) < 48.6f));
 
         area.Container.sizeDelta /= 2;
         Wait(1.1f);
-        Assert.Equal(all.Where(i => Edge(grid[i])), points(0));
+        Assert.Equal(all.Where(i => Edge(grid[i], 10)), points(0));
         Assert.Equal(all.Where(i => x(i) < 28.8f && z(i) < 24.3f), points(2));
     }
 
@@ -309,13 +312,17 @@ public class TerrainGamesTests : EngineTest
     public void TanksAppearOnEdgePointsAndExplodeOnRisingSand()
     {
         XMLSettings.SetValue("TANKSGAME", "MaxCountTanks", 1);
+        XMLSettings.SetValue("FADER", "Center", new Vector2(0, 100));
         Sand();
         var controller = new GameObject("TanksController").AddComponent<TanksController>();
         controller.VisibleArea = area;
         controller.tankPref = Creature<Tank>();
         Until(() => Find<Tank>());
         var tank = Find<Tank>();
-        Assert.True(Edge(tank.transform.position));
+        Assert.True(Edge(tank.transform.position, 10));
+        var grid = Find<DepthSourceViewNature>().GridPoints;
+        var points = (int[])typeof(TanksController).GetField("spawnPoints", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
+        Assert.Equal(Enumerable.Range(0, grid.Length).Where(i => i % 10 == 0 && Math.Abs(grid[i].x) < 57.6f && Math.Abs(grid[i].z - 10) < 48.6f && Edge(grid[i], 10)), points);
         Wait(1.2f);
         Assert.Equal(5f, tank.transform.position.y, 2);
 
