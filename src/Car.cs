@@ -35,7 +35,7 @@ public class Car : MonoBehaviour
                     // Null entries are sorted last.
                     if (a == null)
                     {
-                        return 1;
+                        return b == null ? 0 : 1;
                     }
                     else if (b == null)
                     {

@@ -33,7 +33,7 @@ public class KozmoShuttle : MonoBehaviour
                 { 
                     // A null entry is always pushed toward the end.
                     if(a == null)
-                        return 1;
+                        return b == null ? 0 : 1;
                     if (b == null)
                         return -1;
                     var at = a.collider.Distance(car_collider).distance;

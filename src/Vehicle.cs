@@ -34,7 +34,7 @@ public class Vehicle : MonoBehaviour
                 {
                     if (a == null)
                     {
-                        return 1;
+                        return b == null ? 0 : 1;
                     }
                     if (b == null)
                     {
