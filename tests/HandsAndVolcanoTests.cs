@@ -143,16 +143,7 @@ public class HandsAndVolcanoTests : EngineTest
     [Fact]
     public void CalibrateMinDepthSweepKeepsTheLongestRun()
     {
-        var view = View();
-        MakeVolcano(view);
-        Frames(35, 0.1f);
-        view.CalibrateMinDepth();
-        for (int i = 0; i < 320; i++)
-        {
-            float d = view.DepthDistance;
-            Draw(view, (x, y) => (byte)((d >= 60 && d < 80 && In(x, y, 140, 110, 220, 200)) || (d >= 120 && d < 160 && In(x, y, 100, 80, 300, 250)) ? 200 : 0));
-            Engine.Frame(0.1f);
-        }
+        var view = Sweep(320, (d, x, y) => (d >= 60 && d < 80 && In(x, y, 140, 110, 220, 200)) || (d >= 120 && d < 160 && In(x, y, 100, 80, 300, 250)));
         // Rectangle A for distances 60..79, B for 120..159: the longer run wins, at its last distance.
         Assert.False(view.AutoCalibrateFull);
         Assert.Equal(159f, view.DepthDistance);
@@ -162,18 +153,25 @@ public class HandsAndVolcanoTests : EngineTest
     [Fact]
     public void CalibrateSweepWithOnlyAShortRunNarrowsTheBandAndSweepsAgain()
     {
+        var view = Sweep(360, (d, x, y) => d >= 60 && d < 66 && In(x, y, 100, 80, 300, 250));
+        // Six distances are no stable run: the band narrows from 20 to 19 and the next sweep passes them.
+        Assert.Equal(19f, view.DepthSize);
+        Assert.True(view.DepthDistance > 70, view.DepthDistance.ToString());
+    }
+
+    // Starts the min-depth calibration and runs its sweep over frames, the sand lit where lit(distance, x, y).
+    static DepthSourceViewNature Sweep(int frames, Func<float, int, int, bool> lit)
+    {
         var view = View();
         MakeVolcano(view);
         Frames(35, 0.1f);
         view.CalibrateMinDepth();
-        for (int i = 0; i < 360; i++)
+        for (int i = 0; i < frames; i++)
         {
             float d = view.DepthDistance;
-            Draw(view, (x, y) => (byte)(d >= 60 && d < 66 && In(x, y, 100, 80, 300, 250) ? 200 : 0));
+            Draw(view, (x, y) => (byte)(lit(d, x, y) ? 200 : 0));
             Engine.Frame(0.1f);
         }
-        // Six distances are no stable run: the band narrows from 20 to 19 and the next sweep passes them.
-        Assert.Equal(19f, view.DepthSize);
-        Assert.True(view.DepthDistance > 70, view.DepthDistance.ToString());
+        return view;
     }
 }

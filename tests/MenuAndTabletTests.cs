@@ -64,13 +64,8 @@ public class MenuAndTabletTests : EngineTest
     [Fact]
     public void MenuPagesFourEntriesWrapsAndAClickLoadsTheEntrysSceneWithItsArgument()
     {
-        const string baseDirectory = "APP_CONTEXT_BASE_DIRECTORY";
-        object programDirectory = AppContext.GetData(baseDirectory);
-        Directory.CreateDirectory(Path.Combine(WorkDir, "StreamingAssets"));
-        File.WriteAllText(Path.Combine(WorkDir, "StreamingAssets", "Games.xml"), "<Menu><Title><En>Six games</En></Title><Games>" +
-            string.Concat(Enumerable.Range(0, 6).Select(i => $"<Game><Name><En>G{i}</En></Name><Scene arg=\"a{i}\">S{i}</Scene></Game>")) + "</Games></Menu>");
-        AppContext.SetData(baseDirectory, WorkDir + Path.DirectorySeparatorChar);
-        try
+        WithGames("<Menu><Title><En>Six games</En></Title><Games>" +
+            string.Concat(Enumerable.Range(0, 6).Select(i => $"<Game><Name><En>G{i}</En></Name><Scene arg=\"a{i}\">S{i}</Scene></Game>")) + "</Games></Menu>", () =>
         {
             var menu = BuildMenu();
             Frames(3);
@@ -97,27 +92,32 @@ public class MenuAndTabletTests : EngineTest
             Frames(2);
             Assert.Equal("S1", SceneManager.GetActiveScene().name);
             Assert.Equal(new[] { "a1" }, args);
-        }
-        finally
-        {
-            AppContext.SetData(baseDirectory, programDirectory);
-        }
+        });
     }
 
     [Fact]
     public void MenuWithNoEntriesBuildsAnEmptyPageWithoutAnError()
     {
-        const string baseDirectory = "APP_CONTEXT_BASE_DIRECTORY";
-        object programDirectory = AppContext.GetData(baseDirectory);
-        Directory.CreateDirectory(Path.Combine(WorkDir, "StreamingAssets"));
-        File.WriteAllText(Path.Combine(WorkDir, "StreamingAssets", "Games.xml"), "<Menu><Title><En>No games</En></Title><Games></Games></Menu>");
-        AppContext.SetData(baseDirectory, WorkDir + Path.DirectorySeparatorChar);
-        try
+        WithGames("<Menu><Title><En>No games</En></Title><Games></Games></Menu>", () =>
         {
             var menu = BuildMenu();
             Frames(3);
             Assert.Equal(0, menu.menuGrid.childCount);
             Assert.DoesNotContain(Engine.Log, line => line.Contains("Exception"));
+        });
+    }
+
+    // Runs with the program's StreamingAssets/Games.xml read from the test's folder.
+    void WithGames(string gamesXml, Action run)
+    {
+        const string baseDirectory = "APP_CONTEXT_BASE_DIRECTORY";
+        object programDirectory = AppContext.GetData(baseDirectory);
+        Directory.CreateDirectory(Path.Combine(WorkDir, "StreamingAssets"));
+        File.WriteAllText(Path.Combine(WorkDir, "StreamingAssets", "Games.xml"), gamesXml);
+        AppContext.SetData(baseDirectory, WorkDir + Path.DirectorySeparatorChar);
+        try
+        {
+            run();
         }
         finally
         {
