@@ -188,30 +188,30 @@ namespace TCPNET {
         /// </summary>
         /// <returns>Если была найдена устройство с указанным EP вернет true, иначе false.</returns>
         public bool SendMessageTo(byte[] data, IPEndPoint Target) {
-            TServerClientParams Сlient = null;
+            TServerClientParams Client = null;
             lock (Clients)
-            foreach (var Сlient2 in Clients) {
-                if (Сlient2.ClientEP.ToString() == Target.ToString()) {
-                    Сlient = Сlient2;
+            foreach (var Candidate in Clients) {
+                if (Candidate.ClientEP.ToString() == Target.ToString()) {
+                    Client = Candidate;
                     break;
                 }
             }
 
-            if (Сlient == null) {
+            if (Client == null) {
                 // Если не смогли найти соответствующий заданному ClientEP клиента,
                 // То к сожалению завершаем процедуру пересыла данных
                 return false;
             }
 
-            return SendMessageTo(data, Сlient);
+            return SendMessageTo(data, Client);
         }
 
         /// <summary>
         /// Отправляет сообщение клиенту.
         /// </summary>
         /// <returns>Возвращает true.</returns>
-        public bool SendMessageTo(byte[] data, TServerClientParams Сlient) {
-            Сlient.Client.GetStream().Write(data, 0, data.Length);
+        public bool SendMessageTo(byte[] data, TServerClientParams Client) {
+            Client.Client.GetStream().Write(data, 0, data.Length);
 
             return true;
         }
@@ -220,8 +220,8 @@ namespace TCPNET {
         /// Отправляет сообщение клиенту.
         /// </summary>
         /// <returns>Возвращает true.</returns>
-        public bool SendMessageTo(string data, TServerClientParams Сlient) {
-            NetworkStream stream = Сlient.Client.GetStream();
+        public bool SendMessageTo(string data, TServerClientParams Client) {
+            NetworkStream stream = Client.Client.GetStream();
             Byte[] data2 = Encoding.ASCII.GetBytes(data);
 
             stream.Write(data2, 0, data2.Length);
