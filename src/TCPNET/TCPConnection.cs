@@ -239,16 +239,16 @@ namespace TCPNET {
                 while (true) {
                     byte[] reply;
                     Int32 bytes = -1;
-                    int botstsize;
-                    botstsize = PacketSize;
-                    reply = new Byte[botstsize];
-                    bytes = TCPClient.GetStream().Read(reply, 0, botstsize);
+                    int bufferSize;
+                    bufferSize = PacketSize;
+                    reply = new Byte[bufferSize];
+                    bytes = TCPClient.GetStream().Read(reply, 0, bufferSize);
 
                     if (bytes > 0) {
-                        byte[] reply2 = new byte[bytes];
-                        Array.Copy(reply, reply2, bytes);
+                        byte[] received = new byte[bytes];
+                        Array.Copy(reply, received, bytes);
 
-                        EventOnGotMessage(reply2);
+                        EventOnGotMessage(received);
                     } else {
                         if (ConnectionStatus != enum_ConnectionStatus.Logout)
                             break;

@@ -160,11 +160,11 @@ namespace TCPNET {
 
                 int i;
                 while ((i = stream.Read(bytes, 0, bytes.Length)) != 0) {
-                    Byte[] reply2 = new byte[i];
-                    Array.Copy(bytes, reply2, i);
+                    Byte[] received = new byte[i];
+                    Array.Copy(bytes, received, i);
 
                     if (EventOnGotMessage != null)
-                        EventOnGotMessage(reply2, ClientData);
+                        EventOnGotMessage(received, ClientData);
                 }
 
                 stream.Close();
@@ -222,9 +222,9 @@ namespace TCPNET {
         /// <returns>Возвращает true.</returns>
         public bool SendMessageTo(string data, TServerClientParams Client) {
             NetworkStream stream = Client.Client.GetStream();
-            Byte[] data2 = Encoding.ASCII.GetBytes(data);
+            Byte[] bytes = Encoding.ASCII.GetBytes(data);
 
-            stream.Write(data2, 0, data2.Length);
+            stream.Write(bytes, 0, bytes.Length);
             return true;
         }
 
