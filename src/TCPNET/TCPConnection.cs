@@ -45,7 +45,7 @@ namespace TCPNET {
         #endregion
 
         public TConnection() {
-            Debug.Log(3);
+            Debug.Log(DebugConstants.initTConnection);
         }
 
         public int Count() {
