@@ -137,17 +137,17 @@ public class RegistrationFormScreen : MonoBehaviour
 			MainController.Instance.StartCoroutine(
 				GetRequest(
 					infoQuery,
-					answ_url =>
+					info_answer =>
 					{
-						Debug.Log("getinfo " + answ_url);
-						if (!string.IsNullOrEmpty(answ_url))
+						Debug.Log("getinfo " + info_answer);
+						if (!string.IsNullOrEmpty(info_answer))
 						{
-							string id = answ_url.Before(">>");
+							string id = info_answer.Before(">>");
 
 							if (!PlayerPrefs.HasKey("Info") || PlayerPrefs.GetString("Info") != id)
 							{
 								Menu.newInfoID = id;
-								var info = answ_url.After(">>");
+								var info = info_answer.After(">>");
 								Menu.newInfo = info;
 							}
 						}
@@ -161,17 +161,17 @@ public class RegistrationFormScreen : MonoBehaviour
 			StartCoroutine(
 				GetRequest(
 					infoQuery,
-					answ_url =>
+					info_answer =>
 					{
-						Debug.Log("getinfo " + answ_url);
-						if (!string.IsNullOrEmpty(answ_url))
+						Debug.Log("getinfo " + info_answer);
+						if (!string.IsNullOrEmpty(info_answer))
 						{
-							string id = answ_url.Before(">>");
+							string id = info_answer.Before(">>");
 
 							if (!PlayerPrefs.HasKey("Info") || PlayerPrefs.GetString("Info") != id)
 							{
 								Menu.newInfoID = id;
-								var info = answ_url.After(">>");
+								var info = info_answer.After(">>");
 								Menu.newInfo = info;
 							}
 						}
