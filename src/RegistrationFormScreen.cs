@@ -245,7 +245,7 @@ public class RegistrationFormScreen : MonoBehaviour
 		}
 		else
 		{
-			progressBar.SetProgress(((float)e.ProgressPercentage)/100f,
+			progressBar.SetProgress(e.ProgressPercentage/100f,
 				string.Format("Загрузка обновления: {0}%", e.ProgressPercentage));
 		}
 	}
