@@ -54,8 +54,8 @@ namespace StandartHelperLibrary.FileHelper
         public static string GetNameWithoutExtFromPath(string Path)
         {
             TWordInStr tword = new TWordInStr(Path, '/', '\\');
-            TWordInStr tword1 = new TWordInStr(tword.Word(tword.CountWords - 1), '.', '\t');
-            return tword1.Word(0);
+            TWordInStr nameWords = new TWordInStr(tword.Word(tword.CountWords - 1), '.', '\t');
+            return nameWords.Word(0);
         }
 
         public static string GetPathFromFileName(string Path)

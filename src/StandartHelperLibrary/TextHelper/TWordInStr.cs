@@ -45,15 +45,15 @@ namespace StandartHelperLibrary.TextHelper
         /// </summary>
         private string DeleteSeparatorInStart(string Str, params char[] Separation)
         {
-            bool flag = true;
-            while (flag)
+            bool stripped = true;
+            while (stripped)
             {
-                flag = false;
+                stripped = false;
                 foreach (char separationItem in Separation)
                     if ((Str.Length > 0) && (Str[0] == separationItem))
                     {
                         Str = Str.Remove(0, 1);
-                        flag = true;
+                        stripped = true;
                     }
             }
             return Str;
