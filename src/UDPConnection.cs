@@ -151,9 +151,9 @@ public class UDPConnection : MonoBehaviour
                 dataReciever.Enqueue(Encoding.UTF8.GetString(receiveBytes));
                 tabletIP = RemoteIpEndPoint.Address.ToString();
 
-                var matIP = tabletIP.Before(":");
-                if (!string.IsNullOrEmpty(matIP))
-                    tabletIP = matIP;
+                var ipBeforeColon = tabletIP.Before(":");
+                if (!string.IsNullOrEmpty(ipBeforeColon))
+                    tabletIP = ipBeforeColon;
             }
         }
         catch (Exception e)
