@@ -60,8 +60,7 @@ namespace StandartHelperLibrary.FileHelper
 
         public static string GetPathFromFileName(string Path)
         {
-            string workDir = System.IO.Path.GetDirectoryName(Path);
-            return workDir;
+            return System.IO.Path.GetDirectoryName(Path);
         }
 
         /// <summary>
