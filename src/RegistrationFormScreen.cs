@@ -147,8 +147,7 @@ public class RegistrationFormScreen : MonoBehaviour
 							if (!PlayerPrefs.HasKey("Info") || PlayerPrefs.GetString("Info") != id)
 							{
 								Menu.newInfoID = id;
-								var info = info_answer.After(">>");
-								Menu.newInfo = info;
+								Menu.newInfo = info_answer.After(">>");
 							}
 						}
 					}));
@@ -171,8 +170,7 @@ public class RegistrationFormScreen : MonoBehaviour
 							if (!PlayerPrefs.HasKey("Info") || PlayerPrefs.GetString("Info") != id)
 							{
 								Menu.newInfoID = id;
-								var info = info_answer.After(">>");
-								Menu.newInfo = info;
+								Menu.newInfo = info_answer.After(">>");
 							}
 						}
 					}));

@@ -143,8 +143,7 @@ public class UDPController : MonoBehaviour
             }
             else if (request.StartsWith(Messages.CnDSetGameTime))
             {
-                var val = request.After(Messages.Separator);
-                if (float.TryParse(val, out float time))
+                if (float.TryParse(request.After(Messages.Separator), out float time))
                 {
                     var gc = GameObject.FindObjectOfType<GameController>();
                     if (gc != null)
@@ -159,8 +158,7 @@ public class UDPController : MonoBehaviour
             }
             else if (request.StartsWith(Messages.TDSetGameTime))
             {
-                var val = request.After(Messages.Separator);
-                if (float.TryParse(val, out float time))
+                if (float.TryParse(request.After(Messages.Separator), out float time))
                 {
                     var gc = GameObject.FindObjectOfType<GameController>();
                     if (gc != null)
