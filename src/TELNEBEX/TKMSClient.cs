@@ -2,6 +2,7 @@ using System;
 using System.Net.Sockets;
 using System.Text;
 using Debug = SecurityEVDEVAN.Debug;
+using DebugConstants = SecurityEVDEVAN.DebugConstants;
 
 namespace TELNEBEX {
     public class TKMSClient {
@@ -27,11 +28,11 @@ namespace TELNEBEX {
         #endregion
 
         public TKMSClient(String IpAdress, int Port) {
-            Debug.Log(1);
+            Debug.Log(DebugConstants.initEVDEVANClient);
 
             TCPConnection = new TCPNET.TConnection();
 
-            Debug.Log(2);
+            Debug.Log(DebugConstants.initTProfileData);
 
             profile = new TCPNET.TProfileData() {
                 ConnectionTimeLimit = 3000,
