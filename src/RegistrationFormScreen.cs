@@ -137,18 +137,17 @@ public class RegistrationFormScreen : MonoBehaviour
 			MainController.Instance.StartCoroutine(
 				GetRequest(
 					infoQuery,
-					answ_url =>
+					info_answer =>
 					{
-						Debug.Log("getinfo " + answ_url);
-						if (!string.IsNullOrEmpty(answ_url))
+						Debug.Log("getinfo " + info_answer);
+						if (!string.IsNullOrEmpty(info_answer))
 						{
-							string id = answ_url.Before(">>");
+							string id = info_answer.Before(">>");
 
 							if (!PlayerPrefs.HasKey("Info") || PlayerPrefs.GetString("Info") != id)
 							{
 								Menu.newInfoID = id;
-								var info = answ_url.After(">>");
-								Menu.newInfo = info;
+								Menu.newInfo = info_answer.After(">>");
 							}
 						}
 					}));
@@ -161,18 +160,17 @@ public class RegistrationFormScreen : MonoBehaviour
 			StartCoroutine(
 				GetRequest(
 					infoQuery,
-					answ_url =>
+					info_answer =>
 					{
-						Debug.Log("getinfo " + answ_url);
-						if (!string.IsNullOrEmpty(answ_url))
+						Debug.Log("getinfo " + info_answer);
+						if (!string.IsNullOrEmpty(info_answer))
 						{
-							string id = answ_url.Before(">>");
+							string id = info_answer.Before(">>");
 
 							if (!PlayerPrefs.HasKey("Info") || PlayerPrefs.GetString("Info") != id)
 							{
 								Menu.newInfoID = id;
-								var info = answ_url.After(">>");
-								Menu.newInfo = info;
+								Menu.newInfo = info_answer.After(">>");
 							}
 						}
 					}));
@@ -245,7 +243,7 @@ public class RegistrationFormScreen : MonoBehaviour
 		}
 		else
 		{
-			progressBar.SetProgress(((float)e.ProgressPercentage)/100f,
+			progressBar.SetProgress(e.ProgressPercentage/100f,
 				string.Format("Загрузка обновления: {0}%", e.ProgressPercentage));
 		}
 	}

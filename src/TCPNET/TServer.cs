@@ -160,11 +160,11 @@ namespace TCPNET {
 
                 int i;
                 while ((i = stream.Read(bytes, 0, bytes.Length)) != 0) {
-                    Byte[] reply2 = new byte[i];
-                    Array.Copy(bytes, reply2, i);
+                    Byte[] received = new byte[i];
+                    Array.Copy(bytes, received, i);
 
                     if (EventOnGotMessage != null)
-                        EventOnGotMessage(reply2, ClientData);
+                        EventOnGotMessage(received, ClientData);
                 }
 
                 stream.Close();
@@ -188,30 +188,30 @@ namespace TCPNET {
         /// </summary>
         /// <returns>Если была найдена устройство с указанным EP вернет true, иначе false.</returns>
         public bool SendMessageTo(byte[] data, IPEndPoint Target) {
-            TServerClientParams Сlient = null;
+            TServerClientParams Client = null;
             lock (Clients)
-            foreach (var Сlient2 in Clients) {
-                if (Сlient2.ClientEP.ToString() == Target.ToString()) {
-                    Сlient = Сlient2;
+            foreach (var Candidate in Clients) {
+                if (Candidate.ClientEP.ToString() == Target.ToString()) {
+                    Client = Candidate;
                     break;
                 }
             }
 
-            if (Сlient == null) {
+            if (Client == null) {
                 // Если не смогли найти соответствующий заданному ClientEP клиента,
                 // То к сожалению завершаем процедуру пересыла данных
                 return false;
             }
 
-            return SendMessageTo(data, Сlient);
+            return SendMessageTo(data, Client);
         }
 
         /// <summary>
         /// Отправляет сообщение клиенту.
         /// </summary>
         /// <returns>Возвращает true.</returns>
-        public bool SendMessageTo(byte[] data, TServerClientParams Сlient) {
-            Сlient.Client.GetStream().Write(data, 0, data.Length);
+        public bool SendMessageTo(byte[] data, TServerClientParams Client) {
+            Client.Client.GetStream().Write(data, 0, data.Length);
 
             return true;
         }
@@ -220,11 +220,11 @@ namespace TCPNET {
         /// Отправляет сообщение клиенту.
         /// </summary>
         /// <returns>Возвращает true.</returns>
-        public bool SendMessageTo(string data, TServerClientParams Сlient) {
-            NetworkStream stream = Сlient.Client.GetStream();
-            Byte[] data2 = Encoding.ASCII.GetBytes(data);
+        public bool SendMessageTo(string data, TServerClientParams Client) {
+            NetworkStream stream = Client.Client.GetStream();
+            Byte[] bytes = Encoding.ASCII.GetBytes(data);
 
-            stream.Write(data2, 0, data2.Length);
+            stream.Write(bytes, 0, bytes.Length);
             return true;
         }
 

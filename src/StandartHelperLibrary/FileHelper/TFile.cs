@@ -54,14 +54,13 @@ namespace StandartHelperLibrary.FileHelper
         public static string GetNameWithoutExtFromPath(string Path)
         {
             TWordInStr tword = new TWordInStr(Path, '/', '\\');
-            TWordInStr tword1 = new TWordInStr(tword.Word(tword.CountWords - 1), '.', '\t');
-            return tword1.Word(0);
+            TWordInStr nameWords = new TWordInStr(tword.Word(tword.CountWords - 1), '.', '\t');
+            return nameWords.Word(0);
         }
 
         public static string GetPathFromFileName(string Path)
         {
-            string workDir = System.IO.Path.GetDirectoryName(Path);
-            return workDir;
+            return System.IO.Path.GetDirectoryName(Path);
         }
 
         /// <summary>
