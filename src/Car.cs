@@ -43,9 +43,8 @@ public class Car : MonoBehaviour
                     }
                     // Compares the distances from each hand collider to this car's collider.
                     ColliderDistance2D dista = a.collider.Distance(car_collider);
-                    float disa = dista.distance;
                     ColliderDistance2D distb = b.collider.Distance(car_collider);
-                    return disa.CompareTo(distb.distance);
+                    return dista.distance.CompareTo(distb.distance);
                 });
                 parentCapture = handsOrdered[0].hand;
                 HasCaptured = true;
@@ -59,8 +58,7 @@ public class Car : MonoBehaviour
                 Vector3 pi = transform.position;
                 pi.y = dir.y;
                 Vector3 di = pi - transform.position;
-                Vector3 shagi = di;
-                transform.position += shagi * Time.deltaTime;
+                transform.position += di * Time.deltaTime;
 
                 // Capture lasts one frame and is set again next frame while hands exist.
                 HasCaptured = false;

@@ -72,8 +72,7 @@ public class DownloadVehicleGame : MonoBehaviour
                 else
                 {
                     Vector2 delta = nextPos - rt.anchoredPosition;
-                    Vector2 dir = delta;
-                    rt.anchoredPosition += dir * Time.deltaTime * 4f;
+                    rt.anchoredPosition += delta * Time.deltaTime * 4f;
                 }
                 rt.sizeDelta = nextSize;
                 rt.localEulerAngles = new Vector3(0, 0, rect.Angle);

@@ -53,7 +53,7 @@ public class FinderGame : BaseGame
             float ymax = spawnRegion.yMax;
             // spawnRegion y is used as the world Z axis, and spawned objects sit at height 0.
             Vector3 initPosition = new Vector3(Random.Range(xmin, xmax), 0f, Random.Range(ymin, ymax));
-            GameObject g = Instantiate(threasures[(int)Mathf.Repeat(i, threasures.Length)], initPosition, Quaternion.Euler(0f, Random.Range(0, 360), 0f), sandboxParent);
+            Instantiate(threasures[(int)Mathf.Repeat(i, threasures.Length)], initPosition, Quaternion.Euler(0f, Random.Range(0, 360), 0f), sandboxParent);
         }
     }
 

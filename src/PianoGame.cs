@@ -76,8 +76,7 @@ public class PianoGame : MonoBehaviour
                 {
                     // The step is the gap times 4 per second, so the hand eases onto the blob.
                     var deltaPosition = pos - handTrans.anchoredPosition;
-                    var dir = deltaPosition;
-                    handTrans.anchoredPosition += dir * Time.deltaTime * 4;
+                    handTrans.anchoredPosition += deltaPosition * Time.deltaTime * 4;
                 }
                 handTrans.sizeDelta = sz;
                 handTrans.localEulerAngles = new Vector3(0, 0, rects[i].Angle);

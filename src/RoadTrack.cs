@@ -67,8 +67,7 @@ public class RoadTrack : MonoBehaviour
                     // Existing hands move toward the blob by the gap times 4 per second rather than
                     // snapping to it.
                     var deltaPosition = pos - handTrans.anchoredPosition;
-                    var dir = deltaPosition;
-                    handTrans.anchoredPosition += dir * Time.deltaTime * 4;
+                    handTrans.anchoredPosition += deltaPosition * Time.deltaTime * 4;
                 }
                 handTrans.sizeDelta = sz;
                 handTrans.localEulerAngles = new Vector3(0, 0, rects[i].Angle);

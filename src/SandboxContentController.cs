@@ -67,7 +67,7 @@ public class SandboxContentController : MonoBehaviour
                 var pos = new Vector3(UnityEngine.Random.Range(spawnRegionMinX, spawnRegionMaxX), 0f, UnityEngine.Random.Range(spawnRegionMinY, spawnRegionMaxY));
                 // Chests sit at local-space height 0 under the parent with a random yaw in whole
                 // degrees.
-                var _threasure = Instantiate(threasures[(int)Mathf.Repeat(i, threasures.Length)], threasureParent.TransformPoint(pos), Quaternion.Euler(0f, Random.Range(0, 360), 0f), threasureParent);
+                Instantiate(threasures[(int)Mathf.Repeat(i, threasures.Length)], threasureParent.TransformPoint(pos), Quaternion.Euler(0f, Random.Range(0, 360), 0f), threasureParent);
             }
         }
     }
@@ -140,7 +140,7 @@ public class SandboxContentController : MonoBehaviour
                 float spawnRegionMaxY = spawnRegion.yMax;
 
                 var pos = new Vector3(UnityEngine.Random.Range(spawnRegionMinX, spawnRegionMaxX), 0f, UnityEngine.Random.Range(spawnRegionMinY, spawnRegionMaxY));
-                var _threasure = Instantiate(threasures[(int)Mathf.Repeat(i, threasures.Length)], threasureParent.TransformPoint(pos), Quaternion.Euler(0f, Random.Range(0, 360), 0f), threasureParent);
+                Instantiate(threasures[(int)Mathf.Repeat(i, threasures.Length)], threasureParent.TransformPoint(pos), Quaternion.Euler(0f, Random.Range(0, 360), 0f), threasureParent);
             }
         }
 

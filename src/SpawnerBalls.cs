@@ -65,7 +65,6 @@ public class SpawnerBalls : SpawnerBehaviour
         Vector2 point = RandomPointInVisibleAreaScreenRect();
         Vector3 pos = new Vector3(point.x, 0, point.y);
         // Needs at least one prefab; an empty ballPrefs makes the index out of range.
-        MovableObject res = Instantiate(ballPrefs[Random.Range(0, ballPrefs.Length)], pos, Quaternion.identity, transform);
-        return res;
+        return Instantiate(ballPrefs[Random.Range(0, ballPrefs.Length)], pos, Quaternion.identity, transform);
     }
 }

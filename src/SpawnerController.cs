@@ -90,10 +90,8 @@ public class SpawnerController : SpawnerBehaviour
         Vector3 pos = target == null ? (Vector3)RandomPointInVisibleAreaScreenRect() : RandomPointInSpawnerPoints();
         if (target == null)
         {
-            var pos1 = pos;
-            pos1.z = pos.y;
-            pos1.y = 0;
-            pos = pos1;
+            pos.z = pos.y;
+            pos.y = 0;
         }
         return Instantiate(dragonPref, pos, Quaternion.Euler(0, Random.Range(0, 360), 0), transform);
     }

@@ -180,9 +180,7 @@ public class TanksController : MonoBehaviour
 
     internal Tank CreateTank(Vector3 point)
     {
-        var tank = Instantiate(tankPref, point, Quaternion.Euler(0, Random.Range(0, 360), 0), transform);
-
-        return tank;
+        return Instantiate(tankPref, point, Quaternion.Euler(0, Random.Range(0, 360), 0), transform);
     }
 
 

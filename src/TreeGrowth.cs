@@ -41,7 +41,6 @@ public class TreeGrowth : MonoBehaviour
         RaycastHit hit;
         if(Physics.Raycast(new Ray(transform.position + Vector3.up * 100f, -Vector3.up), out hit, 5000f, ground.value))
         {
-            float delta = Mathf.Abs(YPos - hit.point.y);
             YPos = hit.point.y;
         }
     }

@@ -236,10 +236,7 @@ public class Volcano : MonoBehaviour
                         {
                             for (int j = 0; j < ps.Length - 2; j++)
                             {
-                                int s = j;
-                                int e = j + 1;
-                                int z = j + 2;
-                                bool temp = IsClockWise(ps[s], ps[e], ps[z]);
+                                bool temp = IsClockWise(ps[j], ps[j + 1], ps[j + 2]);
                                 if (j == 0)
                                 {
                                     init = temp;
