@@ -89,7 +89,7 @@ public class SandboxContentController : MonoBehaviour
                 if (Colouring[i].activeSelf)
                 {
                     Colouring[i].SetActive(false);
-                    Colouring[(int)Mathf.Repeat((int)(i + 1), (int)Colouring.Length)].SetActive(true);
+                    Colouring[(int)Mathf.Repeat(i + 1, Colouring.Length)].SetActive(true);
                     break;
                 }
             }
