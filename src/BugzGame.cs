@@ -41,11 +41,11 @@ public class BugzGame : MonoBehaviour
             for (int i = 0; i < rectsHands.Length; i++)
             {
                 var rect = rectsHands[i];
-                Vector2 normX = rect.Center;
+                Vector2 normCenter = rect.Center;
                 Vector2 normSize = rect.Size;
                 // The normalised rect is mapped onto a 1024 x 848 canvas centred at zero, e.g. a
                 // centre of 0.5 gives position 0 and a size of 0.25 gives a width of 256.
-                Vector2 nextPos = new Vector2(Mathf.Lerp(-512, 512, normX.x), Mathf.Lerp(-424, 424, normX.y));
+                Vector2 nextPos = new Vector2(Mathf.Lerp(-512, 512, normCenter.x), Mathf.Lerp(-424, 424, normCenter.y));
                 Vector2 nextSize = new Vector2(Mathf.Lerp(0, 1024, normSize.x), Mathf.Lerp(0, 848, normSize.y));
 
                 // A rect is matched to an existing hand within 20 units; otherwise a new collider

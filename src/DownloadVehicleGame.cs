@@ -38,11 +38,11 @@ public class DownloadVehicleGame : MonoBehaviour
             for (int i = 0; i < rectsHands.Length; i++)
             {
                 var rect = rectsHands[i];
-                Vector2 normX = rect.Center;
+                Vector2 normCenter = rect.Center;
                 Vector2 normSize = rect.Size;
                 // Same mapping as the bug game: normalised coordinates onto a centred 1024 x 848
                 // canvas.
-                Vector2 nextPos = new Vector2(Mathf.Lerp(-512, 512, normX.x), Mathf.Lerp(-424, 424, normX.y));
+                Vector2 nextPos = new Vector2(Mathf.Lerp(-512, 512, normCenter.x), Mathf.Lerp(-424, 424, normCenter.y));
                 Vector2 nextSize = new Vector2(Mathf.Lerp(0, 1024, normSize.x), Mathf.Lerp(0, 848, normSize.y));
 
                 HandInfo hinfo = hands.Find((val) => val.IsThisHand(nextPos));
@@ -99,14 +99,14 @@ public class DownloadVehicleGame : MonoBehaviour
         {
             wait = UnityEngine.Random.value * 5;
             t = 0;
-            Bug bug = respawners.Respawn(meteoritPref, transform);
+            Bug meteor = respawners.Respawn(meteoritPref, transform);
             // The meteorite falls straight down from its spawn x to y = -1000.
-            bug.SetToPoint(new Vector2(bug.GetComponent<RectTransform>().anchoredPosition.x, -1000f));
+            meteor.SetToPoint(new Vector2(meteor.GetComponent<RectTransform>().anchoredPosition.x, -1000f));
             float r = UnityEngine.Random.value;
             // One random value r sets both speed (100 to 150) and scale (1 to 1.2), so bigger
             // meteorites fall faster.
-            bug.speed = 100 + 50 * r;
-            bug.transform.localScale = Vector3.one + new Vector3(0.2f, 0.2f, 0.2f) * r;
+            meteor.speed = 100 + 50 * r;
+            meteor.transform.localScale = Vector3.one + new Vector3(0.2f, 0.2f, 0.2f) * r;
         }
         else
         {

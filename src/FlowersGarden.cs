@@ -121,9 +121,9 @@ public class FlowersGarden : MonoBehaviour
                 if(hand == null)
                 {
                     var go = new GameObject("hand_" + i, typeof(BoxCollider2D), typeof(RectTransform), typeof(Image), typeof(Rigidbody2D));
-                    var _hand = go.GetComponent<RectTransform>();
-                    _hand.SetParent(transform);
-                    _hand.localScale = Vector3.one;
+                    var handTransform = go.GetComponent<RectTransform>();
+                    handTransform.SetParent(transform);
+                    handTransform.localScale = Vector3.one;
                     // The Image only shows the collider for debugging; removing it at once keeps
                     // hidden colliders from ever drawing.
                     if (!IsShowColliders)

@@ -81,12 +81,12 @@ public class FlowersGarden3 : MonoBehaviour
             // sort to the next.
             return a.flower.GetComponent<RectTransform>().anchoredPosition.y > b.flower.GetComponent<RectTransform>().anchoredPosition.y ? -1 : 1;
         });
-        // tmp counts only live flowers, so the sibling indices stay packed with no gaps for empty
-        // slots.
-        for (int i = 0, tmp = 0; i < flowers.Length; i++)
+        // siblingIndex counts only live flowers, so the sibling indices stay packed with no gaps for
+        // empty slots.
+        for (int i = 0, siblingIndex = 0; i < flowers.Length; i++)
         {
             if (flowers[i] != null && flowers[i].flower != null)
-                flowers[i].flower.transform.SetSiblingIndex(tmp++);
+                flowers[i].flower.transform.SetSiblingIndex(siblingIndex++);
         }
     }
 
@@ -114,9 +114,9 @@ public class FlowersGarden3 : MonoBehaviour
                 if(hand == null)
                 {
                     var go = new GameObject("hand_" + i, typeof(BoxCollider2D), typeof(RectTransform), typeof(Image), typeof(Rigidbody2D));
-                    var _hand = go.GetComponent<RectTransform>();
-                    _hand.SetParent(transform);
-                    _hand.localScale = Vector3.one;
+                    var handTransform = go.GetComponent<RectTransform>();
+                    handTransform.SetParent(transform);
+                    handTransform.localScale = Vector3.one;
                     // The Image is kept only when colliders are shown for debugging.
                     if (!IsShowColliders)
                         DestroyImmediate(go.GetComponent<Image>());

@@ -81,13 +81,13 @@ public class FootballGame : MonoBehaviour
                     hands.Add(hand);
                 }
 
-                var handRect = hand.hand;
+                var handTransform = hand.hand;
                 // Parenting is done every step so that localPosition is measured from this object.
-                handRect.SetParent(transform);
-                handRect.localPosition = pos;
+                handTransform.SetParent(transform);
+                handTransform.localPosition = pos;
                 // The angle is negated because the image plane is laid onto the XZ plane.
-                handRect.localEulerAngles = new Vector3(0, -rotRects[i].Angle, 0);
-                handRect.localScale = posSize;
+                handTransform.localEulerAngles = new Vector3(0, -rotRects[i].Angle, 0);
+                handTransform.localScale = posSize;
 
                 hand.NeedDestroy = false;
             }
@@ -97,12 +97,12 @@ public class FootballGame : MonoBehaviour
 
         if (Input.GetKey(KeyCode.R))
         {
-            var bRb = ball.GetComponent<Rigidbody>();
+            var ballBody = ball.GetComponent<Rigidbody>();
             // The body is made kinematic while it is moved so the teleport does not leave it with
             // leftover velocity.
-            bRb.isKinematic = true;
+            ballBody.isKinematic = true;
             ball.position = new Vector3(525.5f, 312.4115f, -0.7666274f);
-            bRb.isKinematic = false;
+            ballBody.isKinematic = false;
         }
     }
 }

@@ -55,9 +55,9 @@ public class KozmoGame : MonoBehaviour
                 {
                     isNew = true;
                     var go = new GameObject("hand_" + i, typeof(BoxCollider2D), typeof(RectTransform), typeof(Image), typeof(Rigidbody2D));
-                    var _hand = go.GetComponent<RectTransform>();
-                    _hand.SetParent(transform);
-                    _hand.localScale = Vector3.one;
+                    var handTransform = go.GetComponent<RectTransform>();
+                    handTransform.SetParent(transform);
+                    handTransform.localScale = Vector3.one;
                     if (!IsShowColliders)
                         DestroyImmediate(go.GetComponent<Image>());
                     go.GetComponent<Rigidbody2D>().gravityScale = 0;
@@ -99,15 +99,15 @@ public class KozmoGame : MonoBehaviour
         {
             wait = UnityEngine.Random.value * 5;
             t = 0;
-            var m = respawners.Respawn(meteoritPref, transform);
+            var meteor = respawners.Respawn(meteoritPref, transform);
 
             // The meteor heads far past the left edge at its spawn height.
-            m.SetToPoint(new Vector2(-2000, m.GetComponent<RectTransform>().anchoredPosition.y));
-            var f = UnityEngine.Random.value;
+            meteor.SetToPoint(new Vector2(-2000, meteor.GetComponent<RectTransform>().anchoredPosition.y));
+            var r = UnityEngine.Random.value;
             // One random value sets both speed (100–150) and scale (1–1.2), so bigger meteors are
             // faster.
-            m.speed = 100 + 50 * f;
-            m.transform.localScale = Vector3.one + (new Vector3(0.2f, 0.2f, 0.2f) * f);
+            meteor.speed = 100 + 50 * r;
+            meteor.transform.localScale = Vector3.one + (new Vector3(0.2f, 0.2f, 0.2f) * r);
         }
         else
         {

@@ -29,10 +29,10 @@ public class MushroomGarden : MonoBehaviour
             // used in Update.
             var x = UnityEngine.Random.Range(-476, 476);
             var y = UnityEngine.Random.Range(-427, 427);
-            var go = Instantiate(flowerPref[UnityEngine.Random.Range(0, flowerPref.Length)], transform);
-            go.GetComponent<RectTransform>().anchoredPosition = new Vector2(x, y);
-            go.OnShow();
-            flowers[i] = go;
+            var flower = Instantiate(flowerPref[UnityEngine.Random.Range(0, flowerPref.Length)], transform);
+            flower.GetComponent<RectTransform>().anchoredPosition = new Vector2(x, y);
+            flower.OnShow();
+            flowers[i] = flower;
         }
         // Flowers lower on screen come later among siblings, so they draw over those behind them.
         SortZ();
@@ -141,15 +141,15 @@ public class MushroomGarden : MonoBehaviour
     public void ShowNewFlowers()
     {
         // FindIndex returns -1 when no slot is null, and then nothing is spawned.
-        int visibleFlower = Array.FindIndex(flowers, val => val == null);
-        if (visibleFlower >= 0 && visibleFlower < flowers.Length)
+        int emptySlot = Array.FindIndex(flowers, val => val == null);
+        if (emptySlot >= 0 && emptySlot < flowers.Length)
         {
             var x = UnityEngine.Random.Range(-476, 476);
             var y = UnityEngine.Random.Range(-427, 427);
-            var go = Instantiate(flowerPref[UnityEngine.Random.Range(0, flowerPref.Length)], transform);
-            go.GetComponent<RectTransform>().anchoredPosition = new Vector2(x, y);
-            go.OnShow();
-            flowers[visibleFlower] = go;
+            var flower = Instantiate(flowerPref[UnityEngine.Random.Range(0, flowerPref.Length)], transform);
+            flower.GetComponent<RectTransform>().anchoredPosition = new Vector2(x, y);
+            flower.OnShow();
+            flowers[emptySlot] = flower;
             SortZ();
         }
     }
