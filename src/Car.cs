@@ -51,21 +51,21 @@ public class Car : MonoBehaviour
             }
             if (HasCaptured)
             {
-                Vector3 dir = parentCapture.transform.position;
+                Vector3 handPos = parentCapture.transform.position;
 
                 // Only the y gap to the hand is closed, at a rate proportional to that gap, so the
                 // car eases sideways and never moves along x.
-                Vector3 pi = transform.position;
-                pi.y = dir.y;
-                Vector3 di = pi - transform.position;
-                transform.position += di * Time.deltaTime;
+                Vector3 targetPos = transform.position;
+                targetPos.y = handPos.y;
+                Vector3 delta = targetPos - transform.position;
+                transform.position += delta * Time.deltaTime;
 
                 // Capture lasts one frame and is set again next frame while hands exist.
                 HasCaptured = false;
             }
         }
     }
-    private ColliderDistance2D GetWorldFarPoint(HandInfo hand)
+    private ColliderDistance2D DistanceToHand(HandInfo hand)
     {
         return hand.collider.Distance(transform.GetComponent<BoxCollider2D>());
     }

@@ -28,35 +28,35 @@ public class KozmoShuttle : MonoBehaviour
             if (track.hands.Count > 0)
             {
                 // Sorts a copy so the order of the game's hand list stays as it is.
-                var tempList = new List<HandInfo>(track.hands);
-                tempList.Sort((a,b) => 
+                var handsOrdered = new List<HandInfo>(track.hands);
+                handsOrdered.Sort((a,b) => 
                 { 
                     // A null entry is always pushed toward the end.
                     if(a == null)
                         return b == null ? 0 : 1;
                     if (b == null)
                         return -1;
-                    var at = a.collider.Distance(car_collider).distance;
-                    return at.CompareTo(b.collider.Distance(car_collider).distance);
+                    var distA = a.collider.Distance(car_collider).distance;
+                    return distA.CompareTo(b.collider.Distance(car_collider).distance);
                 });
-                parentCapture = tempList[0].hand;
+                parentCapture = handsOrdered[0].hand;
                 HasCaptured = true;
             }
 
             if (HasCaptured)
             {
-                var ap = parentCapture.position;
-                var mp = transform.position;
+                var handPos = parentCapture.position;
+                var targetPos = transform.position;
 
                 if (MoveByX)
-                    mp.x = ap.x;
+                    targetPos.x = handPos.x;
                 if (MoveByY)
-                    mp.y = ap.y;
+                    targetPos.y = handPos.y;
 
-                var nd = mp - transform.position;
+                var delta = targetPos - transform.position;
                 // Covers the gap in proportion to frame time, so the shuttle eases toward the hand
                 // rather than snapping.
-                transform.position += nd * Time.deltaTime;
+                transform.position += delta * Time.deltaTime;
 
                 // Cleared every frame, so the shuttle stops as soon as no hands are tracked.
                 HasCaptured = false;
@@ -65,7 +65,7 @@ public class KozmoShuttle : MonoBehaviour
     }
 
 
-    private ColliderDistance2D GetWorldFarPoint(HandInfo hand) {
+    private ColliderDistance2D DistanceToHand(HandInfo hand) {
         return hand.collider.Distance(transform.GetComponent<BoxCollider2D>());
     }
 }

@@ -28,9 +28,9 @@ public class Vehicle : MonoBehaviour
         {
             if (track.hands.Count > 0)
             {
-                List<HandInfo> copy = new List<HandInfo>(track.hands);
+                List<HandInfo> handsOrdered = new List<HandInfo>(track.hands);
                 // Sorted by collider distance to the car, nearest first; null entries go last.
-                copy.Sort((a, b) =>
+                handsOrdered.Sort((a, b) =>
                 {
                     if (a == null)
                     {
@@ -40,28 +40,28 @@ public class Vehicle : MonoBehaviour
                     {
                         return -1;
                     }
-                    var da = b.collider.Distance(car_collider).distance;
-                    var db = a.collider.Distance(car_collider).distance;
-                    return db.CompareTo(da);
+                    var distB = b.collider.Distance(car_collider).distance;
+                    var distA = a.collider.Distance(car_collider).distance;
+                    return distA.CompareTo(distB);
                 });
                 // The vehicle follows the nearest hand in this frame only; HasCaptured is cleared
                 // after each move.
-                parentCapture = copy[0].hand;
+                parentCapture = handsOrdered[0].hand;
                 HasCaptured = true;
             }
             if (HasCaptured)
             {
-                var posp = parentCapture.position;
-                var posc = transform.position;
+                var handPos = parentCapture.position;
+                var targetPos = transform.position;
                 if (MoveByX)
                 {
-                    posc.x = posp.x;
+                    targetPos.x = handPos.x;
                 }
                 if (MoveByY)
                 {
-                    posc.y = posp.y;
+                    targetPos.y = handPos.y;
                 }
-                var diff = posc - transform.position;
+                var diff = targetPos - transform.position;
                 // The vehicle closes the full gap in one second at this rate, and more slowly as
                 // the gap shrinks.
                 transform.position += diff * Time.deltaTime;
@@ -69,7 +69,7 @@ public class Vehicle : MonoBehaviour
             }
         }
     }
-    private ColliderDistance2D GetWorldFarPoint(HandInfo hand)
+    private ColliderDistance2D DistanceToHand(HandInfo hand)
     {
         return hand.collider.Distance(transform.GetComponent<BoxCollider2D>());
     }
