@@ -36,8 +36,8 @@ public class AnimalsSpawner : SpawnerBehaviour
                 {
                     animals[i] = CreateAnimal();
                 }
-                var animPoss = animals[i].transform.position;
-                animals[i].NeedHide = !PointInRange(animPoss.y) || volcano != null && volcano.HasVolcano(animPoss.x, animPoss.z);
+                var animalPos = animals[i].transform.position;
+                animals[i].NeedHide = !PointInRange(animalPos.y) || volcano != null && volcano.HasVolcano(animalPos.x, animalPos.z);
                 if (animals[i].NeedHide)
                 {
                     if (Time.time - animals[i].t > 2)
@@ -59,9 +59,9 @@ public class AnimalsSpawner : SpawnerBehaviour
     internal MovableObject CreateAnimal()
     {
         var pos = RandomPointInVisibleAreaScreenRect();
-        var post1 = (Vector3)pos;
-        post1.z = pos.y;
-        return Instantiate(animalPrefs[Random.Range(0, animalPrefs.Length)], post1, Quaternion.identity, transform);
+        var spawnPos = (Vector3)pos;
+        spawnPos.z = pos.y;
+        return Instantiate(animalPrefs[Random.Range(0, animalPrefs.Length)], spawnPos, Quaternion.identity, transform);
     }
 
     private bool PointInRange(float y)

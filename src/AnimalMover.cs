@@ -48,10 +48,10 @@ public class AnimalMover : MovableObject
 		transform.position = p;
 
 		RaycastHit hit;
-		var r = new Ray(transform.position + Vector3.up * 100, -Vector3.up);
+		var ray = new Ray(transform.position + Vector3.up * 100, -Vector3.up);
 
 
-		if (Physics.Raycast(r, out hit, 5000, ground.value))
+		if (Physics.Raycast(ray, out hit, 5000, ground.value))
 		{
 			YPos = hit.point.y;
 		}

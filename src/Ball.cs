@@ -58,12 +58,12 @@ public class Ball : MovableObject
         dir.Normalize();
         Debug.DrawLine(transform.position, new Vector3(toPos.x, transform.position.y, toPos.y), Color.red);
 
-        bool _isStart = false;
-        Vector3 pos1 = transform.position;
+        bool killByY = false;
+        Vector3 pos = transform.position;
         // Reset to the ground height from the last frame before moving, so the raycast sets the
         // height again.
-        pos1.y = YPos;
-        transform.position = pos1;
+        pos.y = YPos;
+        transform.position = pos;
 
         transform.position += dir * Time.deltaTime * speed;
 
@@ -74,7 +74,7 @@ public class Ball : MovableObject
             float diffPos = Mathf.Abs(YPos - hit.point.y);
             // A height jump over 0.5 between frames means something rose under the ball and counts
             // as a hit; the first hit only sets the starting height.
-            _isStart = (!isStart && diffPos > 0.5f);
+            killByY = (!isStart && diffPos > 0.5f);
             YPos = hit.point.y;
             normal = hit.normal;
             isStart = false;
@@ -82,10 +82,10 @@ public class Ball : MovableObject
 
         // Depth range of the sensor; a ground height within killsensorMax of it also pops the
         // ball.
-        float real_killsensorMax = kinectDataDepth.MaxDepth - kinectDataDepth.MinDepth;
+        float depthRange = kinectDataDepth.MaxDepth - kinectDataDepth.MinDepth;
 
         // touch stone killsensor
-        if (_isStart || YPos > real_killsensorMax - killsensorMax)
+        if (killByY || YPos > depthRange - killsensorMax)
         {
             StopAllCoroutines();
             // Pops the ball: the effect spawns 50 units above and is removed after 2 seconds, then

@@ -58,11 +58,11 @@ public class TD_Tank : MovableObject
             return;
 
         // toPos3 is compared in world space here, while Tank uses local space.
-        Vector3 rot = toPos3 - transform.position;
-        rot.y = 0;
-        rot.Normalize();
+        Vector3 dir = toPos3 - transform.position;
+        dir.y = 0;
+        dir.Normalize();
 
-        Quaternion rotation = Quaternion.LookRotation(rot, normal);
+        Quaternion rotation = Quaternion.LookRotation(dir, normal);
         transform.localRotation = Quaternion.Lerp(transform.localRotation, rotation, Time.deltaTime * speedRotation);
 
         bool kill = false;
@@ -129,9 +129,9 @@ public class TD_Tank : MovableObject
 
 
 
-        float maxDepth = kinectDataDepth.MaxDepth - kinectDataDepth.MinDepth;
+        float depthRange = kinectDataDepth.MaxDepth - kinectDataDepth.MinDepth;
 
-        if (kill || YPos > maxDepth - killsensorMax)
+        if (kill || YPos > depthRange - killsensorMax)
         {
             var explode = Instantiate(explosionPref, transform.position + Vector3.up * 50, Quaternion.identity);
             Destroy(explode, 2);

@@ -53,15 +53,15 @@ public class Tank : MonoBehaviour
     {
         // Only x and z count because y is zeroed next; toPos.x maps to local x and toPos.y maps to
         // local z.
-        Vector3 rot = new Vector3(toPos.x, transform.localPosition.y + 10, toPos.y) - transform.localPosition;
-        rot.y = 0;
-        rot.Normalize();
+        Vector3 dir = new Vector3(toPos.x, transform.localPosition.y + 10, toPos.y) - transform.localPosition;
+        dir.y = 0;
+        dir.Normalize();
 
         // LookRotation needs a non-zero direction, so the turn is skipped once the tank sits
         // exactly on its target.
-        if (rot != Vector3.zero)
+        if (dir != Vector3.zero)
         {
-            Quaternion rotation = Quaternion.LookRotation(rot, normal);
+            Quaternion rotation = Quaternion.LookRotation(dir, normal);
 
             transform.localRotation = Quaternion.Lerp(transform.localRotation, rotation, Time.deltaTime * speedRotation);
 
@@ -97,11 +97,11 @@ public class Tank : MonoBehaviour
             isStart = false;
         }
 
-        float maxDepth = kinectDataDepth.MaxDepth - kinectDataDepth.MinDepth;
+        float depthRange = kinectDataDepth.MaxDepth - kinectDataDepth.MinDepth;
 
         // The tank also dies when the ground rises to within killsensorMax of the depth range. For
         // example, with a range of 100 and killsensorMax 2, any YPos above 98 destroys it.
-        if (kill || YPos > maxDepth - killsensorMax)
+        if (kill || YPos > depthRange - killsensorMax)
         {
             var explode = Instantiate(explosionPref, transform.position + Vector3.up * 50, Quaternion.identity);
             Destroy(explode, 2);
@@ -113,11 +113,11 @@ public class Tank : MonoBehaviour
 
     public Vector2 GetGridPosition(Vector3 tankPos)
     {
-        Vector2 kinectGridPoints = kinectDataDepth.GridSize;
+        Vector2 gridSize = kinectDataDepth.GridSize;
 
         // Centers the grid on the origin and flips z. For example, with a grid width of 9 and x of
         // 0, pos2D.x is 5, giving column 4.
-        Vector2 pos2D = (kinectGridPoints + Vector2.one) / 2 + new Vector2(tankPos.x, -tankPos.z);
+        Vector2 pos2D = (gridSize + Vector2.one) / 2 + new Vector2(tankPos.x, -tankPos.z);
         int x = Mathf.CeilToInt(pos2D.x) - 1;
         int y = (int)pos2D.y;
         return new Vector2(x, y);
@@ -125,10 +125,10 @@ public class Tank : MonoBehaviour
 
     public Vector3[] GetMeshPolygon(Vector2 gridPosition)
     {
-        Vector2 kinectGridPoints = kinectDataDepth.GridSize;
+        Vector2 gridSize = kinectDataDepth.GridSize;
 
 
-        int index = (int)(gridPosition.y * kinectGridPoints.x + gridPosition.x);
+        int index = (int)(gridPosition.y * gridSize.x + gridPosition.x);
         int[] DepthMeshTriangles = kinectDataDepth.GridTriangles;
         // Each grid cell uses 6 triangle indices, and indices past the end return null.
         if (index * 6 < DepthMeshTriangles.Length)

@@ -48,11 +48,11 @@ public class Troll : MovableObject
         if (hasDie)
             return;
 
-        // The y of -90 is thrown away when rot.y is zeroed.
-        Vector3 rot = new Vector3(toPos.x, -90, toPos.y) - transform.localPosition;
-        rot.y = 0;
-        rot.Normalize();
-        Quaternion rotation = Quaternion.LookRotation(rot, normal);
+        // The y of -90 is thrown away when dir.y is zeroed.
+        Vector3 dir = new Vector3(toPos.x, -90, toPos.y) - transform.localPosition;
+        dir.y = 0;
+        dir.Normalize();
+        Quaternion rotation = Quaternion.LookRotation(dir, normal);
 
         transform.localRotation = Quaternion.Lerp(transform.localRotation, rotation, Time.deltaTime * speedRotation);
         var toposition = transform.position;
@@ -78,9 +78,9 @@ public class Troll : MovableObject
             isStart = false;
         }
 
-        float maxDepth = kinectDataDepth.MaxDepth - kinectDataDepth.MinDepth;
+        float depthRange = kinectDataDepth.MaxDepth - kinectDataDepth.MinDepth;
 
-        if (kill || YPos > maxDepth - killsensorMax)
+        if (kill || YPos > depthRange - killsensorMax)
         {
             hasDie = true;
 
