@@ -9,13 +9,13 @@ public class BulletSpawner : MonoBehaviour
     public GameObject bulletPref;
     public GameObject explosionPref;
 
-    private static BulletSpawner bs = null;
+    private static BulletSpawner instance = null;
 
     public static void Spawn(Vector3 from, Vector3 dir, float damage)
     {
-        if (bs == null)
-            bs = FindObjectOfType<BulletSpawner>();
-        var bullet = Instantiate(bs.bulletPref, from, Quaternion.LookRotation(dir));
+        if (instance == null)
+            instance = FindObjectOfType<BulletSpawner>();
+        var bullet = Instantiate(instance.bulletPref, from, Quaternion.LookRotation(dir));
         // The target is always 70 units along dir, so dir should be normalized.
         bullet.GetComponent<Bullet>().target = from + dir * 70;
         bullet.GetComponent<Bullet>().damage = damage;
@@ -24,9 +24,9 @@ public class BulletSpawner : MonoBehaviour
 
     public static void SpawnExplosion(Vector3 pos)
     {
-        if (bs == null)
-            bs = FindObjectOfType<BulletSpawner>();
-        var explode = Instantiate(bs.explosionPref, pos, Quaternion.identity);
+        if (instance == null)
+            instance = FindObjectOfType<BulletSpawner>();
+        var explode = Instantiate(instance.explosionPref, pos, Quaternion.identity);
         Destroy(explode, 2);
     }
 

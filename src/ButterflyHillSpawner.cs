@@ -26,9 +26,9 @@ public class ButterflyHillSpawner : SpawnerController
         // normal, smoothed over frames.
         for (int i = 0; i < holesParent.childCount; i++)
         {
-            Transform t = holesParent.GetChild(i);
+            Transform hole = holesParent.GetChild(i);
 
-            Vector3 targetPos = t.position;
+            Vector3 targetPos = hole.position;
             Ray ray = new Ray(targetPos + Vector3.up * 10, -Vector3.up);
             RaycastHit hit;
             Vector3 normal = Vector3.up;
@@ -38,8 +38,8 @@ public class ButterflyHillSpawner : SpawnerController
                 normal = hit.normal;
             }
 
-            t.position = Vector3.Lerp(t.position, targetPos, Time.deltaTime * 4);
-            t.up = Vector3.Lerp(t.up, normal, Time.deltaTime * 4);
+            hole.position = Vector3.Lerp(hole.position, targetPos, Time.deltaTime * 4);
+            hole.up = Vector3.Lerp(hole.up, normal, Time.deltaTime * 4);
         }
     }
 

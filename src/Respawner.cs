@@ -19,10 +19,10 @@ public class Respawner : MonoBehaviour
         var y = Random.Range(-halfHeight, halfHeight);
         // Instantiating under this transform first makes anchoredPosition relative to this rect
         // before the reparent.
-        var go = Instantiate(pref, transform);
-        var rtrGo = go.GetComponent<RectTransform>();
-        rtrGo.anchoredPosition = new Vector2(x, y);
-        rtrGo.SetParent(parent);
-        return go;
+        var spawned = Instantiate(pref, transform);
+        var spawnedRtr = spawned.GetComponent<RectTransform>();
+        spawnedRtr.anchoredPosition = new Vector2(x, y);
+        spawnedRtr.SetParent(parent);
+        return spawned;
     }
 }

@@ -136,13 +136,13 @@ public abstract class SpawnerBehaviour : MonoBehaviour {
         var worldRectMax = Camera.main.ScreenToWorldPoint(rect.min);
         var worldRectMin = Camera.main.ScreenToWorldPoint(rect.max);
 
-        var ws_x = Mathf.Min(worldRectMax.x, worldRectMin.x);
-        var we_x = Mathf.Max(worldRectMax.x, worldRectMin.x);
-        var ws_z = Mathf.Min(worldRectMax.z, worldRectMin.z);
-        var we_z = Mathf.Max(worldRectMax.z, worldRectMin.z);
+        var minX = Mathf.Min(worldRectMax.x, worldRectMin.x);
+        var maxX = Mathf.Max(worldRectMax.x, worldRectMin.x);
+        var minZ = Mathf.Min(worldRectMax.z, worldRectMin.z);
+        var maxZ = Mathf.Max(worldRectMax.z, worldRectMin.z);
 
-        worldRectMax = new Vector3(ws_x, 0f, ws_z);
-        worldRectMin = new Vector3(we_x, 0f, we_z);
+        worldRectMax = new Vector3(minX, 0f, minZ);
+        worldRectMin = new Vector3(maxX, 0f, maxZ);
 
         var x = UnityEngine.Random.Range(worldRectMax.x, worldRectMin.x);
         var y = UnityEngine.Random.Range(worldRectMax.z, worldRectMin.z);
@@ -169,7 +169,7 @@ public abstract class SpawnerBehaviour : MonoBehaviour {
     protected virtual void OnDrawGizmos() {
         if (kinectDataDepth == null || kinectDataDepth.GridPoints == null || !isRunning) return;
 
-        var c = Gizmos.color;
+        var previousColor = Gizmos.color;
         Gizmos.color = Color.yellow;
         if (spawnPoints != null)
         {
@@ -183,7 +183,7 @@ public abstract class SpawnerBehaviour : MonoBehaviour {
             }
         }
 
-        Gizmos.color = c;
+        Gizmos.color = previousColor;
     }
 
     protected abstract void Started();

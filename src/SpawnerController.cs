@@ -47,13 +47,13 @@ public class SpawnerController : SpawnerBehaviour
             {
                 // A coin flip per dragon chooses whether it gets a new goal even before reaching
                 // the old one.
-                var IsRandomValue = Random.value > 0.5f;
+                var newGoal = Random.value > 0.5f;
                 if (dragons[i] == null)
                 {
                     dragons[i] = CreateSpawnerObject();
                     if (target == null)
                     {
-                        IsRandomValue = true;
+                        newGoal = true;
                     }
                     else
                     {
@@ -63,7 +63,7 @@ public class SpawnerController : SpawnerBehaviour
                         return;
                     }
                 }
-                if (!IsRandomValue)
+                if (!newGoal)
                 {
                     // Without a target, distance is measured on the x-z ground plane; with one, on
                     // x-y against toPos3.

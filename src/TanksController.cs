@@ -190,15 +190,15 @@ public class TanksController : MonoBehaviour
             return;
 
 
-        Color c = Gizmos.color;
+        Color previousColor = Gizmos.color;
         Gizmos.color = Color.yellow;
 
         if (spawnPoints != null)
             for (int i = 0; i < spawnPoints.Length; i++)
             {
-                var v = spawnPoints[i];
+                var pointIndex = spawnPoints[i];
 
-                Vector3 point = kinectDataDepth.transform.TransformPoint(kinectDataDepth.GridPoints[v]);
+                Vector3 point = kinectDataDepth.transform.TransformPoint(kinectDataDepth.GridPoints[pointIndex]);
 
                 // The first spawn point is drawn in red and the rest in yellow.
                 if (i == 0)
@@ -210,6 +210,6 @@ public class TanksController : MonoBehaviour
             }
 
 
-        Gizmos.color = c;
+        Gizmos.color = previousColor;
     }
 }

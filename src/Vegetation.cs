@@ -43,9 +43,9 @@ public class Vegetation : SpawnerBehaviour {
         {
             if (createdVeg[i] == null)
             {
-                int id = Random.Range(0, spawnPoints.Length);
-                int index = spawnPoints[id];
-                createdVeg[i] = CreateVegetation(GetSpawnerPoint(id), index);
+                int spawnIndex = Random.Range(0, spawnPoints.Length);
+                int gridIndex = spawnPoints[spawnIndex];
+                createdVeg[i] = CreateVegetation(GetSpawnerPoint(spawnIndex), gridIndex);
             }
 
             var p = createdVeg[i].createdVeg.transform.position;
