@@ -26,17 +26,17 @@ public class Menu : MonoBehaviour
     [SerializeField]
     private AudioClip nextPage_click;
     /// <summary>
-    /// Starts at -1 so the first Update differs from startIndexMenu and builds page 0.
+    /// Starts at -1 so the first Update differs from pageIndex and builds page 0.
     /// </summary>
-    private int _startIndexMenu = -1;
+    private int shownPageIndex = -1;
     public static string newInfo;
     public static string newInfoID;
 
     /// <summary>
     /// Page number to index of the page's first entry, e.g. 10 entries give {0:0, 1:4, 2:8}.
     /// </summary>
-    private Dictionary<int, int> menuList = new Dictionary<int, int>();
-    int startIndexMenu = 0, gameIndex = 0;
+    private Dictionary<int, int> pageStarts = new Dictionary<int, int>();
+    int pageIndex = 0, gameIndex = 0;
     XmlDocument doc = null;
 
     IEnumerator Start()
@@ -54,7 +54,7 @@ public class Menu : MonoBehaviour
         // entries page 0 is kept, empty.
         for (int i = 0, j = 0; j < doc["Games"].Count || i == 0; i++, j += 4)
         {
-            menuList.Add(i, j);
+            pageStarts.Add(i, j);
         }
         // Waits a second before deciding whether the info button shows, leaving newInfo time to be
         // set.
@@ -64,9 +64,9 @@ public class Menu : MonoBehaviour
 
     void Update()
     {
-        if (startIndexMenu != _startIndexMenu)
+        if (pageIndex != shownPageIndex)
         {
-            _startIndexMenu = startIndexMenu;
+            shownPageIndex = pageIndex;
             // Children must be gone at once, not at frame end, because GetChild(gameIndex % 4)
             // below indexes the fresh buttons.
             while (menuGrid.childCount > 0)
@@ -74,15 +74,15 @@ public class Menu : MonoBehaviour
                 DestroyImmediate(menuGrid.GetChild(0).gameObject);
             }
             // The last page may hold fewer than four entries, hence the break on the total count.
-            for (int i = menuList[startIndexMenu]; i < menuList[startIndexMenu] + 4; i++)
+            for (int i = pageStarts[pageIndex]; i < pageStarts[pageIndex] + 4; i++)
             {
                 if (i >= doc["Games"].Count)
                     break;
-                MenuButton back = Instantiate(buttonPref, menuGrid);
-                back.game_node = doc["Games"][i];
+                MenuButton button = Instantiate(buttonPref, menuGrid);
+                button.game_node = doc["Games"][i];
                 if (i == gameIndex)
                 {
-                    Select(back.gameObject);
+                    Select(button.gameObject);
                 }
             }
         }
@@ -95,7 +95,7 @@ public class Menu : MonoBehaviour
 
             // Mathf.Repeat wraps, e.g. from 0 with 10 entries to 9, which moves to page 2.
             gameIndex = (int)Mathf.Repeat(gameIndex - 1, doc["Games"].Count);
-            startIndexMenu = gameIndex / 4;
+            pageIndex = gameIndex / 4;
             // The grid is rebuilt only on the next Update, so this child still belongs to the page
             // shown before the move, which may hold fewer children; the rebuild selects the entry.
             if (gameIndex % 4 < menuGrid.childCount)
@@ -105,7 +105,7 @@ public class Menu : MonoBehaviour
         else if (Input.GetKeyDown(KeyCode.DownArrow))
         {
             gameIndex = (int)Mathf.Repeat(gameIndex + 1, doc["Games"].Count);
-            startIndexMenu = gameIndex / 4;
+            pageIndex = gameIndex / 4;
             Select(menuGrid.GetChild(gameIndex % 4).gameObject);
             click_source.PlayOneShot(click);
         }
@@ -124,15 +124,15 @@ public class Menu : MonoBehaviour
     }
     public void LoadNextMenuGames()
     {
-        startIndexMenu = (int)Mathf.Repeat(startIndexMenu + 1, menuList.Count);
+        pageIndex = (int)Mathf.Repeat(pageIndex + 1, pageStarts.Count);
         // Selection jumps to the first entry of the new page.
-        gameIndex = menuList[startIndexMenu];
+        gameIndex = pageStarts[pageIndex];
         Select(menuGrid.GetChild(gameIndex % 4).gameObject);
     }
     public void LoadPrevMenuGames()
     {
-        startIndexMenu = (int)Mathf.Repeat(startIndexMenu - 1, menuList.Count);
-        gameIndex = menuList[startIndexMenu];
+        pageIndex = (int)Mathf.Repeat(pageIndex - 1, pageStarts.Count);
+        gameIndex = pageStarts[pageIndex];
         Select(menuGrid.GetChild(gameIndex % 4).gameObject);
     }
 
