@@ -60,7 +60,7 @@ public class Volcano : MonoBehaviour
             if(volcanoPos.Length != 0) {
                 pos.y = 0;
                 var termrainBounds = kinectDataDepth.TerrainMesh.bounds;
-                var plpos = kinectDataDepth.transform.position;
+                var viewPos = kinectDataDepth.transform.position;
                 // When there are no objects yet, or fewer than detections, every existing effect
                 // is destroyed after one second and a fresh array with empty slots is made; the
                 // loop below fills them.
@@ -96,37 +96,37 @@ public class Volcano : MonoBehaviour
                     // Moves the origin to the image centre and flips both axes; (0.75, 0.25)
                     // becomes (-0.25, 0.25).
                     Vector2 normalizedPos = (volcanoPos[i].normalizedPos - new Vector2(0.5f, 0.5f)) * -1;
-                    Vector3 vect = kinectDataDepth.transform.localScale;
+                    Vector3 viewScale = kinectDataDepth.transform.localScale;
                     // Absolute scale keeps a negative transform scale from mirroring the result;
                     // mirroring comes only from the two GroundScaleInvert settings.
-                    vect.x = Mathf.Abs(vect.x);
-                    vect.z = Mathf.Abs(vect.z);
+                    viewScale.x = Mathf.Abs(viewScale.x);
+                    viewScale.z = Mathf.Abs(viewScale.z);
                     // With mesh width 100 and scale x 1, a normalized x of -0.25 gives -25 units
                     // from the depth view's position.
                     Vector3 calPos = new Vector3(
-                        normalizedPos.x * meshSize.x * vect.x,
-                        transform.position.y - plpos.y,
-                        normalizedPos.y * meshSize.y * vect.z);
+                        normalizedPos.x * meshSize.x * viewScale.x,
+                        transform.position.y - viewPos.y,
+                        normalizedPos.y * meshSize.y * viewScale.z);
                     if (swapX) calPos.x = -calPos.x;
                     if (swapYZ) calPos.z = -calPos.z;
-                    var challPos = plpos + calPos + offset;
+                    var targetPos = viewPos + calPos + offset;
                     if (volcanoObj[i] == null || volcanoObj[i].volcanoObj == null)
                     {
                         volcanoObj[i] = new VolcanoObject
                         {
-                            volcanoObj = Instantiate(volcanoPref, challPos, Quaternion.Euler(-90, 0, 0), transform)
+                            volcanoObj = Instantiate(volcanoPref, targetPos, Quaternion.Euler(-90, 0, 0), transform)
                         };
                     }
                     else
                     {
                         // An object within 5 units of the target counts as the same volcano;
                         // otherwise slot i is used.
-                        var fin = Array.Find(volcanoObj, val => Vector3.Distance(val.volcanoObj.transform.position, challPos) < 5);
+                        var nearby = Array.Find(volcanoObj, val => Vector3.Distance(val.volcanoObj.transform.position, targetPos) < 5);
                         // Moves 10% of the remaining distance per frame, so the effect eases
                         // toward a new detection instead of jumping.
-                        if (fin != null) { fin.volcanoObj.transform.position = Vector3.Lerp(fin.volcanoObj.transform.position, challPos, 0.1f); fin.NeedDestroy = false; } else
+                        if (nearby != null) { nearby.volcanoObj.transform.position = Vector3.Lerp(nearby.volcanoObj.transform.position, targetPos, 0.1f); nearby.NeedDestroy = false; } else
                         {
-                            volcanoObj[i].volcanoObj.transform.position = Vector3.Lerp(volcanoObj[i].volcanoObj.transform.position, challPos, 0.1f);
+                            volcanoObj[i].volcanoObj.transform.position = Vector3.Lerp(volcanoObj[i].volcanoObj.transform.position, targetPos, 0.1f);
                             volcanoObj[i].NeedDestroy = false;
                         }
                     }
@@ -184,30 +184,30 @@ public class Volcano : MonoBehaviour
     private VolcanoPos[] CheckVolcano(Texture2D tex)
     {
         List<VolcanoPos> volcanoPositions = new List<VolcanoPos>();
-        using (var vl = TextureConvert.Texture2dToImage<Bgra, byte>(tex, FlipType.None))
-        using (Image<Gray, byte> bw = vl[channelCheck])
+        using (var colorImage = TextureConvert.Texture2dToImage<Bgra, byte>(tex, FlipType.None))
+        using (Image<Gray, byte> bw = colorImage[channelCheck])
         {
             if (kinectDataDepth.AutoCalibrate)
             {
-                kinectDataDepth.AutoCalibrateROI(vl, bw, false);
+                kinectDataDepth.AutoCalibrateROI(colorImage, bw, false);
                 // AutoCalibrate runs once and clears itself; AutoCalibrateFull runs on every frame
                 // while it is set.
                 kinectDataDepth.AutoCalibrate = false;
             }
             if (kinectDataDepth.AutoCalibrateFull)
             {
-                kinectDataDepth.AutoCalibrateROI(vl, bw, true);
+                kinectDataDepth.AutoCalibrateROI(colorImage, bw, true);
             }
             // Keeps the ROI inside the image; with a 640-wide image and a 200-wide ROI, an x of
             // 500 is clamped to 440.
             if (kinectDataDepth.ROI != Rectangle.Empty)
             {
-                var d = kinectDataDepth.ROI;
-                d.x = Mathf.Clamp(kinectDataDepth.ROI.x, 0, bw.Width - kinectDataDepth.ROI.width);
-                d.y = Mathf.Clamp(kinectDataDepth.ROI.y, 0, bw.Height - kinectDataDepth.ROI.height);
-                d.width = Mathf.Clamp(kinectDataDepth.ROI.width, 1, bw.Width - d.x);
-                d.height = Mathf.Clamp(kinectDataDepth.ROI.height, 1, bw.Height - d.y);
-                kinectDataDepth.ROI = d;
+                var clampedRoi = kinectDataDepth.ROI;
+                clampedRoi.x = Mathf.Clamp(kinectDataDepth.ROI.x, 0, bw.Width - kinectDataDepth.ROI.width);
+                clampedRoi.y = Mathf.Clamp(kinectDataDepth.ROI.y, 0, bw.Height - kinectDataDepth.ROI.height);
+                clampedRoi.width = Mathf.Clamp(kinectDataDepth.ROI.width, 1, bw.Width - clampedRoi.x);
+                clampedRoi.height = Mathf.Clamp(kinectDataDepth.ROI.height, 1, bw.Height - clampedRoi.y);
+                kinectDataDepth.ROI = clampedRoi;
             }
             bw.ROI = kinectDataDepth.ROI;
             // Pixels at or below threshold turn white and the rest black; contours are traced
@@ -227,28 +227,28 @@ public class Volcano : MonoBehaviour
                         // by 12 pixels.
                         CvInvoke.ApproxPolyDP(contours[i], approxContour, perimeter * epsilon, true);
                         CvInvoke.ContourArea(approxContour, false);
-                        System.Drawing.Point[] ps = approxContour.ToArray();
-                        bool init = false;
+                        System.Drawing.Point[] points = approxContour.ToArray();
+                        bool firstClockwise = false;
                         // Fewer than three points is rejected; otherwise every consecutive triple
                         // of points must turn the same way, which keeps only convex outlines.
-                        bool cw = ps.Length > 2;
-                        if (cw)
+                        bool convex = points.Length > 2;
+                        if (convex)
                         {
-                            for (int j = 0; j < ps.Length - 2; j++)
+                            for (int j = 0; j < points.Length - 2; j++)
                             {
-                                bool temp = IsClockWise(ps[j], ps[j + 1], ps[j + 2]);
+                                bool clockwise = IsClockWise(points[j], points[j + 1], points[j + 2]);
                                 if (j == 0)
                                 {
-                                    init = temp;
+                                    firstClockwise = clockwise;
                                 }
                                 else
                                 {
-                                    if (init != temp)
-                                        cw = false;
+                                    if (firstClockwise != clockwise)
+                                        convex = false;
                                 }
                             }
                         }
-                        if (cw)
+                        if (convex)
                         {
                             var rec = CvInvoke.BoundingRectangle(contours[i]);
                             if (kinectDataDepth.ROI != Rectangle.Empty)
@@ -257,11 +257,11 @@ public class Volcano : MonoBehaviour
                                 // relative to it; the offset moves them to full-image coordinates.
                                 rec.Offset((int)kinectDataDepth.ROI.x, (int)kinectDataDepth.ROI.y);
                             }
-                            float gq = 0;
+                            float aspect = 0;
                             // The ratio is always at least 1; 60x20 gives 3 and is dropped, 40x30
                             // gives 1.33 and is kept.
-                            if (rec.Width > rec.Height) gq = (float)rec.Width / (float)rec.Height; else gq = (float)rec.Height / (float)rec.Width;
-                            if (gq < 2) rects.Add(rec);
+                            if (rec.Width > rec.Height) aspect = (float)rec.Width / (float)rec.Height; else aspect = (float)rec.Height / (float)rec.Width;
+                            if (aspect < 2) rects.Add(rec);
                             if (kinectDataDepth.ShowDebugView)
                             {
                                 if (kinectDataDepth.ShowGray)
@@ -272,11 +272,11 @@ public class Volcano : MonoBehaviour
                                 }
                                 else
                                 {
-                                    vl.ROI = kinectDataDepth.ROI;
-                                    vl.Draw(approxContour.ToArray(), new Bgra(25, 255, 255, 255), 2);
-                                    vl.Draw(rec.Area.ToString(), CvInvoke.BoundingRectangle(contours[i]).Location, FontFace.HersheyComplex, 1, new Bgra(25, 255, 255, 255), 1);
-                                    CvInvoke.Rectangle(vl, CvInvoke.BoundingRectangle(contours[i]), new MCvScalar(255, 255, 255, 255), 1);
-                                    vl.ROI = Rectangle.Empty;
+                                    colorImage.ROI = kinectDataDepth.ROI;
+                                    colorImage.Draw(approxContour.ToArray(), new Bgra(25, 255, 255, 255), 2);
+                                    colorImage.Draw(rec.Area.ToString(), CvInvoke.BoundingRectangle(contours[i]).Location, FontFace.HersheyComplex, 1, new Bgra(25, 255, 255, 255), 1);
+                                    CvInvoke.Rectangle(colorImage, CvInvoke.BoundingRectangle(contours[i]), new MCvScalar(255, 255, 255, 255), 1);
+                                    colorImage.ROI = Rectangle.Empty;
                                 }
                             }
 
@@ -299,8 +299,8 @@ public class Volcano : MonoBehaviour
                                     {
                                         if (rects[i].Contains(rects[j]))
                                         {
-                                            var rw = rects[i].GetInflate(-rects[i].Width / 4, -rects[i].Height / 4);
-                                            if (rw.Contains(rects[j].Center))
+                                            var centreZone = rects[i].GetInflate(-rects[i].Width / 4, -rects[i].Height / 4);
+                                            if (centreZone.Contains(rects[j].Center))
                                             {
                                                 // Boxes are in full-image coordinates, so positions
                                                 // are normalized by the texture size, not the ROI.
@@ -327,10 +327,10 @@ public class Volcano : MonoBehaviour
                                                     }
                                                     else
                                                     {
-                                                        vl.ROI = Rectangle.Empty;
-                                                        CvInvoke.Rectangle(vl, rects[i], new MCvScalar(10, 205, 255, 255), 3);
-                                                        CvInvoke.Rectangle(vl, rects[j], new MCvScalar(10, 205, 255, 255), 3);
-                                                        vl.ROI = Rectangle.Empty;
+                                                        colorImage.ROI = Rectangle.Empty;
+                                                        CvInvoke.Rectangle(colorImage, rects[i], new MCvScalar(10, 205, 255, 255), 3);
+                                                        CvInvoke.Rectangle(colorImage, rects[j], new MCvScalar(10, 205, 255, 255), 3);
+                                                        colorImage.ROI = Rectangle.Empty;
                                                     }
                                                 }
                                                 // With a single volcano allowed, the first pair ends
@@ -356,7 +356,7 @@ public class Volcano : MonoBehaviour
                 }
                 else
                 {
-                    CvInvoke.Rectangle(vl, kinectDataDepth.ROI, new MCvScalar(10, 255, 10, 255), 2, LineType.FourConnected);
+                    CvInvoke.Rectangle(colorImage, kinectDataDepth.ROI, new MCvScalar(10, 255, 10, 255), 2, LineType.FourConnected);
                 }
                 if (!kinectDataDepth.debugPreview.gameObject.activeSelf)
                 {
@@ -372,7 +372,7 @@ public class Volcano : MonoBehaviour
                     }
                     else
                     {
-                        kinectDataDepth.cvtex = TextureConvert.ImageToTexture2D(vl, FlipType.None);
+                        kinectDataDepth.cvtex = TextureConvert.ImageToTexture2D(colorImage, FlipType.None);
                     }
                     kinectDataDepth.debugPreview.texture = kinectDataDepth.cvtex;
                 }
@@ -384,7 +384,7 @@ public class Volcano : MonoBehaviour
                     }
                     else
                     {
-                        TextureConvert.ApplyImageToTexture2D(vl, kinectDataDepth.cvtex, FlipType.None);
+                        TextureConvert.ApplyImageToTexture2D(colorImage, kinectDataDepth.cvtex, FlipType.None);
                     }
                 }
             }
