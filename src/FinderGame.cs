@@ -7,16 +7,16 @@ public class FinderGame : BaseGame
 
     [SerializeField] private GameObject[] threasures;
 
-    private Transform sandboxParent; // здесь под основным контейнером находиться директория для сундуков и монеток
+    private Transform treasuresParent; // здесь под основным контейнером находиться директория для сундуков и монеток
 
     protected override void Start()
     {
         base.Start();
 
-        sandboxParent = new GameObject("ThreasuresParent").transform;
-        sandboxParent.SetParent(transform);
-        sandboxParent.localPosition = Vector3.zero;
-        sandboxParent.localScale = Vector3.one;
+        treasuresParent = new GameObject("ThreasuresParent").transform;
+        treasuresParent.SetParent(transform);
+        treasuresParent.localPosition = Vector3.zero;
+        treasuresParent.localScale = Vector3.one;
 
         spawnRegion = XMLSystem.Settings.XMLSettings.GetValueWithAdd("SANDBOX_CHESTFINDER", "spawnRegion", spawnRegion);
 
@@ -39,9 +39,9 @@ public class FinderGame : BaseGame
     {
         // DestroyImmediate is needed here because Destroy is deferred, so childCount would never
         // fall and the loop would not end.
-        while (sandboxParent.childCount > 0)
+        while (treasuresParent.childCount > 0)
         {
-            DestroyImmediate(sandboxParent.GetChild(0).gameObject);
+            DestroyImmediate(treasuresParent.GetChild(0).gameObject);
         }
         // Spawns two of each treasure, cycling through the array; Mathf.Repeat(5, 3) gives 2. An
         // empty array spawns nothing.
@@ -53,7 +53,7 @@ public class FinderGame : BaseGame
             float ymax = spawnRegion.yMax;
             // spawnRegion y is used as the world Z axis, and spawned objects sit at height 0.
             Vector3 initPosition = new Vector3(Random.Range(xmin, xmax), 0f, Random.Range(ymin, ymax));
-            Instantiate(threasures[(int)Mathf.Repeat(i, threasures.Length)], initPosition, Quaternion.Euler(0f, Random.Range(0, 360), 0f), sandboxParent);
+            Instantiate(threasures[(int)Mathf.Repeat(i, threasures.Length)], initPosition, Quaternion.Euler(0f, Random.Range(0, 360), 0f), treasuresParent);
         }
     }
 

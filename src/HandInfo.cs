@@ -17,11 +17,11 @@ public class HandInfo
     }
 
     /// <summary>
-    /// Two positions are the same hand when they lie within deltaFierce units, 20 by default.
+    /// Two positions are the same hand when they lie within maxDistance units, 20 by default.
     /// </summary>
-    public bool IsThisHand(Vector2 pos, float deltaFierce = 20)
+    public bool IsThisHand(Vector2 pos, float maxDistance = 20)
     {
-        return Vector2.Distance(hand.anchoredPosition, pos) < deltaFierce;
+        return Vector2.Distance(hand.anchoredPosition, pos) < maxDistance;
     }
 
     /// <summary>

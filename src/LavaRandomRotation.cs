@@ -6,11 +6,11 @@ public class LavaRandomRotation : MonoBehaviour
     // Use this for initialization
     void Start()
     {
-        Vector3 angl = transform.localEulerAngles;
+        Vector3 angles = transform.localEulerAngles;
         // Gives each instance a random heading so that repeated copies do not all look the same.
-        angl.y = Random.Range(0, 360);
+        angles.y = Random.Range(0, 360);
 
-        transform.localEulerAngles = angl;
+        transform.localEulerAngles = angles;
     }
  
 }

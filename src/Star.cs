@@ -2,7 +2,7 @@ using UnityEngine;
 
 public class Star : MonoBehaviour
 {
-    private Vector3 direction;
+    private Vector3 targetPoint;
     public float speed;
     private GameObject starBase;
 
@@ -11,18 +11,18 @@ public class Star : MonoBehaviour
     {
         // The parent's RectTransform is the area the star wanders within.
         starBase = transform.parent.gameObject;
-        GenerateNewDistance();
+        GenerateNewTarget();
     }
 
     void Update()
     {
         // Equality works here because MoveTowards lands exactly on the target when it is within
         // the step.
-        transform.localPosition = Vector3.MoveTowards(transform.localPosition, direction, speed * Time.deltaTime);
+        transform.localPosition = Vector3.MoveTowards(transform.localPosition, targetPoint, speed * Time.deltaTime);
 
-        if(transform.localPosition == direction)
+        if(transform.localPosition == targetPoint)
         {
-            GenerateNewDistance();
+            GenerateNewTarget();
         }
 
         // Outside its parent rect the star's physics velocity is cleared; its movement still comes
@@ -33,9 +33,9 @@ public class Star : MonoBehaviour
         }
     }
 
-    void GenerateNewDistance()
+    void GenerateNewTarget()
     {
-        direction = new Vector3(Random.Range(-starBase.GetComponent<RectTransform>().rect.width / 2, starBase.GetComponent<RectTransform>().rect.width / 2),
+        targetPoint = new Vector3(Random.Range(-starBase.GetComponent<RectTransform>().rect.width / 2, starBase.GetComponent<RectTransform>().rect.width / 2),
             Random.Range(-starBase.GetComponent<RectTransform>().rect.height / 2, starBase.GetComponent<RectTransform>().rect.height / 2),
             transform.localPosition.z);
     }
