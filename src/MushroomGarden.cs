@@ -85,11 +85,11 @@ public class MushroomGarden : MonoBehaviour
             var matched = new List<HandInfo>();
             for (int i = 0; i < rects.Length; i++)
             {
-                var anc = (Vector2)rects[i].Center;
+                var center = (Vector2)rects[i].Center;
                 var size = (Vector2)rects[i].Size;
                 // Center and Size are taken as 0..1 fractions; a centre of (0.5, 0.5) maps to (0,
                 // 0) and a size of 0.1 maps to about 102x85.
-                var pos = new Vector2(Mathf.Lerp(-512, 512, anc.x), Mathf.Lerp(-424, 424, anc.y));
+                var pos = new Vector2(Mathf.Lerp(-512, 512, center.x), Mathf.Lerp(-424, 424, center.y));
                 var sz = new Vector2(Mathf.Lerp(0, 1024, size.x), Mathf.Lerp(0, 848, size.y));
                 // A blob reuses the first existing hand, not taken by another blob this frame, that
                 // IsThisHand accepts for its position, otherwise a new hand object is built.

@@ -44,9 +44,9 @@ public class PianoGame : MonoBehaviour
         {
             for (int i = 0; i < rects.Length; i++)
             {
-                var anc = (Vector2)rects[i].Center;
+                var center = (Vector2)rects[i].Center;
                 var size = (Vector2)rects[i].Size;
-                var pos = new Vector2(Mathf.Lerp(-512, 512, anc.x), Mathf.Lerp(-424, 424, anc.y));
+                var pos = new Vector2(Mathf.Lerp(-512, 512, center.x), Mathf.Lerp(-424, 424, center.y));
                 var sz = new Vector2(Mathf.Lerp(0, 1024, size.x), Mathf.Lerp(0, 848, size.y));
                 var hand = hands.Find(val => val.IsThisHand(pos));
                 bool isEnter = false;

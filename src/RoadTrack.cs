@@ -35,10 +35,10 @@ public class RoadTrack : MonoBehaviour
         {
             for (int i = 0; i < rects.Length; i++)
             {
-                var anc = (Vector2)rects[i].Center;
+                var center = (Vector2)rects[i].Center;
                 var size = (Vector2)rects[i].Size;
                 // Blob centre and size are 0..1 fractions of the 1024x848 canvas.
-                var pos = new Vector2(Mathf.Lerp(-512, 512, anc.x), Mathf.Lerp(-424, 424, anc.y));
+                var pos = new Vector2(Mathf.Lerp(-512, 512, center.x), Mathf.Lerp(-424, 424, center.y));
                 var sz = new Vector2(Mathf.Lerp(0, 1024, size.x), Mathf.Lerp(0, 848, size.y));
                 var hand = hands.Find(val => val.IsThisHand(pos));
                 bool isEnter = false;
