@@ -16,13 +16,13 @@ public class ProjectorPlane : MonoBehaviour
     public bool ResetOnStart = true;
     public float DistanceFromCamera = 10f;
     public Material mat_calibrate;
-    Mesh m;
+    Mesh mesh;
     int textureselectorcounter = 0;
     Material def_mat = null;
 
     public Mesh GetMesh
     { 
-	    get { return m; }
+	    get { return mesh; }
     }
 
     public bool AutoSnapToCameras = true;
@@ -34,7 +34,7 @@ public class ProjectorPlane : MonoBehaviour
     public UnityEvent OnMeshComplete;
     Vector3 old_camPos1;
     Vector3 old_camPos2;
-    private int n;
+    private int snapCount;
     private float t;
 
     void Start()
@@ -47,19 +47,19 @@ public class ProjectorPlane : MonoBehaviour
         {
             if(mf == null)
                 mf = planeGO.AddComponent<MeshFilter>();
-            m = new Mesh();
-            m.MarkDynamic();
-            mf.sharedMesh = m;
+            mesh = new Mesh();
+            mesh.MarkDynamic();
+            mf.sharedMesh = mesh;
         }
         else
         {
-            m = mf.mesh;
+            mesh = mf.mesh;
         }
 
         MeshCollider mc = planeGO.GetComponent<MeshCollider>();
         if (mc != null)
         {
-            mc.sharedMesh = m;
+            mc.sharedMesh = mesh;
         }
 
         while (transform.childCount > 0)
@@ -72,20 +72,20 @@ public class ProjectorPlane : MonoBehaviour
         for (int i = 0; i < Manipulator_rows; i++)
             for (int j = 0; j < Manipulator_columns; j++)
             {
-                string nm = gameObject.name + "p[" + j.ToString() + "," + i.ToString() + "]";
-                var p = new GameObject(nm, typeof(Manipulator));
-                p.layer = planeGO.layer;
-                p.transform.SetParent(this.transform);
+                string pointName = gameObject.name + "p[" + j.ToString() + "," + i.ToString() + "]";
+                var point = new GameObject(pointName, typeof(Manipulator));
+                point.layer = planeGO.layer;
+                point.transform.SetParent(this.transform);
                 Vector3 position;
-                if (XMLSettings.TryGetValue("ProjectorSetting", nm, out position))
+                if (XMLSettings.TryGetValue("ProjectorSetting", pointName, out position))
                 {
-                    p.transform.position = position;
+                    point.transform.position = position;
                 }
                 else
                 {
                     autoreset = true;
                 }
-                points_manipulator[j, i] = p.transform;
+                points_manipulator[j, i] = point.transform;
             }
 
         if (autoreset || ResetOnStart)
@@ -99,12 +99,12 @@ public class ProjectorPlane : MonoBehaviour
         if (AutoSnapToCameras)
         {
             if (cam1.transform.position != old_camPos1 
-                || n < 10
+                || snapCount < 10
                 )
             {
                 old_camPos1 = cam1.transform.position;
                 Reset(true);
-                n++;
+                snapCount++;
             }
         }
 
@@ -125,7 +125,7 @@ public class ProjectorPlane : MonoBehaviour
             if (mc != null)
             {
                 mc.inflateMesh = true;
-                mc.sharedMesh = m;
+                mc.sharedMesh = mesh;
             }
             OnMeshComplete.Invoke();
         }
@@ -145,21 +145,21 @@ public class ProjectorPlane : MonoBehaviour
             float oy = 0;
 
             CombineInstance[] combine = new CombineInstance[(Manipulator_columns - 1) * (Manipulator_rows - 1)];
-            int cmbn = 0;
+            int combineIndex = 0;
 
             for (int i = 0; i < Manipulator_rows - 1; i++)
             {
                 for (int j = 0; j < Manipulator_columns - 1; j++)
                 {
-                    Vector3 lrd = (points_manipulator[j, i + 1].position - points_manipulator[j, i].position);
-                    Vector3 c = points_manipulator[j, i].position + lrd.normalized * lrd.magnitude * 0.5f;
+                    Vector3 leftEdge = (points_manipulator[j, i + 1].position - points_manipulator[j, i].position);
+                    Vector3 center = points_manipulator[j, i].position + leftEdge.normalized * leftEdge.magnitude * 0.5f;
                     Mesh planeMesh = new Mesh();
 
                     CreatePlaneEx(planeMesh,
-                        points_manipulator[j, i].position - c, 
-                        points_manipulator[j + 1, i].position - c,
-                        points_manipulator[j, i + 1].position - c, 
-                        points_manipulator[j + 1, i + 1].position - c,
+                        points_manipulator[j, i].position - center, 
+                        points_manipulator[j + 1, i].position - center,
+                        points_manipulator[j, i + 1].position - center, 
+                        points_manipulator[j + 1, i + 1].position - center,
                         segmentsX, segmentsY,
                         ox, oy,
                         dx, dy);
@@ -167,13 +167,13 @@ public class ProjectorPlane : MonoBehaviour
                     ox += dxx;
                     dx += dxx;
 
-                    lrd = (points_manipulator[j, i + 1].localPosition - points_manipulator[j, i].localPosition);
-                    c = points_manipulator[j, i].localPosition + lrd.normalized * lrd.magnitude * 0.5f;
+                    leftEdge = (points_manipulator[j, i + 1].localPosition - points_manipulator[j, i].localPosition);
+                    center = points_manipulator[j, i].localPosition + leftEdge.normalized * leftEdge.magnitude * 0.5f;
 
-                    combine[cmbn] = new CombineInstance();
-                    combine[cmbn].mesh = planeMesh;
-                    combine[cmbn].transform = Matrix4x4.TRS(c, Quaternion.identity, Vector3.one);
-                    cmbn++;
+                    combine[combineIndex] = new CombineInstance();
+                    combine[combineIndex].mesh = planeMesh;
+                    combine[combineIndex].transform = Matrix4x4.TRS(center, Quaternion.identity, Vector3.one);
+                    combineIndex++;
 
                 }
 
@@ -183,8 +183,8 @@ public class ProjectorPlane : MonoBehaviour
                 dy += dyy;
             }
 
-            m.Clear();
-            m.CombineMeshes(combine);
+            mesh.Clear();
+            mesh.CombineMeshes(combine);
             foreach (var ci in combine)
                 Destroy(ci.mesh);
 
@@ -213,7 +213,7 @@ public class ProjectorPlane : MonoBehaviour
         Vector3[] normals = new Vector3[vertices.Length];
         int[] triangles = new int[(segmentsY * segmentsX) * 2 * 3];
 
-        int add = 0, trg = 0;
+        int vertexIndex = 0, triangleIndex = 0;
 
         float uvxpos = uv_x_start, uvypos = uv_y_start;
         float uvstepx = (uv_x_end - uv_x_start) / (segmentsX);
@@ -227,21 +227,21 @@ public class ProjectorPlane : MonoBehaviour
             for (int j = 0; j < segmentsX + 1; j++)
             {
                 Vector3 vtx = Vector3.Lerp(lb, rb, (float)j / (float)segmentsX);
-                vertices[add] = vtx;
-                uv[add] = new Vector2(uvxpos, uvypos);
-                normals[add] = Vector3.up;
+                vertices[vertexIndex] = vtx;
+                uv[vertexIndex] = new Vector2(uvxpos, uvypos);
+                normals[vertexIndex] = Vector3.up;
 
                 if (i < segmentsY && j < segmentsX)
                 {
-                    triangles[trg++] = (short)(add);
-                    triangles[trg++] = (short)(add + 1);
-                    triangles[trg++] = (short)(add + (segmentsX + 1) + 1);
-                    triangles[trg++] = (short)(add + (segmentsX + 1) + 1);
-                    triangles[trg++] = (short)(add + (segmentsX + 1));
-                    triangles[trg++] = (short)(add);
+                    triangles[triangleIndex++] = (short)(vertexIndex);
+                    triangles[triangleIndex++] = (short)(vertexIndex + 1);
+                    triangles[triangleIndex++] = (short)(vertexIndex + (segmentsX + 1) + 1);
+                    triangles[triangleIndex++] = (short)(vertexIndex + (segmentsX + 1) + 1);
+                    triangles[triangleIndex++] = (short)(vertexIndex + (segmentsX + 1));
+                    triangles[triangleIndex++] = (short)(vertexIndex);
                 }
 
-                add++;
+                vertexIndex++;
                 uvxpos += uvstepx;
             }
             uvypos += uvstepy;
@@ -290,28 +290,28 @@ public class ProjectorPlane : MonoBehaviour
         points_manipulator[0, Manipulator_rows - 1].position = cam1.ScreenToWorldPoint(p2);
         points_manipulator[Manipulator_columns - 1, Manipulator_rows - 1].position = cam1.ScreenToWorldPoint(p3);
 
-        var st = points_manipulator[0, 0].position;
-        var dr = points_manipulator[Manipulator_columns - 1, 0].position;
-        var left = points_manipulator[0, Manipulator_rows - 1].position;
-         var right = points_manipulator[Manipulator_columns - 1, Manipulator_rows - 1].position;
+        var topLeft = points_manipulator[0, 0].position;
+        var topRight = points_manipulator[Manipulator_columns - 1, 0].position;
+        var bottomLeft = points_manipulator[0, Manipulator_rows - 1].position;
+         var bottomRight = points_manipulator[Manipulator_columns - 1, Manipulator_rows - 1].position;
 
-        var nextPosX = (dr - st);
-        var nextPosY = (left - st);
+        var topEdge = (topRight - topLeft);
+        var leftEdge = (bottomLeft - topLeft);
 
-        float stepX = nextPosX.magnitude / (Manipulator_columns - 1);
-        float stepY = nextPosY.magnitude / (Manipulator_rows - 1);
+        float stepX = topEdge.magnitude / (Manipulator_columns - 1);
+        float stepY = leftEdge.magnitude / (Manipulator_rows - 1);
         
-        Vector3 start = st;
+        Vector3 start = topLeft;
 
         for (int i = 0; i < Manipulator_rows; i++)
         {
             for (int j = 0; j < Manipulator_columns; j++)
             {
-                var nextPos =  start + nextPosX.normalized * stepX * j;
+                var nextPos =  start + topEdge.normalized * stepX * j;
                 points_manipulator[j, i].position = nextPos; 
             }
 
-            start += nextPosY.normalized * stepY;
+            start += leftEdge.normalized * stepY;
         }
 
         if (SaveOnReset) Save();
@@ -325,8 +325,8 @@ public class ProjectorPlane : MonoBehaviour
         for (int i = 0; i < Manipulator_rows; i++)
             for (int j = 0; j < Manipulator_columns; j++)
             {
-                string nm = gameObject.name + "p[" + j.ToString() + "," + i.ToString() + "]";
-                XMLSettings.SetValue("ProjectorSetting", nm, points_manipulator[j, i].position.ToString("F5"));
+                string pointName = gameObject.name + "p[" + j.ToString() + "," + i.ToString() + "]";
+                XMLSettings.SetValue("ProjectorSetting", pointName, points_manipulator[j, i].position.ToString("F5"));
             }
         XMLSettings.Save();
     }
