@@ -221,13 +221,12 @@ public class ProjectorPlane : MonoBehaviour
 
         for (int i = 0; i < segmentsY + 1; i++)
         {
-            Vector3 lb = Vector3.Lerp(p_lt, p_lb, (float)i / (float)segmentsY);
-            Vector3 rb = Vector3.Lerp(p_rt, p_rb, (float)i / (float)segmentsY);
+            Vector3 lb = Vector3.Lerp(p_lt, p_lb, (float)i / segmentsY);
+            Vector3 rb = Vector3.Lerp(p_rt, p_rb, (float)i / segmentsY);
             uvxpos = uv_x_start;
             for (int j = 0; j < segmentsX + 1; j++)
             {
-                Vector3 vtx = Vector3.Lerp(lb, rb, (float)j / (float)segmentsX);
-                vertices[vertexIndex] = vtx;
+                vertices[vertexIndex] = Vector3.Lerp(lb, rb, (float)j / segmentsX);
                 uv[vertexIndex] = new Vector2(uvxpos, uvypos);
                 normals[vertexIndex] = Vector3.up;
 
@@ -293,7 +292,6 @@ public class ProjectorPlane : MonoBehaviour
         var topLeft = points_manipulator[0, 0].position;
         var topRight = points_manipulator[Manipulator_columns - 1, 0].position;
         var bottomLeft = points_manipulator[0, Manipulator_rows - 1].position;
-         var bottomRight = points_manipulator[Manipulator_columns - 1, Manipulator_rows - 1].position;
 
         var topEdge = (topRight - topLeft);
         var leftEdge = (bottomLeft - topLeft);
@@ -307,8 +305,7 @@ public class ProjectorPlane : MonoBehaviour
         {
             for (int j = 0; j < Manipulator_columns; j++)
             {
-                var nextPos =  start + topEdge.normalized * stepX * j;
-                points_manipulator[j, i].position = nextPos; 
+                points_manipulator[j, i].position = start + topEdge.normalized * stepX * j;
             }
 
             start += leftEdge.normalized * stepY;
