@@ -52,14 +52,14 @@ public class ManipulatorController : MonoBehaviour
     }
 
     private Material LineMat;
-    private Mesh m_left;
-    private Mesh m_right;
+    private Mesh leftMesh;
+    private Mesh rightMesh;
 
     // Use this for initialization
     void Start()
     {
-        m_left = planeControllerLeft.planeGO.GetComponent<MeshFilter>().sharedMesh;
-        m_right = planeControllerRight.planeGO.GetComponent<MeshFilter>().sharedMesh;
+        leftMesh = planeControllerLeft.planeGO.GetComponent<MeshFilter>().sharedMesh;
+        rightMesh = planeControllerRight.planeGO.GetComponent<MeshFilter>().sharedMesh;
 
         LineMat = new Material(Shader.Find("Chuvi/AlphaGrid"));
         LineMat.color = Color.white;
@@ -331,10 +331,10 @@ public class ManipulatorController : MonoBehaviour
     {
         // The meshes are fetched again here when Start ran before the mesh filters had meshes. The
         // grid is skipped for that frame and drawn once both meshes exist.
-        if (!IsShowGrid || LineMat == null || m_left == null || m_right == null)
+        if (!IsShowGrid || LineMat == null || leftMesh == null || rightMesh == null)
         {
-            if (m_left == null) m_left = planeControllerLeft.planeGO.GetComponent<MeshFilter>().sharedMesh;
-            if (m_right == null) m_right = planeControllerRight.planeGO.GetComponent<MeshFilter>().sharedMesh;
+            if (leftMesh == null) leftMesh = planeControllerLeft.planeGO.GetComponent<MeshFilter>().sharedMesh;
+            if (rightMesh == null) rightMesh = planeControllerRight.planeGO.GetComponent<MeshFilter>().sharedMesh;
             return;
         }
 
@@ -342,19 +342,19 @@ public class ManipulatorController : MonoBehaviour
         // and vice versa. The right test runs first, so a camera that sees neither layer gets only
         // the right grid.
         if ((current.cullingMask & (1 << planeControllerRight.planeGO.layer)) == 0)
-            DrawGrid(m_right, Color.yellow);
+            DrawGrid(rightMesh, Color.yellow);
         else if ((current.cullingMask & (1 << planeControllerLeft.planeGO.layer)) == 0)
-            DrawGrid(m_left, new Color(1f, 0.3f, 0.08f));
+            DrawGrid(leftMesh, new Color(1f, 0.3f, 0.08f));
     }
 
-    void DrawGrid(Mesh m, Color col)
+    void DrawGrid(Mesh mesh, Color col)
     {
         LineMat.color = Color.white;
         GL.PushMatrix();
         LineMat.SetPass(0);
 
-        int[] tris = m.triangles;
-        Vector3[] verts = m.vertices;
+        int[] tris = mesh.triangles;
+        Vector3[] verts = mesh.vertices;
         // Vertices are offset by the selected plane's position, not by the position of the plane
         // that owns the mesh.
         Vector3 pos = selectedPlaneController.planeGO.transform.position;
@@ -370,11 +370,11 @@ public class ManipulatorController : MonoBehaviour
             // and 4 are taken as the square's four corners.
             for (int i = 0; i < tris.Length; i += 6)
             {
-                float id = i / 6;
-                // id % segmentsX gives the column of the square, so the colour runs from red to
+                float square = i / 6;
+                // square % segmentsX gives the column of the square, so the colour runs from red to
                 // green across each row. Example: with segmentsX = 10, square 13 is column 3 and
                 // gets a lerp factor of 0.3.
-                GL.Color(Color.Lerp(Color.red, Color.green, ((id % selectedPlaneController.segmentsX) / selectedPlaneController.segmentsX)));
+                GL.Color(Color.Lerp(Color.red, Color.green, ((square % selectedPlaneController.segmentsX) / selectedPlaneController.segmentsX)));
 
                 // Points indexes for one grid square
                 Vector3 pt1 = verts[tris[i]] + pos;
