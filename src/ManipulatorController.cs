@@ -358,7 +358,6 @@ public class ManipulatorController : MonoBehaviour
         // Vertices are offset by the selected plane's position, not by the position of the plane
         // that owns the mesh.
         Vector3 pos = selectedPlaneController.planeGO.transform.position;
-        Vector2 size = selectedPlaneController.planeGO.transform.localScale * 0.5f;
         LineMat.color = col;
         LineMat.SetPass(0);
 
@@ -604,8 +603,7 @@ public class ProjectorCalibratorInput
     /// </summary>
     public static string GetKeys(MKeys key)
     {
-        string[] keysArr = new string[keys[key].Length];
-        keysArr = Array.ConvertAll(keys[key], val => val.ToString());
+        string[] keysArr = Array.ConvertAll(keys[key], val => val.ToString());
         return string.Join(" | ", keysArr);
     }
 }
