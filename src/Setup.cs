@@ -21,7 +21,7 @@ public class Setup : MonoBehaviour {
     private float MaxDepth;
     private float MinDepth;
     private RectTransform rtr;
-    private Vector2 ps, pe;
+    private Vector2 roiStart, roiEnd;
     private bool isinit;
     /// <summary>
     /// Falls back to the current span when the field text does not parse.
@@ -49,10 +49,10 @@ public class Setup : MonoBehaviour {
         yield return new WaitForSeconds(.5f);
         yield return new WaitWhile(() => !kinectDataDepth.gameObject.activeInHierarchy);
 
-        var seroi = XMLSettings.GetValueWithAdd("Volcano", "roi", new Rect(0f, 0f, 0f, 0f));
-        // The stored ROI is in 512x424 depth pixels; ps/pe hold it normalised to 0..1.
-        ps = new Vector2(seroi.min.x / 512f, seroi.min.y / 424f);
-        pe = new Vector2(seroi.max.x / 512f, seroi.max.y / 424f);
+        var savedRoi = XMLSettings.GetValueWithAdd("Volcano", "roi", new Rect(0f, 0f, 0f, 0f));
+        // The stored ROI is in 512x424 depth pixels; roiStart/roiEnd hold it normalised to 0..1.
+        roiStart = new Vector2(savedRoi.min.x / 512f, savedRoi.min.y / 424f);
+        roiEnd = new Vector2(savedRoi.max.x / 512f, savedRoi.max.y / 424f);
 
         kinectDataDepth.ShowDebugView = true;
         kinectDataDepth.ShowGray = false;
@@ -68,16 +68,16 @@ public class Setup : MonoBehaviour {
         if (!isinit)
             return;
 
-        Vector2 p = new Vector2(Mathf.Min(ps.x, pe.x) * 512f,
-            Mathf.Min(ps.y, pe.y) * 424f);
-        Vector2 e = new Vector2(Mathf.Max(ps.x, pe.x) * 512f,
-            Mathf.Max(ps.y, pe.y) * 424f);
+        Vector2 min = new Vector2(Mathf.Min(roiStart.x, roiEnd.x) * 512f,
+            Mathf.Min(roiStart.y, roiEnd.y) * 424f);
+        Vector2 max = new Vector2(Mathf.Max(roiStart.x, roiEnd.x) * 512f,
+            Mathf.Max(roiStart.y, roiEnd.y) * 424f);
 
-        SetROI(p, e);
+        SetROI(min, max);
     }
-    private void SetROI(Vector2 _ps, Vector2 _pe) {
+    private void SetROI(Vector2 start, Vector2 end) {
         isSetROI = true;
-        var r = Rect.MinMaxRect(_ps.x, _ps.y, _pe.x, _pe.y);
+        var r = Rect.MinMaxRect(start.x, start.y, end.x, end.y);
         kinectDataDepth.ROI = r;
         isSetROI = false;
     }
@@ -194,50 +194,50 @@ public class Setup : MonoBehaviour {
     /// </summary>
     public void BeginDrag(BaseEventData point) {
         var pointer = point as PointerEventData;
-        RectTransformUtility.ScreenPointToLocalPointInRectangle(rtr, pointer.position, null, out ps);
-        ps.x += rtr.rect.width / 2;
-        ps.y += rtr.rect.height / 2;
-        ps = new Vector2(ps.x / rtr.rect.width, ps.y / rtr.rect.height);
+        RectTransformUtility.ScreenPointToLocalPointInRectangle(rtr, pointer.position, null, out roiStart);
+        roiStart.x += rtr.rect.width / 2;
+        roiStart.y += rtr.rect.height / 2;
+        roiStart = new Vector2(roiStart.x / rtr.rect.width, roiStart.y / rtr.rect.height);
     }
     public void Drag(BaseEventData point) {
         var pointer = point as PointerEventData;
-        RectTransformUtility.ScreenPointToLocalPointInRectangle(rtr, pointer.position, null, out pe);
-        pe.x += rtr.rect.width / 2;
-        pe.y += rtr.rect.height / 2;
-        pe = new Vector2(pe.x / rtr.rect.width, pe.y / rtr.rect.height);
+        RectTransformUtility.ScreenPointToLocalPointInRectangle(rtr, pointer.position, null, out roiEnd);
+        roiEnd.x += rtr.rect.width / 2;
+        roiEnd.y += rtr.rect.height / 2;
+        roiEnd = new Vector2(roiEnd.x / rtr.rect.width, roiEnd.y / rtr.rect.height);
     }
     /// <summary>
     /// Only the drag end is persisted; the frames in between only update the live ROI.
     /// </summary>
     public void EndDrag(BaseEventData point) {
-        Vector2 p = new Vector2(Mathf.Min(ps.x, pe.x) * 512f,
-            Mathf.Min(ps.y, pe.y) * 424f);
-        Vector2 e = new Vector2(Mathf.Max(ps.x, pe.x) * 512f,
-            Mathf.Max(ps.y, pe.y) * 424f);
+        Vector2 min = new Vector2(Mathf.Min(roiStart.x, roiEnd.x) * 512f,
+            Mathf.Min(roiStart.y, roiEnd.y) * 424f);
+        Vector2 max = new Vector2(Mathf.Max(roiStart.x, roiEnd.x) * 512f,
+            Mathf.Max(roiStart.y, roiEnd.y) * 424f);
 
-        XMLSettings.SetValue("Volcano", "roi", Rect.MinMaxRect(p.x, p.y, e.x, e.y), false, true);
-        SetROI(p, e);
+        XMLSettings.SetValue("Volcano", "roi", Rect.MinMaxRect(min.x, min.y, max.x, max.y), false, true);
+        SetROI(min, max);
     }
-    public void SetRoiPoints(Vector2 _ps, Vector2 _pe) {
+    public void SetRoiPoints(Vector2 start, Vector2 end) {
         // Expects depth-pixel coordinates (512x424) and stores them normalised.
-        ps = new Vector2(_ps.x / 512f, _ps.y / 424f);
-        pe = new Vector2(_pe.x / 512f, _pe.y / 424f);
+        roiStart = new Vector2(start.x / 512f, start.y / 424f);
+        roiEnd = new Vector2(end.x / 512f, end.y / 424f);
     }
     #endregion Drag
     public void VolcanoOffsetX(float value) {
-        var vo = volcano.offset;
-        vo.x = value;
-        volcano.offset = vo;
+        var offset = volcano.offset;
+        offset.x = value;
+        volcano.offset = offset;
 
-        XMLSettings.SetValue("Volcano", "offset", vo);
+        XMLSettings.SetValue("Volcano", "offset", offset);
     }
     public void VolcanoOffsetY(float value) {
-        var vo = volcano.offset;
+        var offset = volcano.offset;
         // The Y slider drives offset.z, the horizontal axis in world space.
-        vo.z = value;
-        volcano.offset = vo;
+        offset.z = value;
+        volcano.offset = offset;
 
-        XMLSettings.SetValue("Volcano", "offset", vo);
+        XMLSettings.SetValue("Volcano", "offset", offset);
     }
     public void VolcanoThreshold(float value) {
         volcano.threshold = (int)value;
