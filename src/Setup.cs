@@ -77,8 +77,7 @@ public class Setup : MonoBehaviour {
     }
     private void SetROI(Vector2 start, Vector2 end) {
         isSetROI = true;
-        var r = Rect.MinMaxRect(start.x, start.y, end.x, end.y);
-        kinectDataDepth.ROI = r;
+        kinectDataDepth.ROI = Rect.MinMaxRect(start.x, start.y, end.x, end.y);
         isSetROI = false;
     }
     #endregion Unity Calls
