@@ -261,15 +261,15 @@ public class DepthSourceViewNature : MonoBehaviour
         scale.y = 1;
         if (debugPreview != null)
         {
-            var toggle = debugPreview.transform.Find("Toggle");
-            var toggle2 = debugPreview.transform.Find("Toggle (1)");
-            if (toggle != null && toggle2 != null)
+            var invertXTransform = debugPreview.transform.Find("Toggle");
+            var invertYTransform = debugPreview.transform.Find("Toggle (1)");
+            if (invertXTransform != null && invertYTransform != null)
             {
-                var tog = toggle.GetComponent<Toggle>();
-                var tog2 = toggle2.GetComponent<Toggle>();
+                var invertXToggle = invertXTransform.GetComponent<Toggle>();
+                var invertYToggle = invertYTransform.GetComponent<Toggle>();
 
-                tog.isOn = XMLSettings.GetValueWithAdd("KINECTDATA", "GroundScaleInvertX", false);
-                tog2.isOn = XMLSettings.GetValueWithAdd("KINECTDATA", "GroundScaleInvertY", false);
+                invertXToggle.isOn = XMLSettings.GetValueWithAdd("KINECTDATA", "GroundScaleInvertX", false);
+                invertYToggle.isOn = XMLSettings.GetValueWithAdd("KINECTDATA", "GroundScaleInvertY", false);
             }
             if (debugPreview.transform.Find("Image/MinDepthText") != null && debugPreview.transform.Find("Image/MaxDepthText") != null)
             {
@@ -815,14 +815,14 @@ public class DepthSourceViewNature : MonoBehaviour
 
     private void ReadShorts(ushort[] values)
     {
-        var index = br.BaseStream.Position;
+        var frameStart = br.BaseStream.Position;
         for (int i = 0; i < values.Length; i++)
         {
             values[i] = br.ReadUInt16();
         }
         // When paused, the stream is rewound to the start of the frame just read, so the same
         // frame repeats.
-        if (PauseReadFromFile) br.BaseStream.Position = index;
+        if (PauseReadFromFile) br.BaseStream.Position = frameStart;
         if (!br.BaseStream.CanRead || br.BaseStream.Position >= br.BaseStream.Length - 1)
         {
             // At end of file, playback loops back to byte 4, just past the Int32 length header.
@@ -872,17 +872,17 @@ public class DepthSourceViewNature : MonoBehaviour
                         // so the mesh and the ROI test (which also uses newX) agree with the
                         // flipped texture written in RefreshDataTexture.
                         int i = (y * width) + (newX - 1);
-                        double average = depthData[i];
+                        double depth = depthData[i];
 
                         // Raw depth is in millimetres; _DepthScale 0.1 turns it into the same
                         // units as MinDepth/MaxDepth. Example: 2500 mm becomes 250, and with
                         // MaxDepth 350 the vertex height target is 100.
-                        average *= _DepthScale;
+                        depth *= _DepthScale;
 
                         // Lerp toward the new height instead of assigning it, so sensor noise is
                         // damped. With speedSmoothPhys 0.05 each frame moves the vertex 5% of the
                         // remaining distance.
-                        _Vertices[index].y = Mathf.Lerp(_Vertices[index].y, MaxDepth - (float)average, speedSmoothPhys);
+                        _Vertices[index].y = Mathf.Lerp(_Vertices[index].y, MaxDepth - (float)depth, speedSmoothPhys);
                         RefreshDataTexture(depthData, x, y, DepthSourceManager.DepthWidth, DepthSourceManager.DepthHeight);
                     }
                 }
@@ -1150,7 +1150,7 @@ public class DepthSourceViewNature : MonoBehaviour
             bestCalib = null;
             return false;
         }
-        List<BestCalibRect> ccRects = new List<BestCalibRect>();
+        List<BestCalibRect> runs = new List<BestCalibRect>();
         for (int i = minCalibrateVal; i < maxCalibrateVal; i++)
         {
             if (calibrationData.ContainsKey(i))
@@ -1159,7 +1159,7 @@ public class DepthSourceViewNature : MonoBehaviour
                 if (rLast == null)
                 {
                     rLast = val.rect;
-                    ccRects.Add(new BestCalibRect()
+                    runs.Add(new BestCalibRect()
                     {
                         Distances = new List<float>() { i },
                         Count = val.saturation,
@@ -1177,17 +1177,17 @@ public class DepthSourceViewNature : MonoBehaviour
                         Vector2 min = (val.rect.min + rLast.Value.min) * 0.5f;
                         Vector2 max = (val.rect.max + rLast.Value.max) * 0.5f;
                         rLast = Rect.MinMaxRect(min.x, min.y, max.x, max.y);
-                        var gg = ccRects[ccRects.Count - 1];
+                        var lastRun = runs[runs.Count - 1];
 
-                        gg.Count += 1;
-                        gg.rect = rLast.Value;
-                        gg.Distances.Add(i);
+                        lastRun.Count += 1;
+                        lastRun.rect = rLast.Value;
+                        lastRun.Distances.Add(i);
                         continue;
                     }
                     else
                     {
                         rLast = val.rect;
-                        ccRects.Add(new BestCalibRect()
+                        runs.Add(new BestCalibRect()
                         {
                             Distances = new List<float>() { i },
                             Count = val.saturation,
@@ -1197,15 +1197,15 @@ public class DepthSourceViewNature : MonoBehaviour
                 }
             }
         }
-        if (ccRects.Count > 0)
+        if (runs.Count > 0)
         {
-            ccRects.RemoveAll(b => b.Count < 8 && b.Count < DepthSize);
-            if (ccRects.Count == 0) return false;
+            runs.RemoveAll(b => b.Count < 8 && b.Count < DepthSize);
+            if (runs.Count == 0) return false;
             // After sorting by Count ascending, the last element is the run seen at the most
             // distances.
-            ccRects.Sort((a, b) => a.Count.CompareTo(b.Count));
+            runs.Sort((a, b) => a.Count.CompareTo(b.Count));
 
-            bestCalib = ccRects[ccRects.Count - 1];
+            bestCalib = runs[runs.Count - 1];
             return true;
         }
         else
@@ -1329,7 +1329,7 @@ public class DepthSourceViewNature : MonoBehaviour
     public bool GetHand2(int threshold, out RotatedRect[] res)
     {
         res = null;
-        List<RotatedRect> ress = new List<RotatedRect>();
+        List<RotatedRect> found = new List<RotatedRect>();
         threshold = Mathf.Clamp(threshold, 0, 255);
         using (var bgraimg = tex.Texture2dToImage<Bgra, byte>(FlipType.None))
         {
@@ -1367,7 +1367,7 @@ public class DepthSourceViewNature : MonoBehaviour
                                 Vector2 minAreaRectSize = new Vector2(((float)minRect.Size.Width) / bgraimg.ROI.Width, ((float)minRect.Size.Height) / bgraimg.ROI.Height);
 
 
-                                ress.Add(new RotatedRect(center, minAreaRectSize, minRect.Angle));
+                                found.Add(new RotatedRect(center, minAreaRectSize, minRect.Angle));
 
                                 #region Debug
                                 if (ShowDebugView)
@@ -1401,7 +1401,7 @@ public class DepthSourceViewNature : MonoBehaviour
                             }
                         }
                     }
-                    if (ress.Count > 0) res = ress.ToArray();
+                    if (found.Count > 0) res = found.ToArray();
                     #region Debug
                     if (ShowDebugView)
                     {
@@ -1488,12 +1488,12 @@ public class DepthSourceViewNature : MonoBehaviour
 
         // The quad has half-extents of _CalibrateSample / 2 grid units times the object scale, so
         // it follows the mirrored and scaled ground.
-        Vector3 alph = transform.localScale * (_CalibrateSample * .5f);
+        Vector3 halfExtents = transform.localScale * (_CalibrateSample * .5f);
 
-        Vector3 pos0 = new Vector3(-alph.x, 0, alph.z) + pos;
-        Vector3 pos1 = new Vector3(alph.x, 0, alph.z) + pos;
-        Vector3 pos2 = new Vector3(-alph.x, 0, -alph.z) + pos;
-        Vector3 pos3 = new Vector3(alph.x, 0, -alph.z) + pos;
+        Vector3 pos0 = new Vector3(-halfExtents.x, 0, halfExtents.z) + pos;
+        Vector3 pos1 = new Vector3(halfExtents.x, 0, halfExtents.z) + pos;
+        Vector3 pos2 = new Vector3(-halfExtents.x, 0, -halfExtents.z) + pos;
+        Vector3 pos3 = new Vector3(halfExtents.x, 0, -halfExtents.z) + pos;
         GL.Begin(GL.LINES);
         GL.Color(UnityEngine.Color.white);
         GL.Vertex(pos0);
