@@ -282,8 +282,7 @@ public class DepthSourceViewNature : MonoBehaviour
             var sliderCalibration = debugPreview.transform.FindX<Slider>("Slider");
             if (sliderCalibration != null)
             {
-                var val = XMLSettings.GetValueWithAdd("Volcano", "threshold", 28);
-                sliderCalibration.SetValueWithoutNotify(val);
+                sliderCalibration.SetValueWithoutNotify(XMLSettings.GetValueWithAdd("Volcano", "threshold", 28));
             }
         }
 
@@ -645,7 +644,7 @@ public class DepthSourceViewNature : MonoBehaviour
                 // Vertices are centred on the object origin, with Z decreasing as the row grows.
                 // Heights start at 0 and are filled in by RefreshData.
                 _Vertices[index] = new Vector3(x - (width / 2), 0, -y + (height / 2));
-                _UV[index] = new Vector2((float)x / (float)width, (float)y / (float)height);
+                _UV[index] = new Vector2((float)x / width, (float)y / height);
 
 
                 // Skip the last row/col
@@ -1064,9 +1063,7 @@ public class DepthSourceViewNature : MonoBehaviour
         else if (DepthDistance >= maxCalibrateVal)
         {
             BestCalibRect best;
-            bool hasn = AnalizeCalibrationData(out best);
-
-            if (hasn)
+            if (AnalizeCalibrationData(out best))
             {
                 best.Distances.Sort();
                 DepthDistance = best.Distances[best.Distances.Count - 1];
@@ -1246,7 +1243,6 @@ public class DepthSourceViewNature : MonoBehaviour
                 CvInvoke.Threshold(gray, gray, threshold, 255, ThresholdType.BinaryInv);
                 CvInvoke.GaussianBlur(gray, gray, new System.Drawing.Size(9, 9), 3);
 
-                List<Rectangle> rectangles = new List<Rectangle>();
                 using (var contours = new VectorOfVectorOfPoint())
                 {
                     CvInvoke.FindContours(gray,
@@ -1269,7 +1265,7 @@ public class DepthSourceViewNature : MonoBehaviour
                                 hasContours = true;
 
                                 var rect = CvInvoke.BoundingRectangle(contours[i]);
-                                res = new Vector2((float)rect.Center.X / (float)tex.width, (float)rect.Center.Y / (float)tex.height);
+                                res = new Vector2((float)rect.Center.X / tex.width, (float)rect.Center.Y / tex.height);
 
                                 break;
                             }
@@ -1340,7 +1336,6 @@ public class DepthSourceViewNature : MonoBehaviour
                 CvInvoke.Threshold(gray, gray, threshold, 255, ThresholdType.BinaryInv);
                 CvInvoke.GaussianBlur(gray, gray, new System.Drawing.Size(9, 9), 3);
 
-                List<Rectangle> rectangles = new List<Rectangle>();
                 using (var contours = new VectorOfVectorOfPoint())
                 {
                     CvInvoke.FindContours(gray,
@@ -1363,8 +1358,8 @@ public class DepthSourceViewNature : MonoBehaviour
                                 RotatedRect minRect = CvInvoke.MinAreaRect(contours[i]);//Гораздо точнее
 
 
-                                Vector2 center = new Vector2(((float)minRect.Center.X) / bgraimg.ROI.Width, ((float)minRect.Center.Y) / bgraimg.ROI.Height);
-                                Vector2 minAreaRectSize = new Vector2(((float)minRect.Size.Width) / bgraimg.ROI.Width, ((float)minRect.Size.Height) / bgraimg.ROI.Height);
+                                Vector2 center = new Vector2(minRect.Center.X / bgraimg.ROI.Width, minRect.Center.Y / bgraimg.ROI.Height);
+                                Vector2 minAreaRectSize = new Vector2(minRect.Size.Width / bgraimg.ROI.Width, minRect.Size.Height / bgraimg.ROI.Height);
 
 
                                 found.Add(new RotatedRect(center, minAreaRectSize, minRect.Angle));
