@@ -61,27 +61,27 @@ public class CircleLine : XLinePathSubLine
                 DestroyImmediate(points[i].gameObject);
         }
         //Values
-        float rad = 90;
+        float stepDegrees = 90;
 
         //Create
         if (points.Length < 4)
             for (int i = 0; i < 4; i++)
             {
 
-                GameObject obj = new GameObject("Point_" + i, typeof(XLinePathPoint));
-                obj.transform.SetParent(transform);
+                GameObject pointObject = new GameObject("Point_" + i, typeof(XLinePathPoint));
+                pointObject.transform.SetParent(transform);
 
-                obj.transform.localScale = Vector3.one;
-                obj.transform.localPosition = new Vector3(Mathf.Sin(rad * Mathf.Deg2Rad * i) * _radius, 0, Mathf.Cos(rad * Mathf.Deg2Rad * i) * _radius);
+                pointObject.transform.localScale = Vector3.one;
+                pointObject.transform.localPosition = new Vector3(Mathf.Sin(stepDegrees * Mathf.Deg2Rad * i) * _radius, 0, Mathf.Cos(stepDegrees * Mathf.Deg2Rad * i) * _radius);
 
-                obj.GetComponent<XLinePathPoint>().isSmooth = true;
+                pointObject.GetComponent<XLinePathPoint>().isSmooth = true;
 
             }
         else
         {
             for (int i = 0; i < 4; i++)
             {
-                points[i].transform.localPosition = new Vector3(Mathf.Sin(rad * Mathf.Deg2Rad * i) * _radius, 0, Mathf.Cos(rad * Mathf.Deg2Rad * i) * _radius);
+                points[i].transform.localPosition = new Vector3(Mathf.Sin(stepDegrees * Mathf.Deg2Rad * i) * _radius, 0, Mathf.Cos(stepDegrees * Mathf.Deg2Rad * i) * _radius);
                 points[i].isSmooth = true;
             }
         }

@@ -62,7 +62,7 @@ public class ColouringSetupSystem : MonoBehaviour
             if (mat == null)
                 mat = kinectDataDepth.GetComponent<MeshRenderer>().material;
             TextureTiling = XMLSystem.Settings.XMLSettings.GetValueWithAdd("COLOURING", "TextureTiling", mat.GetTextureScale("_Splat0"));
-            var TextureOffset_Temp = XMLSystem.Settings.XMLSettings.GetValueWithAdd("COLOURING", "TextureOffset", mat.GetTextureOffset("_Splat0"));
+            var savedOffset = XMLSystem.Settings.XMLSettings.GetValueWithAdd("COLOURING", "TextureOffset", mat.GetTextureOffset("_Splat0"));
 
 
             // Centring offset keeps scaled textures centred: tiling 0.8 gives (1 - 0.8) / 2 = 0.1.
@@ -74,8 +74,8 @@ public class ColouringSetupSystem : MonoBehaviour
             sliderTileY.value = TextureTiling.y;
             // Sliders hold the saved offset relative to the centring offset, not the absolute
             // value.
-            sliderOffsetX.value = TextureOffset_Temp.x - TextureOffset.x;
-            sliderOffsetY.value = TextureOffset_Temp.y - TextureOffset.y;
+            sliderOffsetX.value = savedOffset.x - TextureOffset.x;
+            sliderOffsetY.value = savedOffset.y - TextureOffset.y;
         }
     }
 
@@ -169,9 +169,9 @@ public class ColouringSetupSystem : MonoBehaviour
     public void ArgumentsLoad(string args) {
 
         // For args "2" this loads "Splatmap(Colouring 2)" from Resources.
-        string FilePath = "Splatmap(Colouring " + args + ")";
+        string resourceName = "Splatmap(Colouring " + args + ")";
 
-        Material coloring = Resources.Load<Material>(FilePath);
+        Material coloring = Resources.Load<Material>(resourceName);
 
         if (kinectDataDepth == null) {
 		    kinectDataDepth = FindObjectOfType<DepthSourceViewNature>();
@@ -184,7 +184,7 @@ public class ColouringSetupSystem : MonoBehaviour
 		else
 		{
 			// On a miss the current material stays on the renderer and is still configured below.
-			Debug.LogError(FilePath + " request not found");
+			Debug.LogError(resourceName + " request not found");
 		}
 
 		// Read back from the renderer so later changes affect the material actually shown.

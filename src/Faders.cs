@@ -112,14 +112,14 @@ public class Faders : MonoBehaviour
     {
         // sizeDelta equals the real size only while the root is not stretched by anchors, which
         // holds for a root canvas.
-        Vector2 slider_vectr = parent_rtr.sizeDelta;
+        Vector2 rootSize = parent_rtr.sizeDelta;
 
-        float xN = slider_vectr.x * valueX;
-        float yN = slider_vectr.y * valueY;
+        float xN = rootSize.x * valueX;
+        float yN = rootSize.y * valueY;
         rtr.sizeDelta = new Vector2(xN, yN);
 
-        float h_xN = (slider_vectr.x - xN) / 2;
-        float h_yN = (slider_vectr.y - yN) / 2;
+        float h_xN = (rootSize.x - xN) / 2;
+        float h_yN = (rootSize.y - yN) / 2;
 
         Vector2 l_rtr_back = l_rtr.sizeDelta;
         Vector2 r_rtr_back = r_rtr.sizeDelta;

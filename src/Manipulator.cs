@@ -62,14 +62,14 @@ public class Manipulator : MonoBehaviour
         LineMat.color = isSelected ? Color.yellow : Color.green;
         GL.PushMatrix();
         LineMat.SetPass(0);
-        var t = transform.position;
+        var center = transform.position;
         // Half of localScale gives the corners, so rotation is ignored and the frame lies flat in
         // the XY plane at the object's z.
         var corner = transform.localScale * 0.5f;
-        Vector3 stLeftUp = new Vector3(-corner.x, corner.y, 0) + t;
-        Vector3 stRightUp = new Vector3(corner.x, corner.y, 0) + t;
-        Vector3 stLeftDown = new Vector3(-corner.x, -corner.y, 0) + t;
-        Vector3 stRightDown = new Vector3(corner.x, -corner.y, 0) + t;
+        Vector3 stLeftUp = new Vector3(-corner.x, corner.y, 0) + center;
+        Vector3 stRightUp = new Vector3(corner.x, corner.y, 0) + center;
+        Vector3 stLeftDown = new Vector3(-corner.x, -corner.y, 0) + center;
+        Vector3 stRightDown = new Vector3(corner.x, -corner.y, 0) + center;
         // GL.LINES takes vertex pairs, so every corner appears twice to close the four sides.
         GL.Begin(GL.LINES);
         GL.Color(Color.white);

@@ -7,7 +7,7 @@ public class RepeateButton : MonoBehaviour,IPointerDownHandler,IPointerUpHandler
 {
     
     public float fequency = 0.1f;
-    private float t;
+    private float lastClickTime;
     bool isDown = false;
     public bool SubmitOnButton;
     public UnityEvent OnClick;
@@ -31,11 +31,11 @@ public class RepeateButton : MonoBehaviour,IPointerDownHandler,IPointerUpHandler
 			btn = GetComponent<Button>();
 		}
 		
-		// t starts at 0, so the first fire comes on the first frame held, then at most once per
-		// fequency seconds, capped by frame rate.
-		if(isDown && Time.time - t> fequency)
+		// lastClickTime starts at 0, so the first fire comes on the first frame held, then at most
+		// once per fequency seconds, capped by frame rate.
+		if(isDown && Time.time - lastClickTime> fequency)
 		{
-			t = Time.time;
+			lastClickTime = Time.time;
 			OnClick.Invoke();
 			if(SubmitOnButton)
 			{
