@@ -65,7 +65,6 @@ public class Coloring : MonoBehaviour {
 		// Each pass colours pixel i and its mirror Length - i - 1, so half the iterations cover
 		// both ends.
 		for (int i = 0; i < depthData.Length / 2; i ++) {
-			float denthValue = depthData[i];
 			if (depthData[i] > maxDepth) {
 				ImageColors[i] = Color.HSVToRGB(0, 1f, 1f);
 			}

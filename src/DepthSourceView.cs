@@ -96,7 +96,7 @@ public class ColouringSetupSystem : MonoBehaviour
         if(IsShapeColoring)
         {
             // Wraps the index: with 3 shapes, 2 becomes 0.
-            currentshape = ((int)Mathf.Repeat((float)(currentshape + 1), (float)shapes.Length));
+            currentshape = ((int)Mathf.Repeat(currentshape + 1, shapes.Length));
             mat.SetTexture("_GridTex", shapes[currentshape]);
         }
       

@@ -145,8 +145,7 @@ public class Faders : MonoBehaviour
     {
         float fade_x = XMLSettings.GetValue<float>("FADER", "slider_W");
         float fade_y = XMLSettings.GetValue<float>("FADER", "slider_H");
-        Vector2 res = new Vector2(fade_x, fade_y);
-        SetFade(res.x, res.y);
+        SetFade(fade_x, fade_y);
     }
 
     /// <summary>

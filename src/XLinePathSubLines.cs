@@ -65,12 +65,12 @@ public class XLinePathSubLines : IEnumerable<XLinePathSubLine>
 
     public IEnumerator<XLinePathSubLine> GetEnumerator()
     {
-        return (IEnumerator<XLinePathSubLine>)sublines.GetEnumerator();
+        return sublines.GetEnumerator();
     }
 
     IEnumerator IEnumerable.GetEnumerator()
     {
-        return (IEnumerator)sublines.GetEnumerator();
+        return sublines.GetEnumerator();
     }
 
     #endregion
