@@ -135,14 +135,14 @@ public class ProjectorPlane : MonoBehaviour
             _old_segmentsX = segmentsX;
             _old_segmentsY = segmentsY;
 
-            float dx = 1f / (Manipulator_columns - 1f);
-            float dy = 1f / (Manipulator_rows - 1f);
+            float uvEndX = 1f / (Manipulator_columns - 1f);
+            float uvEndY = 1f / (Manipulator_rows - 1f);
 
-            float dxx = dx;
-            float dyy = dy;
+            float uvStepX = uvEndX;
+            float uvStepY = uvEndY;
 
-            float ox = 0;
-            float oy = 0;
+            float uvStartX = 0;
+            float uvStartY = 0;
 
             CombineInstance[] combine = new CombineInstance[(Manipulator_columns - 1) * (Manipulator_rows - 1)];
             int combineIndex = 0;
@@ -161,11 +161,11 @@ public class ProjectorPlane : MonoBehaviour
                         points_manipulator[j, i + 1].position - center, 
                         points_manipulator[j + 1, i + 1].position - center,
                         segmentsX, segmentsY,
-                        ox, oy,
-                        dx, dy);
+                        uvStartX, uvStartY,
+                        uvEndX, uvEndY);
 
-                    ox += dxx;
-                    dx += dxx;
+                    uvStartX += uvStepX;
+                    uvEndX += uvStepX;
 
                     leftEdge = (points_manipulator[j, i + 1].localPosition - points_manipulator[j, i].localPosition);
                     center = points_manipulator[j, i].localPosition + leftEdge.normalized * leftEdge.magnitude * 0.5f;
@@ -177,10 +177,10 @@ public class ProjectorPlane : MonoBehaviour
 
                 }
 
-                ox = 0;
-                dx = dxx;
-                oy += dyy;
-                dy += dyy;
+                uvStartX = 0;
+                uvEndX = uvStepX;
+                uvStartY += uvStepY;
+                uvEndY += uvStepY;
             }
 
             mesh.Clear();
