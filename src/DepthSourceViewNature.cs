@@ -845,13 +845,13 @@ public class DepthSourceViewNature : MonoBehaviour
                 // The mesh index uses the downsampled grid. Example: width 512 with step 4 gives
                 // 128 columns, so sample (8, 4) maps to vertex 1 * 128 + 2 = 130.
                 int index = ((y / _DownsampleSize) * (width / _DownsampleSize)) + xI;
-                int newX = width - x;
+                int mirroredX = width - x;
 
 
                 // Border samples and anything outside the ROI are flattened to height 0, but the
                 // texture is still refreshed for every block so the preview and hand detection
                 // cover the full frame.
-                if (x == 0 || x == width - 1 || y == 0 || y == height - 1 || !available.Contains(new Vector2(newX, y)))
+                if (x == 0 || x == width - 1 || y == 0 || y == height - 1 || !available.Contains(new Vector2(mirroredX, y)))
                 {
                     _Vertices[index].y = 0;
                     RefreshDataTexture(depthData, x, y, DepthSourceManager.DepthWidth, DepthSourceManager.DepthHeight);
@@ -868,9 +868,9 @@ public class DepthSourceViewNature : MonoBehaviour
                     else
                     {
                         // Depth rows are mirrored horizontally: column x reads sample width - x,
-                        // so the mesh and the ROI test (which also uses newX) agree with the
+                        // so the mesh and the ROI test (which also uses mirroredX) agree with the
                         // flipped texture written in RefreshDataTexture.
-                        int i = (y * width) + (newX - 1);
+                        int i = (y * width) + (mirroredX - 1);
                         double depth = depthData[i];
 
                         // Raw depth is in millimetres; _DepthScale 0.1 turns it into the same
